@@ -1,0 +1,135 @@
+using System;
+using System.Collections;
+using System.Security.Cryptography.X509Certificates;
+
+namespace CertStoreManager
+{
+    internal class X509CertsStore : IX509CertsStorage
+    {
+        readonly X509Store m_x509Store;
+        readonly Func<X509Certificate2, bool> m_filterFunc;
+
+        public X509CertsStore(X509Store x509Store, Func<X509Certificate2, bool> filterFunc)
+        {
+            if (x509Store == null || filterFunc == null)
+            {
+                throw new ArgumentNullException();
+            }
+
+            m_x509Store = x509Store;
+            m_filterFunc = filterFunc;
+        } 
+
+        public X509CertsStore(X509Store x509Store)
+        {
+            m_x509Store = x509Store;
+            m_filterFunc = (cert) => true;
+        }
+
+        public string X509StoreName
+        {
+            get
+            {
+                return m_x509Store.Name;
+            }
+        }
+
+        /// <summary>
+        /// The collection of filtered Certificates.
+        /// </summary>
+        public IList StoredCollection
+        {
+            get {
+                IList x509Coll;
+
+                try
+                {
+                    x509Coll = new X509Certificate2Collection();
+                    m_x509Store.Open(OpenFlags.OpenExistingOnly);
+
+                    foreach (var cert in m_x509Store.Certificates)
+                    {
+                        if (m_filterFunc(cert))
+                        {
+                            x509Coll.Add(cert);
+                        }
+                    }
+
+                    m_x509Store.Close();
+                } 
+                catch(Exception e)
+                {
+                    throw new Exception("Windows Certificate Store: " + e.Message);
+                }
+
+                return x509Coll;
+            }
+            set {
+                try
+                {
+                    //ADD CERTIFICATES IF NOT IN STORE.
+                    foreach (X509Certificate2 cert in value)
+                    {
+                        if (!StoredCollection.Contains(cert))
+                        {
+                            m_x509Store.Open(OpenFlags.ReadWrite);
+
+                            if (!m_filterFunc(cert))
+                            {
+                                throw new Exception("Cannot add a certificate that doesn't match the specification.");
+                            }
+                            m_x509Store.Add(cert);
+                            m_x509Store.Close();
+                        }
+                    }
+
+                    //DELETE ALL CERTIFICATES NOT IN SPECIFIED COLLECTION.
+                    foreach (X509Certificate2 storedCert in StoredCollection)
+                    {
+                        if (!value.Contains(storedCert))
+                        {
+                            m_x509Store.Open(OpenFlags.MaxAllowed);
+                            m_x509Store.Remove(storedCert);
+                            m_x509Store.Close();
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    throw new Exception("Windows Certificate Store: " + e.Message);
+                }
+            }
+        }
+
+        public string StoragePath
+        {
+            get
+            {
+                return (m_x509Store.Location == StoreLocation.LocalMachine ? "Cert:\\LocalMachine\\" : "Cert:\\CurrentUser\\") + m_x509Store.Name;
+            }
+        }
+
+        /// <summary>
+        /// Check if store is write accessible.
+        /// </summary>
+        public bool CanWrite {
+            get
+            {
+                bool accessible = true;
+                try
+                {
+                    m_x509Store.Open(OpenFlags.ReadWrite);
+                }
+                catch (Exception)
+                {
+                    accessible = false;
+                }
+                finally
+                {
+                    m_x509Store.Close();
+                }
+                return accessible;
+            }
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Studio.Gateway.Authentication
+{
+    [Serializable]
+    internal class PrivateKeyException : Exception
+    {
+        public PrivateKeyException()
+        {
+        }
+
+        public PrivateKeyException(string message) : base(message)
+        {
+        }
+
+        public PrivateKeyException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+
+        protected PrivateKeyException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
+    }
+}

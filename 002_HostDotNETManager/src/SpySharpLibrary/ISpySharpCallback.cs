@@ -1,0 +1,7 @@
+namespace SpySharpLibrary
+{
+	public interface ISpySharpCallback
+	{
+		void EventCallback(string name, object[] parameters);
+	}
+}
