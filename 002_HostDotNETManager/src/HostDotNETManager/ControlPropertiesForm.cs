@@ -201,6 +201,84 @@ namespace HostDotNETManager
             return true;
         }
  
+        // The state file holds the form's bounds and, on a second line, the label of the grid item
+        // last selected.
+        private void LoadOldState()
+        {
+            try
+            {
+                if (saveStateFile == null || !System.IO.File.Exists(saveStateFile))
+                    return;
+                string[] state = System.IO.File.ReadAllLines(saveStateFile);
+                string[] bounds = state[0].Split(' ');
+                StartPosition = FormStartPosition.Manual;
+                Bounds = new Rectangle(int.Parse(bounds[0]), int.Parse(bounds[1]), int.Parse(bounds[2]), int.Parse(bounds[3]));
+                if (state.Length > 1 && state[1].Length > 0)
+                    selectedItemLabel = state[1];
+            }
+            catch (Exception ex) { System.Diagnostics.Trace.WriteLine(ex.Message); }
+        }
+
+        private void OnFormClosing(System.Object sender, FormClosingEventArgs e)
+        {
+            try
+            {
+                System.IO.File.WriteAllLines(saveStateFile, new string[] {
+                    Bounds.X + " " + Bounds.Y + " " + Bounds.Width + " " + Bounds.Height, selectedItemLabel ?? "" });
+            }
+            catch (Exception ex) { System.Diagnostics.Trace.WriteLine(ex.Message); }
+        }
+
+        // While the grid is being filled it selects an item of its own: the one kept in the state
+        // file is selected instead. Later selections are the user's and are kept.
+        private void propertyGrid1_SelectedGridItemChanged(System.Object sender, SelectedGridItemChangedEventArgs e)
+        {
+            if (e.NewSelection == null)
+                return;
+            if (checkSelectedItem)
+            {
+                selectedItemLabel = e.NewSelection.Label;
+                return;
+            }
+            if (selectedItemLabel == null || e.NewSelection.Label == selectedItemLabel)
+                return;
+            GridItem root = e.NewSelection;
+            while (root.Parent != null)
+                root = root.Parent;
+            foreach (GridItem category in root.GridItems)
+                foreach (GridItem item in category.GridItems)
+                    if (item.Label == selectedItemLabel)
+                    {
+                        item.Select();
+                        return;
+                    }
+        }
+
+        // An edit of the copy in the grid is handed to the live control: the top-level property
+        // that holds the changed item is set on the control with the copy's new value.
+        private void OnPropertyValueChanged(System.Object sender, PropertyValueChangedEventArgs e)
+        {
+            if (insidePropertyChange)
+                return;
+            insidePropertyChange = true;
+            try
+            {
+                GridItem item = e.ChangedItem;
+                while (item.Parent != null && item.Parent.GridItemType == GridItemType.Property)
+                    item = item.Parent;
+                IntPtr componentSite = Marshal.ReadIntPtr(control, 80);
+                if (componentSite != IntPtr.Zero && item.PropertyDescriptor != null)
+                {
+                    System.Windows.Forms.Control o_component = Module1.managedObject(componentSite);
+                    PropertyDescriptor property = TypeDescriptor.GetProperties(o_component)[item.PropertyDescriptor.Name];
+                    if (property != null)
+                        property.SetValue(o_component, item.PropertyDescriptor.GetValue(propertyGrid1.SelectedObject));
+                }
+            }
+            catch (Exception ex) { System.Diagnostics.Trace.WriteLine(ex.Message); }
+            finally { insidePropertyChange = false; }
+        }
+
         private PropertyGrid propertyGrid1;
         private Button button1;
         private IntPtr control;
@@ -210,5 +288,6 @@ namespace HostDotNETManager
         private System.ComponentModel.Container components = null;
         private bool checkSelectedItem;
         private bool insidePropertyChange;
+        private string selectedItemLabel;
     }
 }

@@ -27,6 +27,81 @@ namespace HostDotNETManager
 
 		private string textGlobalAssemblyCache;
 
+		public DotNETFrameworkComponentsForm(string saveStateFile, bool disableEventChecked)
+		{
+			InitializeComponent();
+			this.saveStateFile = saveStateFile;
+			this.disableEventChecked = disableEventChecked;
+			textGlobalAssemblyCache = HostStringTable.LoadString(1001);
+		}
+
+		// Texts kept in the host's string table replace those of the resources.
+		private void UpdateResourceTexts(Component component, int id)
+		{
+			string text = HostStringTable.LoadString(id);
+			if (text != null)
+				TypeDescriptor.GetProperties(component)["Text"].SetValue(component, text);
+		}
+
+		// The state file holds the form's bounds and, on a second line, the column widths.
+		private void LoadOldState()
+		{
+			try
+			{
+				if (saveStateFile == null || !System.IO.File.Exists(saveStateFile))
+					return;
+				string[] state = System.IO.File.ReadAllLines(saveStateFile);
+				string[] bounds = state[0].Split(' ');
+				StartPosition = FormStartPosition.Manual;
+				Bounds = new Rectangle(int.Parse(bounds[0]), int.Parse(bounds[1]), int.Parse(bounds[2]), int.Parse(bounds[3]));
+				string[] widths = state[1].Split(' ');
+				for (int iter = 0; iter < widths.Length && iter < listView1.Columns.Count; iter++)
+					listView1.Columns[iter].Width = int.Parse(widths[iter]);
+			}
+			catch (Exception ex) { System.Diagnostics.Trace.WriteLine(ex.Message); }
+		}
+
+		private void OnFormClosing(object sender, FormClosingEventArgs e)
+		{
+			try
+			{
+				string widths = "";
+				foreach (ColumnHeader column in listView1.Columns)
+					widths += column.Width + " ";
+				System.IO.File.WriteAllLines(saveStateFile, new string[] {
+					Bounds.X + " " + Bounds.Y + " " + Bounds.Width + " " + Bounds.Height, widths.Trim() });
+			}
+			catch (Exception ex) { System.Diagnostics.Trace.WriteLine(ex.Message); }
+		}
+
+		private void button3_Click(object sender, EventArgs e)
+		{
+			if (openFileDialog1.ShowDialog(this) != DialogResult.OK)
+				return;
+
+			string errorMessage;
+			ArrayList newComponents = LoadAssemblies.AddAssembly(openFileDialog1.FileName, out errorMessage);
+			if (newComponents == null)
+			{
+				MessageBox.Show(this, errorMessage, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
+			}
+
+			ListViewItem item = null;
+			foreach (MyComponent component in newComponents)
+			{
+				item = GetListViewItem(component);
+				if (item == null)
+					item = AddComponentsInListView(component);
+			}
+			listView1.Focus();
+			if (item != null)
+			{
+				item.Selected = true;
+				item.EnsureVisible();
+			}
+		}
+
 		private MyComponent GetSelectedComponent(ListViewItem item)
 		{
 			foreach (MyComponent component in LoadAssemblies.GetComponents())

@@ -257,6 +257,13 @@ namespace HostDotNETManager
 			return newComponents;
 		}
 
+		// The folder this assembly was installed in (CodeBase: a shadow copy's Location lacks MyGAC.dll).
+		private static string GetPath()
+		{
+			string path = new Uri(typeof(LoadAssemblies).Assembly.CodeBase).LocalPath;
+			return System.IO.Path.GetDirectoryName(path) + System.IO.Path.DirectorySeparatorChar;
+		}
+
 		public static ArrayList GetAssemblies()
 		{
 			return arrayAssemblies;

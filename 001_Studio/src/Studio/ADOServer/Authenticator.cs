@@ -8,7 +8,6 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
-using Microsoft.Azure.Devices.Client;
 using Studio.Gateway.Identity;
 
 namespace Studio.ADOServer

@@ -7,7 +7,6 @@ using System.Net.Security;
 using System.Security.Principal;
 using System.Collections.Concurrent;
 using System.Net.Sockets;
-using aaLibraryHelpers;
 using System.Runtime.Remoting.Messaging;
 using Studio.ADOServer.Miscellaneous;
 

@@ -21,7 +21,6 @@ using Microsoft.SqlServer.Server;
 using System.Collections;
 using Studio.Miscellaneous;
 using Studio.ADOServer.DB;
-using Microsoft.Azure.Devices;
 using System.Data.Common;
 using CertStoreManager;
 using System.Net.Http.Headers;
@@ -991,14 +990,8 @@ namespace Studio.ADOServer
             if (bNoAsk)
                 return;
 
-            // CodeBase is URI-style, so the text up to and including the first ":\" is removed
-            // before the INI is read through IniFile. A leading "file:\" prefix is stripped this
-            // way.
-            string exePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-            exePath += "\\StADOSvr.ini";
-
-            int i = exePath.IndexOf(":\\");
-            exePath = exePath.Substring(i + 2);
+            // The INI next to the executable is read through IniFile.
+            string exePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "StADOSvr.ini");
 
             // [Options] DisableCloseQuestion=1 lets the window close without asking.
             if (Studio.ADOServer.Miscellaneous.IniFile.GetINIInt(exePath, "Options", "DisableCloseQuestion", 0) == 1)

@@ -11,6 +11,8 @@ using Studio.ADOServer.ADO;
 using Studio.ADOServer.DB;
 using Studio.ADOServer.Miscellaneous;
 using Studio.Gateway.IoTHub;
+using StDBConnection = Studio.ADOServer.DB.StDBConnection;
+using StDBProvider = Studio.ADOServer.DB.StDBProvider;
 
 namespace Studio.ADOServer
 {

@@ -311,7 +311,7 @@ namespace Studio.ADOServer
 
                 // Status separates protocol failures, signalled by PacketProcessingException, from
                 // every other exception.
-                m_Status = e is PacketProcessingException ? StTcpSocketStatus.ProtocolError : StTcpSocketStatus.UnknownError;
+                m_Status = e is PacketProcessingException ? StTcpSocketStatus.PacketProcessingError : StTcpSocketStatus.GenericError;
                 StTcpServer.RemoveSocket(this);
             }
         }
@@ -793,7 +793,7 @@ namespace Studio.ADOServer
             {
                 return true;
             }
-            if (info.Type == StConnectionType.NotSet && info.Status == StProtocolStatus.Created && staleTimout)
+            if (info.Type == StConnectionType.Unknown && info.Status == StProtocolStatus.Created && staleTimout)
             {
                 return true;
             }

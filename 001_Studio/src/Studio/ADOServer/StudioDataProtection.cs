@@ -141,10 +141,12 @@ namespace Studio.ADOServer
 
                 DPDeobfuscate(encrypted, o, encrypted.Length + 31);
                 s = o.ToString();
-                // A failure of the first step is logged and reported through succeeded.
+                // A failure of the first step is logged and reported through succeeded; the input
+                // then goes on as it came.
                 if (s.CompareTo("Error to remove obfuscation") == 0)
                 {
                     succeeded = false;
+                    s = encrypted;
                     StDB.Log(LogType.error, "Error to remove obfuscation");
                 }
                 if (!senderHasDataProtection)

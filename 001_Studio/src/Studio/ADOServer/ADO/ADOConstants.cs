@@ -16,4 +16,16 @@ namespace Studio.ADOServer.ADO
 		public const int ST_ADO_QUERY_RANDOM = 0x0001;
 		private ADOConstants() {}
 	}
+
+	/// <summary>
+	/// Column data types, numbered as the protocol's type codes.
+	/// </summary>
+	public enum StDataStorageType
+	{
+		TBool = 0,
+		TInteger = 1,
+		TReal = 2,
+		TString = 3,
+		TTimeStamp = 5
+	}
 }

@@ -487,10 +487,14 @@ namespace Studio.ADOServer.ADO
 
     public static bool IsConnected(int handle)
     {
-      // Returns false for an unknown handle as well as for a disconnected one.
+      // Returns false for an unknown handle as well as for a disconnected one; a historian handle
+      // answers for its write connection.
       StDBConnection stcon = GetConnection(handle);
       if(stcon==null)
-        return false;
+        {
+          StWWConnection stwwcon = WWGetConnection(handle);
+          return stwwcon != null && stwwcon.IsConnected();
+        }
       return stcon.IsConnected();
     }
 
@@ -614,7 +618,7 @@ namespace Studio.ADOServer.ADO
 
     /// <summary>
     /// If the handle isn't a database handle, the historian table is tried; only SetDecimation,
-    /// GetNext and MoveTo have this fallback.
+    /// GetNext, MoveTo and IsConnected have this fallback.
     /// </summary>
     public static bool SetDecimation(int handle, bool enable, int interval)
     {

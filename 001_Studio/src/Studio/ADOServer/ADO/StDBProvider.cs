@@ -329,13 +329,7 @@ namespace Studio.ADOServer.ADO
 		private static void ReadProviders()
 		{
 			string	s;
-			ST_ADO_SETTINGS_INI_FILE = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-			ST_ADO_SETTINGS_INI_FILE += "\\StADOSvr.ini";
-			// CodeBase is a file URI, so its directory still starts with the scheme. Cutting
-			// through the first ':\' leaves a drive path: for example, file:\C:\App\StADOSvr.ini
-			// becomes C:\App\StADOSvr.ini.
-			int poz = ST_ADO_SETTINGS_INI_FILE.IndexOf(":\\");
-			ST_ADO_SETTINGS_INI_FILE = ST_ADO_SETTINGS_INI_FILE.Substring(poz + 2);
+			ST_ADO_SETTINGS_INI_FILE = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "StADOSvr.ini");
 
 			// Clearing first keeps a reread from appending duplicates of providers left over from
 			// an earlier read.

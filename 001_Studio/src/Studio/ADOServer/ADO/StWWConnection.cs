@@ -324,10 +324,10 @@ namespace Studio.ADOServer.ADO
                             connArgs.ReadOnly = false;
                             connArgs.MinStoreForwardDuration = 120;
 
-                            /* Store&forward files will be stored in: c:\ProgramData\ArchestRA\Historian\StoreForward\
-                             * <Server_Name>\ . Each connected remote server gets its own folder and file name.
+                            /* Store&forward files will be stored in the common application data folder (c:\ProgramData on
+                             * Windows): ArchestRA\Historian\StoreForward\<Server_Name>\ . Each connected remote server gets its own folder and file name.
                              */
-                            string temp_path = "c:\\programdata\\archestra\\historian\\storeforward\\" + connArgs.ServerName + "\\";
+                            string temp_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "archestra", "historian", "storeforward", connArgs.ServerName) + Path.DirectorySeparatorChar;
                             Directory.CreateDirectory(temp_path);
                             // A marker file named after the server is rewritten on every new write
                             // connection, which also proves the folder is writable before the SDK
@@ -684,6 +684,25 @@ namespace Studio.ADOServer.ADO
             return connection;
         }
 
+        /// <summary>
+        /// True when the write connection cached for this configuration is connected to the server;
+        /// false for an invalid configuration or when no such connection is cached.
+        /// </summary>
+        internal bool IsConnected()
+        {
+            HistorianAccess connection;
+            lock (m_connections_insert)
+            {
+                if (!CheckConfig(m_config) || !m_connections_insert.TryGetValue(GetConnectionKey(m_config), out connection))
+                {
+                    return false;
+                }
+            }
+            HistorianConnectionStatus connectionStatus = new HistorianConnectionStatus();
+            connection.GetConnectionStatus(ref connectionStatus);
+            return connectionStatus.ConnectedToServer;
+        }
+
         /*
          * Creates the tags on the historian server.
          * The new tags have no value associated, but just the meta data.
@@ -807,7 +826,7 @@ namespace Studio.ADOServer.ADO
 
         /// <summary>
         /// Advances the cursor and returns a copy of that row as an array, so callers cannot change
-        /// m_dataRows; once the cursor passes the last row it returns null.
+        /// m_dataRows; once the cursor passes the last row, or when there are no rows, it returns null.
         /// </summary>
         internal object[] GetNext()
         {
@@ -820,7 +839,7 @@ namespace Studio.ADOServer.ADO
                 }
             }
 
-            return m_dataRows[m_pos].ToArray();
+            return m_dataRows.Count > 0 ? m_dataRows[m_pos].ToArray() : null;
         }
 
         /**

@@ -22,10 +22,7 @@ namespace Studio.ADOServer.DB
             {
                 if (ST_ADO_SETTINGS_INI_FILE == null)
                 {
-                    ST_ADO_SETTINGS_INI_FILE = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-                    ST_ADO_SETTINGS_INI_FILE += @"\" + "StADOSvr.ini";
-                    int index = ST_ADO_SETTINGS_INI_FILE.IndexOf(@":\");
-                    ST_ADO_SETTINGS_INI_FILE = ST_ADO_SETTINGS_INI_FILE.Substring(index+2);
+                    ST_ADO_SETTINGS_INI_FILE = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "StADOSvr.ini");
                 }
                 return ST_ADO_SETTINGS_INI_FILE;
             }

@@ -7,9 +7,9 @@ using System;
 
 namespace Studio.ADOServer.Miscellaneous
 {
-    class DateTimeExtensions
+    static class DateTimeExtensions
     {
-        internal static string dateTimeToStringWithMiliseconds(DateTime dt)
+        internal static string dateTimeToStringWithMiliseconds(this DateTime dt)
         {
             string sred = dt.ToString();
             string s5_6 = dt.Millisecond.ToString();

@@ -15,6 +15,7 @@ using System.Linq;
 using System.Data;
 using System.Text;
 using System.Net;
+using TransportType = Microsoft.Azure.Devices.Client.TransportType;
 using System.Threading.Tasks;
 using System.Threading;
 
@@ -79,7 +80,7 @@ namespace Studio.Gateway.IoTHub
         }
         /// <summary>
         /// SDK status change handler registered by Create. SDK Disabled maps to Disconnected, SDK
-        /// Disconnected maps to Disabled and Disconnected_Retrying maps to Reconnecting, with
+        /// Disconnected maps to Fail and Disconnected_Retrying maps to Retrying, with
         /// LastError naming the reason; any other status leaves the state unchanged.
         /// </summary>
         public void ConnectionStatusChanges(ConnectionStatus status, ConnectionStatusChangeReason reason)
@@ -95,7 +96,7 @@ namespace Studio.Gateway.IoTHub
                 case ConnectionStatus.Disconnected:
                 case ConnectionStatus.Disconnected_Retrying:
                     AzureIoTHubConnectionStatus statusFlag = (status == ConnectionStatus.Disconnected ?
-                        AzureIoTHubConnectionStatus.Disabled : AzureIoTHubConnectionStatus.Reconnecting);
+                        AzureIoTHubConnectionStatus.Fail : AzureIoTHubConnectionStatus.Retrying);
                     switch (reason)
                     {
                         case ConnectionStatusChangeReason.Bad_Credential:
@@ -278,7 +279,7 @@ namespace Studio.Gateway.IoTHub
                 DeviceClient dc = DeviceClient.CreateFromConnectionString(config.ConnectionString, transportSettings.ToArray());
 
                 // Config.Timeout is in seconds; a value of 30 gives 30000 ms.
-                dc.OperationTimeoutInMilliseconds = 1000 * config.Timeout;
+                dc.OperationTimeoutInMilliseconds = (uint)(1000 * config.Timeout);
 
                 return dc;
             }
