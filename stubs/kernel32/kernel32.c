@@ -172,8 +172,7 @@ int GetPrivateProfileInt(const char *lpAppName, const char *lpKeyName, int nDefa
     return result;
 }
 
-/* Sets key=value in the section (adds both as needed); a NULL value drops the key, a NULL key
- * drops the section. */
+/* Sets key=value in the section, adding the key or the section as needed. */
 int WritePrivateProfileString(const char *lpAppName, const char *lpKeyName, const char *lpString,
                               const char *lpFileName)
 {
@@ -182,7 +181,7 @@ int WritePrivateProfileString(const char *lpAppName, const char *lpKeyName, cons
     int n = 0, i, sec = -1, sec_end = -1, last = -1, key = -1, ok;
     FILE *f;
 
-    if (lpAppName == NULL || lpFileName == NULL)
+    if (lpAppName == NULL || lpKeyName == NULL || lpString == NULL || lpFileName == NULL)
         return 0;
     path = unix_path(lpFileName);
     pthread_mutex_lock(&ini_lock);
@@ -206,7 +205,7 @@ int WritePrivateProfileString(const char *lpAppName, const char *lpKeyName, cons
             sec = last = i;
         else if (sec >= 0 && sec_end < 0 && *l) {
             last = i;
-            if (lpKeyName && key < 0 && *l != ';' && (eq = strchr(l, '=')) != NULL) {
+            if (key < 0 && *l != ';' && (eq = strchr(l, '=')) != NULL) {
                 *eq = 0;
                 if (strcasecmp(trim(l), lpKeyName) == 0)
                     key = i;
@@ -214,22 +213,17 @@ int WritePrivateProfileString(const char *lpAppName, const char *lpKeyName, cons
         }
         free(copy);
     }
-    if (sec_end < 0)
-        sec_end = n;
     f = fopen(path, "wb");
     ok = f != NULL;
     for (i = 0; ok && i < n; i++) {
-        if (sec >= 0 && !lpKeyName && i >= sec && i < sec_end)
-            continue;
-        if (i == key) {
-            if (lpString)
-                fprintf(f, "%s=%s%s", lpKeyName, lpString, eol);
-        } else
+        if (i == key)
+            fprintf(f, "%s=%s%s", lpKeyName, lpString, eol);
+        else
             fprintf(f, "%s%s", lines[i], eol);
-        if (i == last && key < 0 && lpKeyName && lpString)
+        if (i == last && key < 0)
             fprintf(f, "%s=%s%s", lpKeyName, lpString, eol);
     }
-    if (ok && sec < 0 && lpKeyName && lpString)
+    if (ok && sec < 0)
         fprintf(f, "[%s]%s%s=%s%s", lpAppName, eol, lpKeyName, lpString, eol);
     if (f)
         ok = fclose(f) == 0 && ok;

@@ -6,16 +6,18 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Studio.ADOServer;
+using Studio.ADOServer.Miscellaneous;
 using Xunit;
 
 namespace Gateway.Tests
 {
     [Collection("gateway")]
-    public class DataProtectionTests
+    public class DataProtectionTests : IDisposable
     {
         private const string Connection = "Provider=MySqlConnector;Server=127.0.0.1;Database=studio";
         private readonly GatewayFixture m_gateway;
         public DataProtectionTests(GatewayFixture gateway) { m_gateway = gateway; }
+        public void Dispose() => StudioDataProtection.AppPath = null; // other tests' clients find protection off
 
         private static string Obfuscate(string s) =>
             "~" + string.Concat(s.Select(c => (c ^ 0x5A5A).ToString("X4")));
@@ -64,14 +66,17 @@ namespace Gateway.Tests
         }
 
         [Fact]
-        public void LoginTakesProtectedPasswords()
+        public void LoginAndOpenTakeProtectedPasswords()
         {
-            string folder = NewFolder(), key = Configure(folder);
+            string key = Configure(NewFolder());
             Func<string, string> p = s => Obfuscate(Protect(s, key));
-            using (WireClient client = m_gateway.Connect())
+            using (WireClient login = m_gateway.Connect(), open = m_gateway.Connect())
             {
-                Assert.True(CheckText(client, p("Data Protection"), folder));
-                Assert.True((int)client.Call(18, 2, p(Connection), p("studio"), p("studio"), 5, 0, 30).GetValue() >= 0);
+                Assert.True((int)login.Call(18, 2, p(Connection), p("studio"), p("studio"), 5, 0, 30).GetValue() >= 0);
+                StBuffer answer = open.Call(16, 3, p(Connection), p("studio"), p("studio"), 5, "dp_open", true, false, 0, false, false, false,
+                    1, "name", 3, 0);
+                answer.GetValue();
+                Assert.True((bool)answer.GetValue());
             }
         }
 

@@ -155,7 +155,7 @@ namespace HostDotNETManager
 
 															ToolboxBitmapAttribute bitmapAtribut = tmpObject[iter2] as ToolboxBitmapAttribute;
 															if (bitmapAtribut != null)
-																image = bitmapAtribut.GetImage(type.GetType());
+																image = bitmapAtribut.GetImage(type);
 														}
 														if (!isComponent)
 															continue;
@@ -229,7 +229,7 @@ namespace HostDotNETManager
 
 									ToolboxBitmapAttribute bitmapAtribut = tmpObject[iter2] as ToolboxBitmapAttribute;
 									if (bitmapAtribut != null)
-										image = bitmapAtribut.GetImage(tmpType.GetType());
+										image = bitmapAtribut.GetImage(tmpType);
 								}
 								if (!isComponent)
 									continue;

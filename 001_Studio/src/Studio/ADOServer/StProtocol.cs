@@ -426,6 +426,10 @@ namespace Studio.ADOServer
 					ExecuteDelete();
 					break;
 
+				case CMD_CLOSE_SERVER:
+					ExecuteCloseServer();
+					break;
+
                 case CMD_LOGIN:
 					ExecuteLogin();
                     m_status = StProtocolStatus.Open;

@@ -12,6 +12,7 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Data.Common;
 using System.Data.Odbc;
 using System.Data.OleDb;
 using System.Threading;
@@ -109,9 +110,13 @@ namespace Studio.ADOServer.ADO
       try
       {
        
+        // Another provider's connection (MySqlConnector, Npgsql) reads its own Columns schema,
+        // where item 3 is the column name as well: OLE DB is missing under Mono.
+        DataTable table = con is DbConnection && !(con is OleDbConnection) && !(con is OdbcConnection)
+          ? ((DbConnection)con).GetSchema("Columns", new string[] { null, null, config.table, null }) : null;
         // The schema call needs an OleDbConnection, so a null or other non-ODBC connection is
         // replaced by a temporary OLE DB connection built from the config.
-        if (con == null || !(con is OleDbConnection))
+        if (table == null && (con == null || !(con is OleDbConnection)))
         {
           if (con is OdbcConnection)
                       return false;
@@ -143,7 +148,8 @@ namespace Studio.ADOServer.ADO
         }
         // The restrictions are catalog, schema, table and column, and only the table name is
         // filtered; in each result row, item 3 is COLUMN_NAME.
-        DataTable table = ((OleDbConnection)con).GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[] { null, null, config.table, null });
+        if (table == null)
+          table = ((OleDbConnection)con).GetOleDbSchemaTable(OleDbSchemaGuid.Columns, new object[] { null, null, config.table, null });
         if (table == null)
           return false;
 
