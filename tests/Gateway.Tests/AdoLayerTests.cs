@@ -33,11 +33,11 @@ namespace Gateway.Tests
         }
 
         /// <summary>VERSION 5, then OPEN (config version 2, autoCreate) of Time (datetime, key), Name (string, key, index), Value (real); msec 0 takes the INI's (3: milliseconds in a column of their own).</summary>
-        private int Open(WireClient client, string connection, bool bias = false, int msec = 0, bool connected = true)
+        private int Open(WireClient client, string connection, bool bias = false, int msec = 0, bool connected = true, string third = "Value", int type = 2)
         {
             client.Call(1, 5);
             StBuffer answer = client.Call(16, 2, connection, "", "", 0, m_table, true, bias, msec, false, false, false,
-                3, "Time", "Name", "Value", 5, 3, 2, 2, 0, 1, 1, 1);
+                3, "Time", "Name", third, 5, 3, type, 2, 0, 1, 1, 1);
             int handle = (int)answer.GetValue();
             Assert.Equal(connected, (bool)answer.GetValue());
             if (connected)
@@ -48,15 +48,15 @@ namespace Gateway.Tests
         private static void Add(WireClient client, int handle, DateTime time, string name, double value, object bias = null) =>
             Assert.True((bool)client.Call(64, handle, 4, time, name, value, bias).GetValue());
 
-        /// <summary>QUERY of the columns with criteria (op, column, value triples) ordered by column 0 and top; then GET_REGISTERS from the first row.</summary>
-        private static List<object[]> Query(WireClient client, int handle, int width, object[] criteria, bool asc = true, int top = 0, int[] columns = null)
+        /// <summary>QUERY of the columns with criteria (op, column, value triples) ordered by one column and top; then GET_REGISTERS from the first row.</summary>
+        private static List<object[]> Query(WireClient client, int handle, int width, object[] criteria, bool asc = true, int top = 0, int[] columns = null, int order = 0)
         {
             columns = columns ?? new[] { 0, 1, 2 };
             List<object> args = new List<object> { handle, columns.Length };
             args.AddRange(columns.Cast<object>());
             args.Add(criteria.Length / 3);
             args.AddRange(criteria);
-            args.AddRange(new object[] { 1, 0, asc, top, 0 });
+            args.AddRange(new object[] { 1, order, asc, top, 0 });
             int rows = (int)client.Call(32, args.ToArray()).GetValue();
             StBuffer answer = client.Call(48, handle, 0, 1000);
             List<object[]> registers = new List<object[]>();
@@ -163,6 +163,18 @@ namespace Gateway.Tests
                 Add(client, handle, T0, "b", 1.5);
                 Assert.Throws<WireError>(() => client.Call(81, handle, 1, 2, 1, 1.5));
                 Assert.Empty(Query(client, handle, 3, new object[0]));
+            }
+        }
+
+        [Fact]
+        public void OrderByADatetimeTakesItsMilliseconds()
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                int handle = Open(client, MariaDb, third: "Stamp", type: 5);
+                Assert.True((bool)client.Call(64, handle, 4, T0, "a", T0.AddMilliseconds(200), null).GetValue());
+                Assert.True((bool)client.Call(64, handle, 4, T0.AddSeconds(1), "b", T0.AddMilliseconds(100), null).GetValue());
+                Assert.Equal(new object[] { "b", "a" }, Query(client, handle, 3, new object[0], order: 2).Select(r => r[1]));
             }
         }
 

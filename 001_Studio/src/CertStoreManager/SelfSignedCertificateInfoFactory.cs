@@ -1,6 +1,14 @@
 using System;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace CertStoreManager
 {
@@ -19,10 +27,26 @@ namespace CertStoreManager
 
             var data = (SelfSignedCertData)obj;
 
-            var rsa = RSA.Create(4096);
-            var req = new CertificateRequest(data.Dn, rsa, HashAlgorithmName.SHA512, RSASignaturePadding.Pkcs1);
+            // CertificateRequest is not supported under Mono: BouncyCastle builds the same
+            // self-signed RSA 4096 / SHA-512 certificate and its PKCS#12.
+            var random = new SecureRandom();
+            var keyGenerator = new RsaKeyPairGenerator();
+            keyGenerator.Init(new KeyGenerationParameters(random, 4096));
+            var rsa = keyGenerator.GenerateKeyPair();
+            var dn = X509Name.GetInstance(Asn1Object.FromByteArray(data.Dn.RawData));
+            var req = new X509V3CertificateGenerator();
+            req.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            req.SetIssuerDN(dn);
+            req.SetSubjectDN(dn);
+            req.SetNotBefore(data.Start_date.UtcDateTime);
+            req.SetNotAfter(data.Expiry_date.UtcDateTime);
+            req.SetPublicKey(rsa.Public);
+            var pfx = new Pkcs12StoreBuilder().Build();
+            pfx.SetKeyEntry("key", new AsymmetricKeyEntry(rsa.Private), new[] { new X509CertificateEntry(req.Generate(new Asn1SignatureFactory("SHA512WITHRSA", rsa.Private, random))) });
+            var export = new System.IO.MemoryStream();
+            pfx.Save(export, new char[0], random);
 
-            var p12 = new X509Certificate2(req.CreateSelfSigned(data.Start_date, data.Expiry_date).Export(X509ContentType.Pfx), string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+            var p12 = new X509Certificate2(export.ToArray(), string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
             return p12;
         }
     }

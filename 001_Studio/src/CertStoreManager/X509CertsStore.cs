@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace CertStoreManager
@@ -80,6 +81,14 @@ namespace CertStoreManager
                             }
                             m_x509Store.Add(cert);
                             m_x509Store.Close();
+                            // Mono's store keeps only the certificate; it finds the private key in
+                            // the key container named by the thumbprint, so it is persisted there.
+                            if (cert.HasPrivateKey)
+                            {
+                                var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = cert.Thumbprint, Flags = m_x509Store.Location == StoreLocation.LocalMachine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags });
+                                key.ImportParameters(cert.GetRSAPrivateKey().ExportParameters(true));
+                                key.PersistKeyInCsp = true;
+                            }
                         }
                     }
 

@@ -35,11 +35,13 @@ namespace Studio.ADOServer
         }
         private void buttonOK_click(object sender, EventArgs e)
         {
-            // Each field becomes one comma-separated attribute, for example "..., o =
-            // Organization, ou = Unit, l = City, st = State, c = US, ...".
-            var subject = "cn = " + textBoxStADOSvr.Text + ", o = " + textBoxOrganizationValue.Text + ", ou = " + 
-                textBoxUnit.Text + ", l = " + textBoxCity.Text + ", st = " + textBoxSize.Text + ", c = " + textBoxCountry.Text +
-                ", g = " + textBoxMachineName.Text;
+            // Each field becomes one comma-separated attribute, for example "..., o=Organization,
+            // ou=Unit, l=City, st=State, c=US, ...".
+            // No blanks around "=": Mono keeps them in the values, and the common name would no
+            // longer match the server certificate's name.
+            var subject = "cn=" + textBoxStADOSvr.Text + ", o=" + textBoxOrganizationValue.Text + ", ou=" + 
+                textBoxUnit.Text + ", l=" + textBoxCity.Text + ", st=" + textBoxSize.Text + ", c=" + textBoxCountry.Text +
+                ", g=" + textBoxMachineName.Text;
 
             try
             {

@@ -1128,7 +1128,7 @@ namespace Studio.ADOServer
         {
             SaveFileDialog dlg = new SaveFileDialog();
 
-            dlg.InitialDirectory = Convert.ToString(System.Environment.SpecialFolder.Personal);
+            dlg.InitialDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
             // The default name carries the current time in yyyy-MM-dd.HH.mm.ss form, so each
             // capture gets its own file.
             dlg.FileName = string.Format("stAdoGtwLog{0:yyyy-MM-dd.HH.mm.ss}.csv", DateTime.Now);

@@ -509,7 +509,8 @@ namespace Studio.ADOServer
                 }
                 else
                 {
-                    authentication = StDBSettings.GetAutoTrustCerts() ? AuthenticationType.mTLSAutoTrust : AuthenticationType.mTLS;
+                    // The AutoTrustCerts setting and the AutoTrust: argument both end in _autoImport.
+                    authentication = CertificateManagerMainFrm._autoImport ? AuthenticationType.mTLSAutoTrust : AuthenticationType.mTLS;
                 }
 
                 // Binds to all interfaces; if the port is already in use, Start throws and the

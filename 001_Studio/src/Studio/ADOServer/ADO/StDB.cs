@@ -5,7 +5,7 @@
  * methods look the handle up in the database table first; for the cursor calls that historian
  * connections support, they fall back to the historian table. Close removes the handle and
  * destroys the object. The static helpers open ADO.NET connections from a config by rewriting its
- * connection string for each provider, read a table's column names through the OLE DB schema, and
+ * connection string for each provider, read a table's column names through a schema, and
  * build CREATE TABLE, ALTER TABLE and CREATE INDEX statements to bring a table up to the requested
  * layout.
  */
@@ -100,9 +100,10 @@ namespace Studio.ADOServer.ADO
 
 
     /// <summary>
-    /// Fills cols with the upper-cased column names of config.table, read from the OLE DB column
-    /// schema. Returns false for an ODBC connection, for a table with no columns (for example one
-    /// that doesn't exist) or on any error, and leaves cols untouched in those cases.
+    /// Fills cols with the upper-cased column names of config.table, read from the connection's own
+    /// or else the OLE DB column schema. Returns false for an ODBC connection, for a table with no
+    /// columns (for example one that doesn't exist) or on any error, and leaves cols untouched in
+    /// those cases.
     /// </summary>
     internal static bool GetTableFields(IDbConnection con, StDBConfig config, ArrayList cols)
     {
@@ -114,8 +115,8 @@ namespace Studio.ADOServer.ADO
         // where item 3 is the column name as well: OLE DB is missing under Mono.
         DataTable table = con is DbConnection && !(con is OleDbConnection) && !(con is OdbcConnection)
           ? ((DbConnection)con).GetSchema("Columns", new string[] { null, null, config.table, null }) : null;
-        // The schema call needs an OleDbConnection, so a null or other non-ODBC connection is
-        // replaced by a temporary OLE DB connection built from the config.
+        // Otherwise the schema call needs an OleDbConnection, so a null or other non-ODBC
+        // connection is replaced by a temporary OLE DB connection built from the config.
         if (table == null && (con == null || !(con is OleDbConnection)))
         {
           if (con is OdbcConnection)

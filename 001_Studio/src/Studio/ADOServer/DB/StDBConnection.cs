@@ -783,8 +783,8 @@ namespace Studio.ADOServer.DB
 		}
 
 		/// <summary>
-		/// Like Open's dedicated path, this test-opens and closes a new connection, logs any open
-		/// failure instead of throwing, and returns the connection closed.
+		/// Opens a new connection for StDBConnectionPool, logs any open failure instead of
+		/// throwing, and returns the connection open, so the pool keeps sharing it.
 		/// </summary>
 		public IDbConnection OpenNewConnection()
 		{
@@ -800,16 +800,6 @@ namespace Studio.ADOServer.DB
 			catch(System.Exception e)
 			{
 				LogConnectionString(LogType.error, "Could not open connection.", e.ToString(), conn.ConnectionString);
-			}
-			finally
-			{
-				try
-				{
-					conn.Close();
-				}
-				catch
-				{
-				}
 			}
 
 			return conn;

@@ -181,8 +181,9 @@ namespace Studio.ADOServer.DB
 					catch( Exception e )
 					{
 						string s = e.Message;
-						// Any failure, including a missing table or a failed open, returns null;
-						// CreateTable treats null as "table does not exist".
+						// Any failure, including a missing table or a failed open, returns null and
+						// drops the cached layout; CreateTable treats null as "table does not exist".
+						m_storedSchemas.Remove( key );
 						return null;
 					}
 					finally
@@ -320,13 +321,10 @@ namespace Studio.ADOServer.DB
 						
 						StDBCommand insert = new StDBCommand( 
 							connection, alter.ToString(), null );
-						int nResult = insert.Execute();
-						// itWorked becomes true if any single ADD statement reports a result above
-						// -1.
-						if( nResult > -1 )
-						{
-							itWorked = true;
-						}
+						// Execute throws when the statement fails; providers report -1 rows for DDL,
+						// so itWorked becomes true once any single ADD statement has run.
+						insert.Execute();
+						itWorked = true;
 					}						
 				}
 
@@ -416,8 +414,9 @@ namespace Studio.ADOServer.DB
 
 						StDBCommand primaryInsert = new StDBCommand( 
 							connection, primaryAlter.ToString(), null );
-						// The key statement's outcome replaces any earlier itWorked value.
-						itWorked = (primaryInsert.Execute() > -1);
+						// The key statement throws when it fails, as the ADD statements do.
+						primaryInsert.Execute();
+						itWorked = true;
 					}
 				}
 				return itWorked;
@@ -438,18 +437,19 @@ namespace Studio.ADOServer.DB
 			StDBCommand drop = new StDBCommand( connection, table, null );
 
 			int nResult = drop.Execute();
+			StDBTable layout = null;
 
 			try
 			{
-				// Re-reads the layout so the cache is refreshed after the drop; the result is
-				// discarded.
-				StDBTable.GetTableSchema( connection, tableName, true );
+				// Re-reads the layout so the cache is refreshed after the drop.
+				layout = StDBTable.GetTableSchema( connection, tableName, true );
 			}
 			catch
 			{
 			}
 
-			return (nResult > -1);
+			// Providers report -1 rows for DDL; the table is dropped when its layout is gone.
+			return (nResult > -1 || layout == null);
 		}
 
 		/// <summary>

@@ -41,6 +41,17 @@ namespace Studio.Gateway.Authentication
             var rejectList = m_clientManagerFactory.Make().RejectList;
             var trustList = m_clientManagerFactory.Make().TrustList;
 
+            // Mono's TLS server checks a client chain against no root store at all, so it always
+            // reports RemoteCertificateChainErrors: the chain is built again against the
+            // machine's trusted roots, as the handshake does under Windows.
+            if (certificate != null && sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
+            {
+                var machineChain = new X509Chain(true);
+                machineChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                if (machineChain.Build(new X509Certificate2(certificate)))
+                    sslPolicyErrors = SslPolicyErrors.None;
+            }
+
             if (certificate == null ||
                 rejectList.Contains(certificate) ||
                 sslPolicyErrors != SslPolicyErrors.None)
