@@ -14,5 +14,15 @@ namespace Gateway.Tests
             using (WireClient client = m_gateway.Connect())
                 Assert.Equal(5, client.Call(1, 5).GetValue());
         }
+
+        [Fact]
+        public void UnknownCommandAnswersProtocolError()
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                Assert.Equal(-2, Assert.Throws<WireError>(() => client.Call(200)).Code);
+                Assert.Equal(5, client.Call(1, 5).GetValue());
+            }
+        }
     }
 }

@@ -507,7 +507,8 @@ namespace Studio.ADOServer
                     SetRetrievalMode();
                     break;
                 default:
-                    return;
+                    Error(StErrors.ProtocolCmd);
+                    break;
 			}
 
 			CreateFooter();			// Create response

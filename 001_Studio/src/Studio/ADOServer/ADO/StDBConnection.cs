@@ -1799,7 +1799,7 @@ namespace Studio.ADOServer.ADO
 						for (int i = 0; i < orderCols.Length; i++)
 						{
 							cmdOrderBy += GetColumn(m_colStartIndexes[orderCols[i]]) + (ascOrder[i] ? " ASC, ": " DESC, ");
-							if (m_types[ orderCols[i] ] == ST_DB_DATETIME)
+							if (m_types[ m_colStartIndexes[orderCols[i]] ] == ST_DB_DATETIME)
 								cmdOrderBy	+= GetColumn(m_colStartIndexes[orderCols[i]] + 1) + (ascOrder[i] ? " ASC, ": " DESC, ");
 						}
 					}
