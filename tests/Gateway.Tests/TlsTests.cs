@@ -1,8 +1,9 @@
 // TLS client-certificate mode: two more listeners started as MainFrm_Load does with enableTLS:1,
-// one of them with AutoTrust:1, beside the fixture's plain one. The server certificate and the
-// client certificates are made here through CertStoreManager's own factory; each client's
-// certificate is a trusted root (so its chain holds) and is taken out of every store at the end.
+// one of them with AutoTrust:1, beside the fixture's plain one. The server certificate (when the
+// machine has none) comes from CertStoreManager's factory; each client's self-signed certificate
+// is a trusted root, so its chain holds; all are taken out of the stores at the end.
 using System;
+using System.IO;
 using System.Linq;
 using System.Net.Security;
 using System.Security.Authentication;
@@ -10,6 +11,14 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using CertStoreManager;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using Studio.ADOServer;
 using Xunit;
 
@@ -18,8 +27,8 @@ namespace Gateway.Tests
     public sealed class TlsFixture : IDisposable
     {
         public readonly int Port = GatewayFixture.Port + 1, AutoTrustPort = GatewayFixture.Port + 2;
+        public readonly X509Certificate2 Trusted = Client("trusted"), Unknown = Client("unknown"), Disallowed = Client("disallowed"), Auto = Client("auto");
         private readonly X509Certificate2 m_server;
-        private readonly System.Collections.Generic.List<X509Certificate2> m_clients = new System.Collections.Generic.List<X509Certificate2>();
 
         public TlsFixture()
         {
@@ -27,7 +36,10 @@ namespace Gateway.Tests
             Assert.True(new ServerTrustAndRejected().Make().CanTrust && new PeerTrustAndRejected().Make().CanTrust);
             CertificateTrustAndReject server = new ServerTrustAndRejected().Make();
             if (server.TrustList.Count == 0)
-                server.Trust(m_server = Make(ServerTrustAndRejected.ServerCanonicalName));
+                server.Trust(m_server = new SelfSignedCertificateInfoFactory().MakeICertificate(new SelfSignedCertData(DateTimeOffset.Now,
+                    new X500DistinguishedName("cn=" + ServerTrustAndRejected.ServerCanonicalName), DateTimeOffset.Now.AddYears(1))));
+            foreach (X509Certificate2 client in new[] { Trusted, Unknown, Disallowed, Auto })
+                Change(StoreName.Root, store => store.Add(new X509Certificate2(client.RawData)));
             Start(Port, false);
             Start(AutoTrustPort, true);
         }
@@ -44,16 +56,26 @@ namespace Gateway.Tests
             StTcpServer.enableMtls = CertificateManagerMainFrm._autoImport = false;
         }
 
-        private static X509Certificate2 Make(string name) =>
-            new SelfSignedCertificateInfoFactory().MakeICertificate(new SelfSignedCertData(DateTimeOffset.Now.AddDays(-1), new X500DistinguishedName("cn=" + name), DateTimeOffset.Now.AddYears(1)));
-
-        /// <summary>A client certificate whose self-signed chain the machine trusts.</summary>
-        public X509Certificate2 Client(string name)
+        /// <summary>A self-signed client certificate with its key (2048 bits: the factory's 4096 take long here).</summary>
+        private static X509Certificate2 Client(string name)
         {
-            X509Certificate2 client = Make(name + " " + Guid.NewGuid());
-            m_clients.Add(client);
-            Change(StoreName.Root, store => store.Add(new X509Certificate2(client.RawData)));
-            return client;
+            SecureRandom random = new SecureRandom();
+            RsaKeyPairGenerator keys = new RsaKeyPairGenerator();
+            keys.Init(new KeyGenerationParameters(random, 2048));
+            AsymmetricCipherKeyPair key = keys.GenerateKeyPair();
+            X509V3CertificateGenerator generator = new X509V3CertificateGenerator();
+            X509Name dn = new X509Name("CN=" + name + " " + Guid.NewGuid());
+            generator.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            generator.SetIssuerDN(dn);
+            generator.SetSubjectDN(dn);
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddDays(1));
+            generator.SetPublicKey(key.Public);
+            Pkcs12Store pfx = new Pkcs12StoreBuilder().Build();
+            pfx.SetKeyEntry("key", new AsymmetricKeyEntry(key.Private), new[] { new X509CertificateEntry(generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", key.Private))) });
+            MemoryStream data = new MemoryStream();
+            pfx.Save(data, new char[0], random);
+            return new X509Certificate2(data.ToArray(), string.Empty, X509KeyStorageFlags.Exportable);
         }
 
         private static void Change(StoreName name, Action<X509Store> change)
@@ -73,13 +95,13 @@ namespace Gateway.Tests
 
         public void Dispose()
         {
-            foreach (X509Certificate2 client in m_clients)
+            foreach (X509Certificate2 client in new[] { Trusted, Unknown, Disallowed, Auto })
                 foreach (StoreName name in new[] { StoreName.Root, StoreName.TrustedPeople, StoreName.Disallowed })
-                    Change(name, store => store.Remove(client));
+                    Change(name, store => store.Remove(new X509Certificate2(client.RawData)));
             if (m_server == null)
                 return;
             new ServerTrustAndRejected().Make().Remove(m_server);
-            new RSACryptoServiceProvider(new CspParameters { KeyContainerName = m_server.Thumbprint, Flags = CspProviderFlags.UseMachineKeyStore }) { PersistKeyInCsp = false }.Clear();
+            new RSACryptoServiceProvider(new CspParameters { KeyContainerName = X509CertsStore.MonoKeyContainer(m_server), Flags = CspProviderFlags.UseMachineKeyStore }) { PersistKeyInCsp = false }.Clear();
         }
     }
 
@@ -94,7 +116,7 @@ namespace Gateway.Tests
         [Fact]
         public void TrustedClientSpeaksWithItsIdentity()
         {
-            X509Certificate2 client = m_tls.Client("trusted");
+            X509Certificate2 client = m_tls.Trusted;
             Peers().Trust(new X509Certificate2(client.RawData));
             using (WireClient wire = m_tls.Connect(m_tls.Port, client))
             {
@@ -106,14 +128,14 @@ namespace Gateway.Tests
         [Fact]
         public void UnknownClientIsRefused()
         {
-            X509Certificate2 client = m_tls.Client("unknown");
+            X509Certificate2 client = m_tls.Unknown;
             Assert.ThrowsAny<Exception>(() => { using (WireClient wire = m_tls.Connect(m_tls.Port, client)) wire.Call(1, 5); });
         }
 
         [Fact]
         public void DisallowedClientIsRefusedEvenWithAutoTrust()
         {
-            X509Certificate2 client = m_tls.Client("disallowed");
+            X509Certificate2 client = m_tls.Disallowed;
             Peers().Reject(new X509Certificate2(client.RawData));
             Assert.ThrowsAny<Exception>(() => { using (WireClient wire = m_tls.Connect(m_tls.AutoTrustPort, client)) wire.Call(1, 5); });
             Assert.DoesNotContain(client, Peers().TrustList.Cast<X509Certificate2>());
@@ -122,7 +144,7 @@ namespace Gateway.Tests
         [Fact]
         public void UnknownClientIsTrustedAndStoredWithAutoTrust()
         {
-            X509Certificate2 client = m_tls.Client("auto");
+            X509Certificate2 client = m_tls.Auto;
             using (WireClient wire = m_tls.Connect(m_tls.AutoTrustPort, client))
                 Assert.Equal(5, wire.Call(1, 5).GetValue());
             Assert.Contains(client, Peers().TrustList.Cast<X509Certificate2>());
@@ -133,7 +155,7 @@ namespace Gateway.Tests
         {
             CertificateTrustAndReject server = new CertificateTrustAndReject(new X509DummyCertsStore(new X509Certificate2Collection()),
                 new X509DummyCertsStore(new X509Certificate2Collection()), ServerTrustAndRejected.m_CheckPrivateKey, 1);
-            X509Certificate2 first = m_tls.Client("first"), second = m_tls.Client("second");
+            X509Certificate2 first = m_tls.Trusted, second = m_tls.Unknown;
             server.Trust(first);
             server.Trust(second);
             Assert.ThrowsAny<Exception>(() => server.Trust(new X509Certificate2(first.RawData)));

@@ -81,11 +81,11 @@ namespace CertStoreManager
                             }
                             m_x509Store.Add(cert);
                             m_x509Store.Close();
-                            // Mono's store keeps only the certificate; it finds the private key in
-                            // the key container named by the thumbprint, so it is persisted there.
-                            if (cert.HasPrivateKey)
+                            // Mono's store keeps only the certificate and looks for its private key
+                            // in the key container MonoKeyContainer names, so it is persisted there.
+                            if (cert.HasPrivateKey && MonoKeyContainer(cert) != null)
                             {
-                                var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = cert.Thumbprint, Flags = m_x509Store.Location == StoreLocation.LocalMachine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags });
+                                var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = MonoKeyContainer(cert), Flags = m_x509Store.Location == StoreLocation.LocalMachine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags });
                                 key.ImportParameters(cert.GetRSAPrivateKey().ExportParameters(true));
                                 key.PersistKeyInCsp = true;
                             }
@@ -97,7 +97,8 @@ namespace CertStoreManager
                     {
                         if (!value.Contains(storedCert))
                         {
-                            m_x509Store.Open(OpenFlags.MaxAllowed);
+                            // Mono opens a store read-only unless ReadWrite is asked for.
+                            m_x509Store.Open(OpenFlags.ReadWrite | OpenFlags.MaxAllowed);
                             m_x509Store.Remove(storedCert);
                             m_x509Store.Close();
                         }
@@ -108,6 +109,16 @@ namespace CertStoreManager
                     throw new Exception("Windows Certificate Store: " + e.Message);
                 }
             }
+        }
+
+        /// <summary>
+        /// Under Mono, the hex of the certificate's hash as Mono's own certificate class makes it;
+        /// null elsewhere.
+        /// </summary>
+        internal static string MonoKeyContainer(X509Certificate2 cert)
+        {
+            Type monoCertificate = Type.GetType("Mono.Security.X509.X509Certificate, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            return monoCertificate == null ? null : BitConverter.ToString((byte[])monoCertificate.GetProperty("Hash").GetValue(Activator.CreateInstance(monoCertificate, cert.RawData))).Replace("-", "");
         }
 
         public string StoragePath
