@@ -26,7 +26,7 @@ namespace Gateway.Tests
 {
     public sealed class TlsFixture : IDisposable
     {
-        public readonly int Port = GatewayFixture.Port + 1, AutoTrustPort = GatewayFixture.Port + 2;
+        public readonly int Port = GatewayFixture.Port + 11, AutoTrustPort = GatewayFixture.Port + 12;
         public readonly X509Certificate2 Trusted = Client("trusted"), Unknown = Client("unknown"), Disallowed = Client("disallowed"), Auto = Client("auto");
         private readonly X509Certificate2 m_server;
 

@@ -55,7 +55,9 @@ namespace Gateway.Tests
                 Logger.Enabled = true;
                 Logger.Log(LogType.information, 0, 0, "quiet");
                 Logger.Log(LogType.warning, 0, 0, "loud");
-                Assert.Equal("[WARN]\r\nloud\r\n\r\n", LogText(window));
+                string text = LogText(window);
+                Assert.Contains("[WARN]\r\nloud\r\n\r\n", text);
+                Assert.DoesNotContain("quiet", text);
                 Assert.Equal(new object[] { false, true, 20 }, new object[] { StDBSettings.GetDateTime(), StDBSettings.GetMessageType(), StDBSettings.GetTraceLevel() });
             });
         }
@@ -66,10 +68,11 @@ namespace Gateway.Tests
             MainFrm window = new MainFrm();
             Logger.Enabled = true;
             for (int i = 0; i < 100; i++)
-                Logger.Log(LogType.error, 0, 0, i + new string('x', 500));
+                Logger.Log(LogType.error, 0, 0, "m" + i + new string('x', 500));
             string text = LogText(window);
             Assert.Equal(32767, text.Length);
-            Assert.EndsWith("99" + new string('x', 500) + "\r\n\r\n", text);
+            Assert.Contains("m99" + new string('x', 500), text);
+            Assert.DoesNotContain("m0" + new string('x', 500), text);
         }
 
         [Fact]

@@ -83,9 +83,10 @@ namespace CertStoreManager
                             m_x509Store.Close();
                             // Mono's store keeps only the certificate and looks for its private key
                             // in the key container MonoKeyContainer names, so it is persisted there.
-                            if (cert.HasPrivateKey && MonoKeyContainer(cert) != null)
+                            var container = MonoKeyContainer(cert);
+                            if (cert.HasPrivateKey && container != null)
                             {
-                                var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = MonoKeyContainer(cert), Flags = m_x509Store.Location == StoreLocation.LocalMachine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags });
+                                var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container, Flags = m_x509Store.Location == StoreLocation.LocalMachine ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags });
                                 key.ImportParameters(cert.GetRSAPrivateKey().ExportParameters(true));
                                 key.PersistKeyInCsp = true;
                             }

@@ -351,7 +351,7 @@ namespace Studio.ADOServer
                             {
                                 if ((int)node3.Tag == cli[i].DBConnection)
                                 {
-                                    connection.Nodes.Remove(node3);
+                                    connectionsADO.Nodes.Remove(node3);
                                     node2.Nodes.Add(node3);
                                     break;
                                 }
