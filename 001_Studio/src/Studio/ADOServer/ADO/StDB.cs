@@ -536,12 +536,17 @@ namespace Studio.ADOServer.ADO
         StDBConnection stcon = GetConnection(handle);
         if (stcon == null)
         {
-          StWWConnection stwwcon = WWGetConnection(handle);
-          if (stwwcon != null)
+          // Under the lock WWOpen holds, so the last close cannot clear the connection that an
+          // open of another client has just taken from the cache.
+          lock (wwconnections)
           {
-            wwconnections.Remove(handle);
-            if (wwconnections.Count <= 0)
-              StWWConnection.ClearConnectionDictionaries();
+            StWWConnection stwwcon = WWGetConnection(handle);
+            if (stwwcon != null)
+            {
+              wwconnections.Remove(handle);
+              if (wwconnections.Count <= 0)
+                StWWConnection.ClearConnectionDictionaries();
+            }
           }
           return;
         }
