@@ -19,9 +19,6 @@ namespace Gateway.Tests
         public DataProtectionTests(GatewayFixture gateway) { m_gateway = gateway; }
         public void Dispose() => StudioDataProtection.AppPath = null; // other tests' clients find protection off
 
-        private static string Obfuscate(string s) =>
-            "~" + string.Concat(s.Select(c => (c ^ 0x5A5A).ToString("X4")));
-
         private static string Protect(string s, string key) =>
             "#" + string.Concat(s.Append((char)s.Sum(c => c)).Select((c, i) => (c ^ key[i % key.Length]).ToString("X4")));
 
@@ -60,8 +57,8 @@ namespace Gateway.Tests
             string folder = NewFolder(), key = Configure(folder);
             using (WireClient client = m_gateway.Connect())
             {
-                Assert.True(CheckText(client, Obfuscate(Protect("Data Protection", key)), folder));
-                Assert.False(CheckText(client, Obfuscate(Protect("Data Protection", "wrong")), folder));
+                Assert.True(CheckText(client, WireClient.Obfuscate(Protect("Data Protection", key)), folder));
+                Assert.False(CheckText(client, WireClient.Obfuscate(Protect("Data Protection", "wrong")), folder));
             }
         }
 
@@ -69,7 +66,7 @@ namespace Gateway.Tests
         public void LoginAndOpenTakeProtectedPasswords()
         {
             string key = Configure(NewFolder());
-            Func<string, string> p = s => Obfuscate(Protect(s, key));
+            Func<string, string> p = s => WireClient.Obfuscate(Protect(s, key));
             using (WireClient login = m_gateway.Connect(), open = m_gateway.Connect())
             {
                 Assert.True((int)login.Call(18, 2, p(Connection), p("studio"), p("studio"), 5, 0, 30).GetValue() >= 0);
@@ -86,9 +83,9 @@ namespace Gateway.Tests
             string folder = NewFolder();
             using (WireClient client = m_gateway.Connect())
             {
-                Assert.False(CheckText(client, Obfuscate(Protect("Data Protection", "key")), folder));
-                Assert.True(CheckText(client, Obfuscate("Data Protection"), folder));
-                Assert.True((int)client.Call(18, 2, Obfuscate(Connection), Obfuscate("studio"), Obfuscate("studio"), 5, 0, 30).GetValue() >= 0);
+                Assert.False(CheckText(client, WireClient.Obfuscate(Protect("Data Protection", "key")), folder));
+                Assert.True(CheckText(client, WireClient.Obfuscate("Data Protection"), folder));
+                Assert.True((int)client.Call(18, 2, WireClient.Obfuscate(Connection), WireClient.Obfuscate("studio"), WireClient.Obfuscate("studio"), 5, 0, 30).GetValue() >= 0);
             }
         }
 

@@ -9,8 +9,7 @@ namespace Gateway.Tests
     [Collection("gateway")]
     public class DbLayerTests
     {
-        private const string MariaDb = "Provider=MySqlConnector;Server=127.0.0.1;Database=studio;User ID=studio;Password=studio";
-        private const string Postgres = "Provider=Npgsql;Host=127.0.0.1;Database=studio;Username=studio;Password=studio";
+        private const string MariaDb = AdoLayerTests.MariaDb, Postgres = AdoLayerTests.Postgres;
         private readonly GatewayFixture m_gateway;
         private readonly string m_table = "t" + Guid.NewGuid().ToString("N").Substring(0, 12);
         public DbLayerTests(GatewayFixture gateway) { m_gateway = gateway; }
@@ -18,15 +17,6 @@ namespace Gateway.Tests
         /// <summary>LOGIN (config version 1: plain strings, no retry, query timeout 30 s); gives the handle.</summary>
         private static int Login(WireClient client, string cs) =>
             (int)client.Call(18, 1, cs, "", "", 0, 0, 30).GetValue();
-
-        private static StBuffer Body(byte command, params object[] values)
-        {
-            StBuffer body = new StBuffer();
-            body.Add(command);
-            foreach (object v in values)
-                body.AddValue(v);
-            return body;
-        }
 
         /// <summary>Appends an untagged parameter (name, type byte, tagged value).</summary>
         private static StBuffer Param(StBuffer body, string name, byte type, object value)
@@ -40,7 +30,7 @@ namespace Gateway.Tests
         /// <summary>CREATE_TABLE m_table (id int primary key, name string, val real) with the given flags.</summary>
         private bool Create(WireClient client, int h, int flags, params (string, byte, byte)[] columns)
         {
-            StBuffer body = Body(116, h, flags, m_table, columns.Length);
+            StBuffer body = WireClient.Body(116, h, flags, m_table, columns.Length);
             foreach ((string name, byte type, byte colFlags) in columns)
             {
                 body.Add(name);
@@ -56,7 +46,7 @@ namespace Gateway.Tests
         /// <summary>TABLE_INSERT of rows (id, name, val); gives the rows inserted.</summary>
         private int Insert(WireClient client, int h, int flags, params object[][] rows)
         {
-            StBuffer body = Body(120, h, flags, m_table, 3, "id", "name", "val", rows.Length);
+            StBuffer body = WireClient.Body(120, h, flags, m_table, 3, "id", "name", "val", rows.Length);
             foreach (object[] row in rows)
                 foreach (object v in row)
                     body.AddValue(v);
@@ -77,7 +67,7 @@ namespace Gateway.Tests
         /// <summary>CURSOR_OPEN in table mode (no parameters, all rows); gives cursor, rows and column names.</summary>
         private (int, int, string[]) OpenTable(WireClient client, int h, string where, string order, params string[] columns)
         {
-            StBuffer body = Body(96, h, 30, 0, m_table, where, order, columns.Length);
+            StBuffer body = WireClient.Body(96, h, 30, 0, m_table, where, order, columns.Length);
             foreach (string c in columns)
                 body.AddValue(c);
             body.AddValue(0);
@@ -139,7 +129,7 @@ namespace Gateway.Tests
                 Assert.True((bool)client.Call(99, h, cursor, 2, 1, 0).GetValue());
                 Assert.Equal("-22: Unsupported command", Assert.Throws<WireError>(() => client.Call(99, h, cursor, 0, 0, 1, 1, "n")).Message);
                 Assert.Equal(cursor, (int)client.Call(97, h, cursor).GetValue());
-                StBuffer exec = Param(Body(112, h, "update " + m_table + " set val = @v where id < @id", 2), "@id", 1, 3);
+                StBuffer exec = Param(WireClient.Body(112, h, "update " + m_table + " set val = @v where id < @id", 2), "@id", 1, 3);
                 Assert.Equal(1, (int)client.Call(Param(exec, "@v", 2, 9.0)).GetValue());
                 (cursor, rows, names) = OpenTable(client, h, "", "id");
                 Assert.Equal(new[] { new object[] { 1, "z", 9.0 }, new object[] { 3, "c", 3.5 } }, Fetch(client, h, cursor, 0, 5, 3));
@@ -199,7 +189,7 @@ namespace Gateway.Tests
             using (WireClient client = m_gateway.Connect())
             {
                 int h = Session(client, cs);
-                StBuffer body = Body(96, h, 30, 1, "select name from " + m_table + " where val = @v or id = @ID or id = @id + 2 order by id", 2);
+                StBuffer body = WireClient.Body(96, h, 30, 1, "select name from " + m_table + " where val = @v or id = @ID or id = @id + 2 order by id", 2);
                 Param(Param(body, "@id", 1, 1), "@v", 2, 2.5).AddValue(-1);
                 (int cursor, int rows, _) = ReadCursor(client.Call(body));
                 Assert.Equal(3, rows);

@@ -2,7 +2,6 @@
 // a handle on server "localhost" with a real tag and a string tag, each test under its own
 // namespace so values stored by earlier runs stay apart.
 using System;
-using System.Linq;
 using Studio.ADOServer.Miscellaneous;
 using Xunit;
 
@@ -16,14 +15,11 @@ namespace Gateway.Tests
         private readonly string m_ns = "T" + Guid.NewGuid().ToString("N");
         public HistorianTests(GatewayFixture gateway) { m_gateway = gateway; }
 
-        private static string Obfuscate(string s) =>
-            "~" + string.Concat(s.Select(c => (c ^ 0x5A5A).ToString("X4")));
-
         /// <summary>WW_OPEN (client version 5: ranges too) of tags Temp (real, 0..100 C) and Text (string); gives handle and connected.</summary>
         private (int, bool) Open(WireClient client, string user = "historian")
         {
             client.Call(1, 5);
-            StBuffer answer = client.Call(21, 3, "localhost", Obfuscate(user), Obfuscate("secret"), m_ns, false, true, "", "", false, "",
+            StBuffer answer = client.Call(21, 3, "localhost", WireClient.Obfuscate(user), WireClient.Obfuscate("secret"), m_ns, false, true, "", "", false, "",
                 2, "Temp", "Text", 2, 3, 0.0, 0.0, 100.0, 0.0, "", "", "C", "");
             return ((int)answer.GetValue(), (bool)answer.GetValue());
         }

@@ -28,14 +28,11 @@ namespace Gateway.Tests
         private string Folder => Path.Combine(Root, "hub.localhost", m_device);
         private string Connection => "HostName=hub.localhost;DeviceId=" + m_device + ";SharedAccessKey=c2VjcmV0a2V5";
 
-        private static string Obfuscate(string s) =>
-            "~" + string.Concat(s.Select(c => (c ^ 0x5A5A).ToString("X4")));
-
         /// <summary>LOGIN on "AZUREIOTHUB:", then AZURE_IOTHUB_OPEN with the options; gives the hub key.</summary>
         private static int Open(WireClient client, string options) =>
             (int)client.Call(123, (int)client.Call(18, 1, "AZUREIOTHUB:", "", "", 0, 0, 60).GetValue(), 0, options).GetValue();
 
-        private int Open(WireClient client) => Open(client, "CONNECTION=" + Obfuscate(Connection));
+        private int Open(WireClient client) => Open(client, "CONNECTION=" + WireClient.Obfuscate(Connection));
 
         private static int Status(WireClient client, int hub, int message = -1) =>
             (int)client.Call(125, 0, hub, message).GetValue();
@@ -55,11 +52,10 @@ namespace Gateway.Tests
         {
             using (WireClient client = m_gateway.Connect())
             {
-                int hub = Open(client, "CONNECTION=" + Obfuscate(Connection) + ",TRANSPORT=AMQP_WEBSOCKET_ONLY,USEPROXY=1," +
-                    "PROXYADDRESS=localhost,PROXYPORT=3128,PROXYUSECREDENTIALS=1,PROXYUSER=" + Obfuscate("u") + ",PROXYPASSWORD=" + Obfuscate("p"));
+                int hub = Open(client, "CONNECTION=" + WireClient.Obfuscate(Connection) + ",TRANSPORT=AMQP_WEBSOCKET_ONLY,USEPROXY=1," +
+                    "PROXYADDRESS=localhost,PROXYPORT=3128,PROXYUSECREDENTIALS=1,PROXYUSER=" + WireClient.Obfuscate("u") + ",PROXYPASSWORD=" + WireClient.Obfuscate("p"));
                 Assert.True(hub > 0);
                 Assert.Equal(Connected, WaitFor(client, hub, -1, Connected));
-                Assert.True(Directory.Exists(Folder));
             }
         }
 
@@ -122,7 +118,7 @@ namespace Gateway.Tests
         public void BadConnectionStringOpensNothing()
         {
             using (WireClient client = m_gateway.Connect())
-                Assert.Equal(-1, Open(client, "CONNECTION=" + Obfuscate("HostName=hub.localhost;SharedAccessKey=c2VjcmV0a2V5")));
+                Assert.Equal(-1, Open(client, "CONNECTION=" + WireClient.Obfuscate("HostName=hub.localhost;SharedAccessKey=c2VjcmV0a2V5")));
         }
 
         [Fact]

@@ -113,6 +113,13 @@ namespace Gateway.Tests
 
         private static CertificateTrustAndReject Peers() => new PeerTrustAndRejected().Make();
 
+        /// <summary>Refused in the handshake, not by a closed port.</summary>
+        private void AssertRefused(int port, X509Certificate2 client)
+        {
+            Exception refused = Record.Exception(() => { using (WireClient wire = m_tls.Connect(port, client)) wire.Call(1, 5); });
+            Assert.True(refused is AuthenticationException || refused is IOException, refused?.ToString() ?? "accepted");
+        }
+
         [Fact]
         public void TrustedClientSpeaksWithItsIdentity()
         {
@@ -128,8 +135,7 @@ namespace Gateway.Tests
         [Fact]
         public void UnknownClientIsRefused()
         {
-            X509Certificate2 client = m_tls.Unknown;
-            Assert.ThrowsAny<Exception>(() => { using (WireClient wire = m_tls.Connect(m_tls.Port, client)) wire.Call(1, 5); });
+            AssertRefused(m_tls.Port, m_tls.Unknown);
         }
 
         [Fact]
@@ -137,7 +143,7 @@ namespace Gateway.Tests
         {
             X509Certificate2 client = m_tls.Disallowed;
             Peers().Reject(new X509Certificate2(client.RawData));
-            Assert.ThrowsAny<Exception>(() => { using (WireClient wire = m_tls.Connect(m_tls.AutoTrustPort, client)) wire.Call(1, 5); });
+            AssertRefused(m_tls.AutoTrustPort, client);
             Assert.DoesNotContain(client, Peers().TrustList.Cast<X509Certificate2>());
         }
 

@@ -2,6 +2,7 @@
 // gateway's own StBuffer and returns the answer's body positioned after its command byte.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using Studio.ADOServer.Miscellaneous;
 
@@ -22,14 +23,21 @@ namespace Gateway.Tests
         public Stream Stream { get; }
 
         /// <summary>Sends command with its tagged values; returns the answer body after the command byte.</summary>
-        public StBuffer Call(byte command, params object[] values)
+        public StBuffer Call(byte command, params object[] values) => Call(Body(command, values));
+
+        /// <summary>A request body: the command byte and its tagged values.</summary>
+        public static StBuffer Body(byte command, params object[] values)
         {
             StBuffer body = new StBuffer();
             body.Add(command);
             foreach (object v in values)
                 body.AddValue(v);
-            return Call(body);
+            return body;
         }
+
+        /// <summary>A protected field as a client obfuscates it.</summary>
+        public static string Obfuscate(string s) =>
+            "~" + string.Concat(s.Select(c => (c ^ 0x5A5A).ToString("X4")));
 
         public StBuffer Call(StBuffer body)
         {
