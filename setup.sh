@@ -3,7 +3,7 @@
 # "studio" database and user (password "studio") in both.
 set -euo pipefail
 export DEBIAN_FRONTEND=noninteractive
-pkgs="mono-complete xvfb xauth mariadb-server postgresql nginx mono-fastcgi-server4 curl gcc make"
+pkgs="mono-complete xvfb xauth mariadb-server postgresql nginx mono-fastcgi-server4 curl gcc make unixodbc odbc-mariadb"
 missing=$(for p in $pkgs; do dpkg -s "$p" >/dev/null 2>&1 || echo "$p"; done)
 if [ -n "$missing" ]; then
   apt-get update -qq

@@ -204,8 +204,8 @@ namespace Gateway.Tests
                 int handle = Open(client, connection);
                 Add(client, handle, T0, "a", 1.5);
                 // (T0, a) is in the table already and stays out
-                Assert.True((bool)client.Call(128, handle, 3, 2, T0, "a", 7.5, T0.AddSeconds(-1), "z", 8.5).GetValue());
-                Assert.Equal(new[] { Row(T0.AddSeconds(-1), "z", 8.5), Row(T0, "a", 1.5) }, Query(client, handle, 3, new object[0]));
+                Assert.True((bool)client.Call(128, handle, 3, 2, T0, "a", 7.5, T0.AddSeconds(-1), "z", null).GetValue());
+                Assert.Equal(new[] { Row(T0.AddSeconds(-1), "z", DBNull.Value), Row(T0, "a", 1.5) }, Query(client, handle, 3, new object[0]));
             }
         }
 
@@ -218,6 +218,20 @@ namespace Gateway.Tests
                 Assert.Equal(-99, Assert.Throws<WireError>(() => Add(client, handle, T0, "a", 1.5)).Code);
                 Assert.Equal(handle, (int)client.Call(17, handle).GetValue());
                 Assert.Throws<WireError>(() => Add(client, handle, T0, "a", 1.5));
+            }
+        }
+
+        [Fact]
+        public void UnknownProviderAnswersErrorsAndTheGatewayStaysUp()
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                Open(client, "Provider=NoSuchProvider;Server=127.0.0.1", connected: false);
+                int session = (int)client.Call(18, 1, "Provider=NoSuchProvider;Server=127.0.0.1", "", "", 0, 0, 30).GetValue();
+                Assert.Throws<WireError>(() => client.Call(112, session, "select 1", 0));
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                Assert.Equal(5, client.Call(1, 5).GetValue());
             }
         }
 

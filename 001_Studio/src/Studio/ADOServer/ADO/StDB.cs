@@ -30,8 +30,8 @@ namespace Studio.ADOServer.ADO
     /// </summary>
     private static readonly Hashtable connections = new Hashtable();
     /// <summary>
-    /// Historian connection objects keyed by handle; WWOpen locks on this instance, while Close
-    /// removes from it under the lock on connections.
+    /// Historian connection objects keyed by handle; WWOpen locks on this instance, and Close
+    /// removes from it under the same lock.
     /// </summary>
     private static readonly Hashtable wwconnections = new Hashtable();
     /// <summary>

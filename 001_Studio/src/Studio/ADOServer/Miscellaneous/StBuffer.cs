@@ -204,10 +204,10 @@ namespace Studio.ADOServer.Miscellaneous
         /// <remarks>See GetValue</remarks>
         public void AddValue(object data)
         {
-            if (data == null)
+            if (data == null || data is DBNull)
             {
-                // Null is written as the bare tag 6 with no payload, and GetValue turns it into
-                // DBNull.Value rather than null.
+                // Null and DBNull are written as the bare tag 6 with no payload, and GetValue turns
+                // it into DBNull.Value rather than null.
                 Add((byte)6);
             }
             else if (data is int)
