@@ -76,6 +76,17 @@ namespace Gateway.Tests
         }
 
         [Fact]
+        public void AboutOpensAgainAfterItWasClosed()
+        {
+            MainFrm window = new MainFrm();
+            MenuItem about = ((ContextMenu)typeof(MainFrm).GetField("File", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(window)).MenuItems[0];
+            about.PerformClick();
+            Application.OpenForms.OfType<About>().Single().Close();
+            about.PerformClick();
+            Application.OpenForms.OfType<About>().Single().Close();
+        }
+
+        [Fact]
         public void IntegratedSecurityIsFlippedAndPersisted()
         {
             string ini = Path.Combine(Path.GetDirectoryName(typeof(MainFrm).Assembly.Location), "StADOSvr.ini");

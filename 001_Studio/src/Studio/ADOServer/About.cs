@@ -1,6 +1,6 @@
 /*
- * The About window opened from the tray and File menus: it shows the product name and the
- * version of the running executable. MainFrm creates it once and closes it with itself.
+ * The About window opened from the tray menu: it shows the product name and the version of
+ * the running executable. MainFrm creates it again once closed, and closes it with itself.
  */
 using System;
 using System.Drawing;

@@ -902,7 +902,7 @@ namespace Studio.ADOServer
         {
             // Tells the listener thread to finish; the thread is not joined here.
             StTcpServer.end = true;
-            TrayIcon.Visible = true;
+            TrayIcon.Visible = false;
             // Closes an About window that is still open so it does not outlive the main form.
             if (m_about != null)
             {
@@ -913,9 +913,9 @@ namespace Studio.ADOServer
         //-------------------------------------------
         private void menuAbout_Click(object sender, System.EventArgs e)
         {
-            // Only one About window is created, and later clicks reactivate it. m_about is never
-            // reset here.
-            if (m_about == null)
+            // One About window is open at a time, and later clicks reactivate it. Once it has been
+            // closed (and so disposed), the next click creates a new one.
+            if (m_about == null || m_about.IsDisposed)
             {
                 m_about = new About();
                 m_about.Show();
