@@ -589,12 +589,11 @@ namespace Studio.ADOServer
                         if (item != null)
                             connection = item.Get();
                     }
-                    /* connection closed outside the m_connectionPool (unhooked from pool) */
+                    /* connection closed outside the m_connectionPool: reopened in place, since its other holders still count on this item */
                     if (item != null && connection != null && connection.State == System.Data.ConnectionState.Closed)
                     {
-                        m_connectionPool.Remove(keyString);
-                        item.Free();
-                        connection = null;
+                        try { connection.Open(); }
+                        catch { Close(sConnectionString); throw; }
                     }
                 }
                 finally

@@ -1386,7 +1386,7 @@ namespace Studio.ADOServer
             }
 
             if (!StDB.WWAddRegister(conID, regs))
-                Log(LogType.error, StResourceMgr.GetString("Add.Error to add new register"));
+                throw new Exception(StResourceMgr.GetString("Add.Error to add new register"));
 
             m_sndbuf.AddValue(true);
         }

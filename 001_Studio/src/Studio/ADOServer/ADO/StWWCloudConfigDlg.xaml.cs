@@ -95,7 +95,7 @@ namespace Studio.ADOServer.ADO
                 DateTime time_connection_was_launched = DateTime.UtcNow;
                 DateTime time_to_timeout = time_connection_was_launched.AddMinutes(this._timeout);
 
-                String cmd_dir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+                String cmd_dir = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
                 Process p = Process.Start(cmd_dir + "\\aahCloudConfigurator.exe", "-c -s");
 
                 String file_directory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);

@@ -258,6 +258,8 @@ namespace Studio.ADOServer.ADO {
         return false;
       } 
 
+      bool closed = false;
+      try {
       lock (access) {
           HistorianAccessError error;
           try {
@@ -301,6 +303,7 @@ namespace Studio.ADOServer.ADO {
                       {
                           HistorianAccessError disconnectError;
                           access.CloseConnection(out disconnectError);
+                          closed = true;
                       }
 
                       StDB.Log(Studio.ADOServer.Miscellaneous.LogType.error, String.Format("Error adding data: {0}", error.ErrorDescription));
@@ -319,6 +322,14 @@ namespace Studio.ADOServer.ADO {
           catch (Exception ex) {
               StDB.Log(Studio.ADOServer.Miscellaneous.LogType.error, ex.Message);
               return false;
+          }
+      }
+      } finally {
+          // The closed connection leaves the cache, outside the lock on it, so the next call recreates it
+          if (closed) {
+              lock (m_connections_insert) {
+                  m_connections_insert.Remove(GetConnectionKey(m_config));
+              }
           }
       }
     }
@@ -355,6 +366,7 @@ namespace Studio.ADOServer.ADO {
             access = new HistorianAccess();
             connections[key] = access;
         }
+        try {
         lock (access) {
             String svr = config.server;
             if (config.online) {
@@ -372,6 +384,7 @@ namespace Studio.ADOServer.ADO {
             } else {
                 connectionArgs = new HistorianConnectionArgs();
                 String[] svrs = svr.Split(new char[] { ':' });
+                svr = svrs[0];
                 connectionArgs.ServerName = svr;
                 if (svrs.Length > 1) {
                     connectionArgs.TcpPort = Convert.ToUInt16(svrs[1]);
@@ -443,6 +456,13 @@ namespace Studio.ADOServer.ADO {
 
             return access;
         }
+        } catch (Exception) {
+            // The access object is cached before it is opened: a failed connect leaves the cache, so the next call tries again
+            lock (connections) {
+                connections.Remove(key);
+            }
+            throw;
+        }
     }
 
     private static void WWDisconnect(StWWConfig config, HistorianAccess connection)
@@ -485,7 +505,7 @@ namespace Studio.ADOServer.ADO {
         }
         System.Net.IPAddress[] ipAddresses = null;
         try {
-            ipAddresses = System.Net.Dns.GetHostAddresses(config.server);
+            ipAddresses = System.Net.Dns.GetHostAddresses(config.server.Split(new char[] { ':' })[0]);
         } catch (Exception ex) {
             throw new StADOException(config, "Connecting to server", null, ex.Message);
         }
@@ -503,7 +523,7 @@ namespace Studio.ADOServer.ADO {
                 }
             }
             System.Net.NetworkInformation.Ping myPing = new System.Net.NetworkInformation.Ping();
-            System.Net.NetworkInformation.PingReply reply = myPing.Send(config.server);
+            System.Net.NetworkInformation.PingReply reply = myPing.Send(config.server.Split(new char[] { ':' })[0]);
             return (reply.Status == System.Net.NetworkInformation.IPStatus.Success);
         } catch {
             return false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Data;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Studio.ADOServer.Miscellaneous;
 
@@ -102,6 +103,7 @@ namespace Studio.ADOServer.DB
                         catch (Exception ex)
                         { 
                             this.LogConnectionString(LogType.error, "Could not open connection.", ex.ToString(),m_dbConnection.ConnectionString); 
+                            throw;
                         }
                     }
 				}
@@ -260,7 +262,7 @@ namespace Studio.ADOServer.DB
 							}
 							if (item.IndexOf("TRUST SERVER CERTIFICATE") >= 0)
 							{
-								cons[i] = "TrustServerCertificate=true";
+								cons[i] = Regex.Replace(cons[i], "TRUST SERVER CERTIFICATE", "TrustServerCertificate", RegexOptions.IgnoreCase);
 							}
 							if (item.IndexOf("SERVER SPN") >= 0 || item.Equals("CONNECT TIME"))
 							{
@@ -340,9 +342,6 @@ namespace Studio.ADOServer.DB
             catch (Exception ex) 
             {
 				this.LogConnectionString(LogType.error, "Could not open connection.", ex.ToString(),conn.ConnectionString); 
-            }
-			finally
-            {
 				try
 				{
 					conn.Close();
@@ -351,6 +350,7 @@ namespace Studio.ADOServer.DB
 				{
 					// Don't care...
 				}
+				throw;
             }
 			return conn;
 		}

@@ -94,7 +94,7 @@ namespace Studio.ADOServer.DB
 			buf.AddValue(m_connection);
 			buf.AddValue(m_user);
 			buf.AddValue(m_pass);
-			buf.AddValue(m_retryInterval);	m_retryInterval /= 1000;
+			buf.AddValue(m_retryInterval / 1000);
 			buf.AddValue(m_flags);
 		}
 		public void FromBuffer(StBuffer buf)

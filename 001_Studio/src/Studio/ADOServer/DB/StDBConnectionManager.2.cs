@@ -234,6 +234,13 @@ namespace Studio.ADOServer.DB
 							}
 						}
 					}
+					// A command holds the lock on its database connection while it runs, so a busy connection is kept.
+					object dbConn = cnn.IDbConnection;
+					if(bClose && dbConn != null)
+					{
+						if(Monitor.TryEnter(dbConn)) Monitor.Exit(dbConn);
+						else bClose = false;
+					}
 					if(bClose)
 					{
 						StTracer.Trace(LogType.error, cnn.ClientID, cnn.ID, "Connection Garbage Collector - Removing Connection", "Connection ID: " + cnn.ID.ToString("X"));

@@ -88,7 +88,7 @@ namespace Studio.ADOServer.DB
 			{
 				m_visibleColumns = m_columns.Length;
 			}
-			if(m_columns.Length == columns.Length)
+			if(columns != null && m_columns.Length == columns.Length)
 			{
 				for(int i=0; i<m_columns.Length; i++)
 				{
@@ -331,7 +331,7 @@ namespace Studio.ADOServer.DB
 			System.Text.StringBuilder sb = new System.Text.StringBuilder();
 			sb.Append("SELECT ");
 		
-			if(columns.Length == 0)
+			if(columns == null || columns.Length == 0)
 			{
 				sb.Append("*");
 			}

@@ -162,6 +162,7 @@ namespace Studio.ADOServer.DB
                 catch (Exception ex)
                 {
                     string s = ex.Message;
+                    m_storedSchemas.Remove(connection.Config.ConnectionString + "|" + connection.Provider.GetTable(tableName, connection.Config.DelimitersDisabled));
                     return null;
                 }
                 finally
@@ -286,10 +287,8 @@ namespace Studio.ADOServer.DB
                             addColumnSQL += provider.GetSqlType(columns[i].Type);
 
                             StDBCommand addColumnCommand = new StDBCommand(connection, addColumnSQL.ToString(), null);
-                            object res = addColumnCommand.Execute();
-
-                            if ((int)res > -1)
-                                modification = true;
+                            addColumnCommand.Execute();
+                            modification = true;
                         }
                     }
 
@@ -378,7 +377,8 @@ namespace Studio.ADOServer.DB
                                     addPrimaryKeySql += ") ";
 
                                     StDBCommand addPrimaryKeyCommand = new StDBCommand(connection, addPrimaryKeySql, null);
-                                    modification = (int)addPrimaryKeyCommand.Execute() > -1;
+                                    addPrimaryKeyCommand.Execute();
+                                    modification = true;
                                 }
                             }
                         }
@@ -400,15 +400,16 @@ namespace Studio.ADOServer.DB
             StDBCommand dropTableCommand = new StDBCommand(connection, dropTableSql, null);
 
             int n = dropTableCommand.Execute();
+            StDBTable schema = null;
             try
             {
-                StDBTable.GetTableSchema(connection, tableName, true);
+                schema = StDBTable.GetTableSchema(connection, tableName, true);
             }
             catch
             {
             }
 
-            return n > -1;
+            return n > -1 || schema == null;
         }
 
         /// <summary>
@@ -463,7 +464,7 @@ namespace Studio.ADOServer.DB
                 for (n = 0; (n<values.Length) && (n<cols.Length); n++)
                 {
                     // create a new parameter for this column
-                    actualParams[n] = new StDBParam("@col" + n.ToString(), provider.GetStType(values[n].GetType()), values[n]);
+                    actualParams[n] = new StDBParam("@col" + n.ToString(), values[n] == null ? StDBType.UNKNOWN : provider.GetStType(values[n].GetType()), values[n]);
                 }
 
                 try

@@ -31,6 +31,16 @@ namespace Studio.Gateway.Authentication
             IList reject = m_clientManagerFactory.Make().RejectList;
             IList trusted = m_clientManagerFactory.Make().TrustList;
 
+            // Mono's TLS server checks a client chain against no root store and always reports chain errors:
+            // the chain is built again against the machine's trusted roots.
+            if (certificate != null && sslPolicyErrors == SslPolicyErrors.RemoteCertificateChainErrors)
+            {
+                X509Chain machineChain = new X509Chain(true);
+                machineChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                if (machineChain.Build(new X509Certificate2(certificate)))
+                    sslPolicyErrors = SslPolicyErrors.None;
+            }
+
             if ( certificate == null || reject.Contains(certificate) || sslPolicyErrors != SslPolicyErrors.None)
             {
                 return false;
