@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Studio.ADOServer;
+using Studio.Gateway.IoTHub;
 using Xunit;
 
 namespace Gateway.Tests
@@ -78,6 +79,45 @@ namespace Gateway.Tests
                 Assert.Equal(Sent, WaitFor(client, hub, id, Sent));
                 Assert.Equal(body, BitConverter.ToString(File.ReadAllBytes(Directory.GetFiles(Folder).Single())).Replace("-", ""));
             }
+        }
+
+        [Theory]
+        [InlineData("HEX", "0aF")]
+        [InlineData("BASE64", "A*ID")]
+        [InlineData("FILEINGATEWAY", "/nonexistent/message.bin")]
+        public void SendMsgThatDoesNotConvertSendsNothing(string type, string message)
+        {
+            using (WireClient client = m_gateway.Connect())
+                Assert.Equal(0, Send(client, Open(client), message, type));
+        }
+
+        [Fact]
+        public void ConcurrentSendsAreAllTracked()
+        {
+            IoTHubConnection hub = IoTHubConnection.Create(new IoTHubConnectionConfig { ConnectionString = Connection });
+            hub.Open();
+            Exception error = null;
+            int[] ids = new int[100];
+            Thread[] senders = Enumerable.Range(0, 4).Select(t => new Thread(() =>
+            {
+                try { for (int i = t; i < ids.Length; i += 4) ids[i] = hub.SendMessage("m" + i); }
+                catch (Exception e) { error = e; }
+            })).ToArray();
+            foreach (Thread t in senders)
+                t.Start();
+            try
+            {
+                while (senders.Any(t => t.IsAlive))
+                    hub.GetMessageId(hub.GetMessageQueueSize(out string e1), out string e2);
+            }
+            catch (Exception e) { error = e; }
+            foreach (Thread t in senders)
+                t.Join();
+            Assert.Null(error);
+            for (int i = 0; i < 50 && hub.GetMessageQueueSize(out string e3) > 0; i++)
+                Thread.Sleep(100);
+            Assert.All(ids, id => Assert.Equal(AzureIoTHubMessageStatus.Sent, hub.GetMessageStatus(id, out string e4)));
+            hub.Dispose();
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace Studio.ADOServer
         List<cmdInfoItem> commandsCopy = new List<cmdInfoItem>();
         
         List<cmdInfoItem> copyCommandsList() {
-            commandsCopy.Clear();
+            commandsCopy = new List<cmdInfoItem>();
             foreach(cmdInfoItem item in commands) { 
                 commandsCopy.Insert(commandsCopy.Count, item);
             } 

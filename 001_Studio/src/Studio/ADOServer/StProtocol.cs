@@ -1897,12 +1897,15 @@ namespace Studio.ADOServer
 				encoding = Encoding.ASCII;
 				break;
 			case "FILEINGATEWAY":
+				encoding = null;
 				data = LoadMessageFromFile(msg);
 				break;
 			case "HEX":
+				encoding = null;
 				data = CreateMessageFromHexString(msg);
 				break;
 			case "BASE64":
+				encoding = null;
 				data = CreateMessageFromBase64String(msg);
 				break;
 			}
@@ -1911,12 +1914,13 @@ namespace Studio.ADOServer
 			{
 				Trace(LogType.trace, "AzureIoTHub send message", string.Format("ID:{0} TYPE:{1} PROPERTIES:{2}]", iothubid, msgtype, prop));
 			}
-			int result;
-			if( data == null )
+			// A message that fails to load or convert is not sent, and 0 reports it.
+			int result = 0;
+			if( encoding != null )
 			{
 				result = AzureIoTHub.Instance.SendMessage( iothubid, msg, encoding, prop );
 			}
-			else
+			else if( data != null )
 			{
 				result = AzureIoTHub.Instance.SendMessage( iothubid, data, prop );
 			}

@@ -612,6 +612,10 @@ namespace Studio.ADOServer
                     {
                         Logger.Log(LogType.error, 0, 0, StResourceMgr.GetString("Trace.SocketException") + e.Message);
                     }
+                    catch (SocketException e)
+                    {
+                        Logger.Log(LogType.error, 0, 0, StResourceMgr.GetString("Trace.SocketException") + e.Message);
+                    }
                     catch (AuthenticationFailedException e)
                     {
                         Logger.Log(LogType.error, 0, 0, StResourceMgr.GetString("Trace.AuthenticationException") + e.Message);

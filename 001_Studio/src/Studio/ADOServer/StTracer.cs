@@ -137,24 +137,32 @@ namespace Studio.ADOServer
         }
 
         /// <summary>
-        /// End takes only the writer's own monitor, which WriteToFile also holds while writing;
-        /// after End, WriteToFile drops messages until SetFileName opens a writer again.
+        /// End takes the shared lock and then the writer's own monitor, as WriteToFile does while
+        /// writing; after End, WriteToFile drops messages until SetFileName opens a writer again.
         /// </summary>
         internal static void End()
         {
-            if (m_writer != null)
+            Monitor.Enter(m_locker);
+            try
             {
-                Monitor.Enter(m_writer);
-                try
+                if (m_writer != null)
                 {
-                    m_writer.Close();
-                }
-                finally
-                {
-                    Monitor.Exit(m_writer);
-                    m_writer = null;
-                }
+                    Monitor.Enter(m_writer);
+                    try
+                    {
+                        m_writer.Close();
+                    }
+                    finally
+                    {
+                        Monitor.Exit(m_writer);
+                        m_writer = null;
+                    }
 
+                }
+            }
+            finally
+            {
+                Monitor.Exit(m_locker);
             }
         }
     }

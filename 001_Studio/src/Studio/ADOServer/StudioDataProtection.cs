@@ -162,7 +162,7 @@ namespace Studio.ADOServer
                 {
                     string d = s;
 
-                    o = new StringBuilder(encrypted.Length + 32);
+                    o = new StringBuilder(d.Length + 32);
                     o.Append("Error to remove encryption");
 
                     DPUnprotect(d, o, d.Length + 31);

@@ -231,10 +231,10 @@ namespace Studio.ADOServer.Miscellaneous
 		{
 			char[] chars = data.ToCharArray();
 
-			short nLen = (short)chars.Length;
+			int nLen = (ushort)chars.Length;
 			EnsureCapacity(nLen * 2);
 
-			Add(nLen);
+			Add((short)nLen);
 
 			for(int n=0;n<nLen;n++)
 			{

@@ -375,7 +375,7 @@ namespace Studio.ADOServer.Miscellaneous
             // Layout is a two-byte length followed by two bytes per UTF-16 unit; "abc" becomes 3,
             // then six bytes of characters, eight bytes in all.
             char[] arr = data.ToCharArray();
-            Int16 len = (Int16)arr.Length;
+            int len = (UInt16)arr.Length;
             EnsureCapacity(len * 2);
             // The length is written as Int16 and read back by GetString as UInt16.
             Add((Int16)len);

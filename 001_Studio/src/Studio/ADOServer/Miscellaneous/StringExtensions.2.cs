@@ -5,7 +5,7 @@ namespace Studio.ADOServer.Miscellaneous
         internal static int findLastNumber(string str)
         {
             int lastNumber;
-            for (lastNumber = str.Length - 1; lastNumber > 0; lastNumber--)
+            for (lastNumber = str.Length - 1; lastNumber >= 0; lastNumber--)
             {
                 try
                 {

@@ -20,7 +20,7 @@ namespace Studio.ADOServer.Miscellaneous
         {
             // Walks backwards and returns the first position whose character parses as an integer;
             // "ab12cd" gives 3, and -1 is returned when the scan meets no digit.
-            for (int i = str.Length - 1; i > 0; i--)
+            for (int i = str.Length - 1; i >= 0; i--)
             {
                 try
                 {

@@ -130,13 +130,16 @@ namespace Studio.Gateway.IoTHub
         /// </summary>
         internal AzureIoTHubMessageStatus GetMessageStatus(int messageId, out string errorMessage)
         {
-            if (!messageStatus.ContainsKey(messageId))
+            lock (messageStatus)
             {
-                errorMessage = "";
-                return AzureIoTHubMessageStatus.Unknown;
+                if (!messageStatus.ContainsKey(messageId))
+                {
+                    errorMessage = "";
+                    return AzureIoTHubMessageStatus.Unknown;
+                }
+                errorMessage = messageStatus[messageId].Message;
+                return messageStatus[messageId].Status;
             }
-            errorMessage = messageStatus[messageId].Message;
-            return messageStatus[messageId].Status;
         }
 
         void SetStatus(AzureIoTHubConnectionStatus status, string message)
@@ -146,7 +149,8 @@ namespace Studio.Gateway.IoTHub
         }
         /// <summary>
         /// Adds a new entry or updates an existing one in place; an update keeps the first
-        /// Timestamp, so changing status never extends an entry's lifetime.
+        /// Timestamp, so changing status never extends an entry's lifetime. Callers hold the lock
+        /// on messageStatus.
         /// </summary>
         void TraceMessage(int messageId, AzureIoTHubMessageStatus status, string message)
         {
@@ -379,7 +383,8 @@ namespace Studio.Gateway.IoTHub
             // Send messages in the IoT Hub
             Message d2cMessage = new Message(encoding.GetBytes(message));
             int messageId = GetNextMessageId();
-            TraceMessage(messageId, AzureIoTHubMessageStatus.Queued, "");
+            lock (messageStatus)
+                TraceMessage(messageId, AzureIoTHubMessageStatus.Queued, "");
             // The token comes from the current source, so ClearMessageQueue can cancel this send.
             CancellationToken token = cancellationSource.Token;
             DeviceClient.SendEventAsync(d2cMessage, token).ContinueWith((ant) =>
@@ -388,12 +393,15 @@ namespace Studio.Gateway.IoTHub
                 {
                     // Only updates ids still in the list, so an entry removed by ClearMessageQueue
                     // or pruning is not added back when its send finishes.
-                    if (messageStatus.ContainsKey(messageId))
+                    lock (messageStatus)
                     {
-                        if (ant.Status == TaskStatus.RanToCompletion)
-                            TraceMessage(messageId, AzureIoTHubMessageStatus.Sent, "");
-                        else if ((ant.Status == TaskStatus.Faulted) || (ant.Status == TaskStatus.Canceled))
-                            TraceMessage(messageId, AzureIoTHubMessageStatus.Failed, "");
+                        if (messageStatus.ContainsKey(messageId))
+                        {
+                            if (ant.Status == TaskStatus.RanToCompletion)
+                                TraceMessage(messageId, AzureIoTHubMessageStatus.Sent, "");
+                            else if ((ant.Status == TaskStatus.Faulted) || (ant.Status == TaskStatus.Canceled))
+                                TraceMessage(messageId, AzureIoTHubMessageStatus.Failed, "");
+                        }
                     }
                 }
                 catch { }
@@ -413,17 +421,21 @@ namespace Studio.Gateway.IoTHub
             // Send messages in the IoT Hub
             Message d2cMessage = new Message(message);
             int messageId = GetNextMessageId();
-            TraceMessage(messageId, AzureIoTHubMessageStatus.Queued, "");
+            lock (messageStatus)
+                TraceMessage(messageId, AzureIoTHubMessageStatus.Queued, "");
             DeviceClient.SendEventAsync(d2cMessage).ContinueWith((ant) =>
             {
                 try
                 {
-                    if (messageStatus.ContainsKey(messageId))
+                    lock (messageStatus)
                     {
-                        if (ant.Status == TaskStatus.RanToCompletion)
-                            TraceMessage(messageId, AzureIoTHubMessageStatus.Sent, "");
-                        else if ((ant.Status == TaskStatus.Faulted) || (ant.Status == TaskStatus.Canceled))
-                            TraceMessage(messageId, AzureIoTHubMessageStatus.Failed, "");
+                        if (messageStatus.ContainsKey(messageId))
+                        {
+                            if (ant.Status == TaskStatus.RanToCompletion)
+                                TraceMessage(messageId, AzureIoTHubMessageStatus.Sent, "");
+                            else if ((ant.Status == TaskStatus.Faulted) || (ant.Status == TaskStatus.Canceled))
+                                TraceMessage(messageId, AzureIoTHubMessageStatus.Failed, "");
+                        }
                     }
                 }
                 catch { }
@@ -440,7 +452,8 @@ namespace Studio.Gateway.IoTHub
             // Leaves the object holding no client, no config and no tracked messages.
             Status = AzureIoTHubConnectionStatus.NotCreated;
             Config = null;
-            messageStatus.Clear();
+            lock (messageStatus)
+                messageStatus.Clear();
         }
         /// <summary>
         /// Counts every entry not yet Sent, so both Queued and Failed messages are included.
@@ -449,10 +462,13 @@ namespace Studio.Gateway.IoTHub
         {
             int count = 0;
             errorMessage = "";
-            foreach (var pair in messageStatus)
+            lock (messageStatus)
             {
-                if (pair.Value.Status != AzureIoTHubMessageStatus.Sent)
-                    count++;
+                foreach (var pair in messageStatus)
+                {
+                    if (pair.Value.Status != AzureIoTHubMessageStatus.Sent)
+                        count++;
+                }
             }
             return count;
         }
@@ -476,7 +492,8 @@ namespace Studio.Gateway.IoTHub
             // A fresh source is required because a cancelled one stays cancelled and would cancel
             // every later send at once.
             cancellationSource = new CancellationTokenSource();
-            messageStatus.Clear();
+            lock (messageStatus)
+                messageStatus.Clear();
             return error;
         }
         /// <summary>
@@ -493,13 +510,16 @@ namespace Studio.Gateway.IoTHub
             }
             int origIdx = index;
             errorMessage  = "";
-            foreach (var pair in messageStatus)
+            lock (messageStatus)
             {
-                if (pair.Value.Status != AzureIoTHubMessageStatus.Sent)
+                foreach (var pair in messageStatus)
                 {
-                    if (index == 0)
-                        return pair.Value.Id;
-                    index--;
+                    if (pair.Value.Status != AzureIoTHubMessageStatus.Sent)
+                    {
+                        if (index == 0)
+                            return pair.Value.Id;
+                        index--;
+                    }
                 }
             }
             errorMessage = "Message index out of range, " + origIdx;
