@@ -231,7 +231,7 @@ namespace Studio.ADOServer.Miscellaneous
 		{
 			char[] chars = data.ToCharArray();
 
-			ushort nLen = (ushort)chars.Length;
+			int nLen = (ushort)chars.Length;
 			EnsureCapacity(nLen * 2);
 
 			Add((short)nLen);
