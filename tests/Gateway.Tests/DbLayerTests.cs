@@ -1,6 +1,8 @@
 // DB-layer jobs through the running gateway (session opened by LOGIN) against MariaDB and
 // PostgreSQL with the shipped StADOSvr.ini profiles; each test works on a table of its own.
 using System;
+using System.Data;
+using Studio.ADOServer.DB;
 using Studio.ADOServer.Miscellaneous;
 using Xunit;
 
@@ -213,6 +215,82 @@ namespace Gateway.Tests
                 second.Call(19, h2);
                 Drop(third, h3);
             }
+        }
+
+        [Theory, InlineData(MariaDb), InlineData(Postgres)]
+        public void CursorDeleteThatMatchesNoRowKeepsTheRow(string cs)
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                int h = Login(client, cs);
+                Assert.True(Create(client, h, 0, Columns));
+                Assert.Equal(2, Insert(client, h, 0, new object[] { 1, "a", 1.5 }, new object[] { 2, null, 2.5 }));
+                (int cursor, int rows, _) = OpenTable(client, h, "", "id");
+                Assert.True((bool)client.Call(99, h, cursor, 2, 1, 0).GetValue());
+                Assert.Equal(new[] { new object[] { 1, "a", 1.5 }, new object[] { 2, DBNull.Value, 2.5 } }, Fetch(client, h, cursor, 0, 5, 3));
+                Assert.Equal(2, OpenTable(client, h, "", "").Item2);
+                Drop(client, h);
+            }
+        }
+
+        [Fact]
+        public void CursorChangeSkipsAReadOnlyFirstColumn()
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                int h = Session(client, Postgres);
+                (int cursor, int rows, string[] names) = OpenTable(client, h, "", "id", "val * 2", "name");
+                Assert.True((bool)client.Call(99, h, cursor, 1, 1, 2, 0, 1, 9.0, "y").GetValue());
+                (cursor, rows, names) = OpenTable(client, h, "", "id", "name", "val");
+                Assert.Equal(new object[] { "y", 2.5 }, Fetch(client, h, cursor, 1, 1, 2)[0]);
+                Drop(client, h);
+            }
+        }
+
+        [Theory, InlineData(MariaDb), InlineData(Postgres)]
+        public void TableQueryWithoutColumnListAndInsertOfANullValue(string cs)
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                int h = Session(client, cs);
+                StDBConnection connection = StDBConnectionManager.GetConnection(h);
+                int query = connection.OpenQuery(m_table, null, "", "id", new StDBParam[0], -1);
+                Assert.Equal(3, connection.GetQuery(query).RowCount);
+                connection.CloseQuery(query);
+                Assert.Equal(1, StDBTable.TableInsert(connection, m_table, new[] { "id", "name", "val" }, new object[] { new object[] { 4, null, 4.5 } }, 1));
+                (int cursor, int rows, _) = OpenTable(client, h, "name IS NULL", "", "id");
+                Assert.Equal(new object[] { 4 }, Fetch(client, h, cursor, 0, 1, 1)[0]);
+                Drop(client, h);
+            }
+        }
+
+        [Fact]
+        public void ConfigKeepsItsRetryIntervalAndQuotesCredentials()
+        {
+            StDBConnectionConfig config = new StDBConnectionConfig { ConnectionString = "Provider=Npgsql;Host=127.0.0.1;Database=studio", User = "studio", Password = "studio", RetryInterval = 5000 };
+            StBuffer buffer = new StBuffer();
+            config.ToBuffer(buffer);
+            StDBConnectionConfig back = new StDBConnectionConfig();
+            back.FromBuffer(buffer);
+            Assert.Equal(new[] { 5000, 5000 }, new[] { config.RetryInterval, back.RetryInterval });
+            Assert.Equal("Host=127.0.0.1;Database=studio; User ID=studio; Password=studio", new StDBConnection(config).TranslatedConnectionString(true));
+            config.Password = "pa;ss=word";
+            Assert.Equal("Host=127.0.0.1;Database=studio; User ID=studio; Password=\"pa;ss=word\"", new StDBConnection(config).TranslatedConnectionString(true));
+            config.ConnectionString = "Driver={MariaDB Unicode};Server=127.0.0.1;Database=studio";
+            Assert.Equal("Driver={MariaDB Unicode};Server=127.0.0.1;Database=studio; User ID=studio; Password={pa;ss=word}", new StDBConnection(config).TranslatedConnectionString(true));
+        }
+
+        [Fact]
+        public void PooledConnectionFoundClosedIsReopenedForAllItsUsers()
+        {
+            StDBConnectionConfig config = new StDBConnectionConfig { ConnectionString = Postgres + ";Application Name=" + m_table };
+            StDBConnection first = new StDBConnection(config), second = new StDBConnection(config);
+            first.Open();
+            first.IDbConnection.Close();
+            second.Open();
+            Assert.True(first.Close());
+            Assert.Equal(ConnectionState.Open, second.IDbConnection.State);
+            Assert.True(second.Close());
         }
     }
 }

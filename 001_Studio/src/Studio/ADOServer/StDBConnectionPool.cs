@@ -156,20 +156,35 @@ namespace Studio.ADOServer
 							con = poolItem.Get();
 						}
 					}
-					// if we have a connection, check it to make sure it's still valid
-					// if the connection is no longer open, free it and get a new one
-					if (poolItem != null && con != null && con.State == ConnectionState.Closed)
-					{
-						// A pooled connection found Closed is dropped from the map, and a fresh
-						// one is opened below.
-						m_connectionPool.Remove(sCS);
-						poolItem.Free();
-						con = null;
-					}
 				}
 				finally
 				{
 					System.Threading.Monitor.Exit(m_connectionPool);
+				}
+
+				// if we have a connection, check it to make sure it's still valid
+				// if the connection is no longer open, open it again
+				if (con != null && con.State == ConnectionState.Closed)
+				{
+					// A pooled connection found Closed is reopened in place, under the lock its
+					// users take to open it: they all share this instance and the item counts them.
+					// A failure is logged and the connection returned Closed, as OpenNewConnection
+					// does.
+					try
+					{
+						lock (con)
+						{
+							if (con.State == ConnectionState.Closed)
+							{
+								con.Open();
+							}
+						}
+					}
+					catch (Exception e)
+					{
+						StDB.Log(LogType.error, StResourceMgr.GetString ("Trace.Error.Create.ConnPool") + 
+							' ' + e.Message);
+					}
 				}
 				
 				// if there was no pooled connection found

@@ -12,8 +12,10 @@
 using System;
 using System.Collections;
 using System.Data;
+using System.Data.Common;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Data.Odbc;
 using System.Threading;
 using System.Threading.Tasks;
@@ -679,7 +681,8 @@ namespace Studio.ADOServer.DB
 							}
 							if (strPartUpper.IndexOf("TRUST SERVER CERTIFICATE")>=0)
 							{
-								strParts[i] = "TrustServerCertificate=true";
+								// Only the key is renamed; the segment's own value is kept.
+								strParts[i] = "TrustServerCertificate=" + strParts[i].Substring(strParts[i].IndexOf('=') + 1);
 							}
 							// Server SPN segments are dropped, as is a segment that is exactly
 							// "CONNECT TIME" with no value.
@@ -721,15 +724,21 @@ namespace Studio.ADOServer.DB
 			// User & password are not contained in .SDD or Connection String. they are added after the login 
 			if (bIncludeUser)
 			{
-				// User and password are appended only when non-empty; e.g. "Server=x" with user
-				// "u" gives "Server=x; User ID=u".
+				// User and password are appended only when non-empty, quoted by the provider's
+				// connection string rules where needed; e.g. "Server=x" with user "u" gives
+				// "Server=x; User ID=u", while a password a;b is written Password="a;b".
+				bool odbcRules = (provider.ConnectionClass == "System.Data.Odbc.OdbcConnection");
 				if (config.User.Length>0)
 				{
-					strConnection = strConnection + "; User ID=" + config.User;
+					StringBuilder userPart = new StringBuilder();
+					DbConnectionStringBuilder.AppendKeyValuePair(userPart, "User ID", config.User, odbcRules);
+					strConnection = strConnection + "; " + userPart;
 				}
 				if (config.Password.Length>0)
 				{
-					strConnection = strConnection + "; Password=" + config.Password;
+					StringBuilder passwordPart = new StringBuilder();
+					DbConnectionStringBuilder.AppendKeyValuePair(passwordPart, "Password", config.Password, odbcRules);
+					strConnection = strConnection + "; " + passwordPart;
 				}
 			}
 

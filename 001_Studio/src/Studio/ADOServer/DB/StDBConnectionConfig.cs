@@ -107,8 +107,7 @@ namespace Studio.ADOServer.DB
             buf.AddValue(m_connection);
             buf.AddValue(m_user);
             buf.AddValue(m_pass);
-            buf.AddValue(m_retryInterval);
-            m_retryInterval/=1000; // for version 1 compatibility
+            buf.AddValue(m_retryInterval/1000); // for version 1 compatibility
             buf.AddValue(m_flags);
             buf.AddValue(m_queryTimeout);
         }

@@ -90,7 +90,7 @@ namespace Studio.ADOServer.DB
                 m_visibleColumns = m_columns.Length;
 
             // As a convenience, set the column name that the user can change.
-            if (m_columns.Length == columns.Length)
+            if (columns != null && m_columns.Length == columns.Length)
                 for(int i = 0; i < m_columns.Length; i++)
                     m_columns[i].Name = columns[i];
         }
@@ -200,7 +200,7 @@ namespace Studio.ADOServer.DB
                     throw new StDBException(m_connectionID, null, StResourceMgr.GetString("Invalid.Row.For.Update") + ": " + columnIndexes[i].ToString());
                 if (!m_columns[columnIndexes[i]].IsReadOnly)
                 {
-                    if (i > 0)
+                    if (nUpdatedColumns > 0)
                         builder.Append(", ");
                     builder.Append(provider.GetColumn(m_columns[columnIndexes[i]].Name, m_delimitersDisabled) + " = @Value" + i.ToString());
                     pars.Add(new StDBParam("@Value" + i.ToString(), m_columns[columnIndexes[i]].Type, columnValues[i]));
@@ -276,8 +276,9 @@ namespace Studio.ADOServer.DB
             StDBCommand command = new StDBCommand(connection, builder.ToString(), pars);
             int nRows = command.Execute();
 
-            //Remove the row in our local data.
-            m_rows.RemoveAt(rowNum);
+            //If the delete was successful, remove the row in our local data.
+            if (nRows > 0)
+                m_rows.RemoveAt(rowNum);
         }
 
         /// <summary>
@@ -318,7 +319,7 @@ namespace Studio.ADOServer.DB
             Hashtable columnsHash = new Hashtable();
             StringBuilder builder = new StringBuilder();
             builder.Append("SELECT ");
-            if (columns.Length == 0)
+            if (columns == null || columns.Length == 0)
             {
                 builder.Append("*");
             }

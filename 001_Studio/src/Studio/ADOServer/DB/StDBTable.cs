@@ -513,11 +513,11 @@ namespace Studio.ADOServer.DB
 
 				int i;
 				// Values beyond the column count are ignored, and each parameter type comes from
-				// the runtime type of its value.
+				// the runtime type of its value; a null value is typed as DBNull is.
 				for( i=0; i<rowOfData.Length && i<cols.Length; i++ )
 				{
 					parms[i] = new StDBParam( "@col" + i, 
-						prov.GetStType( rowOfData[i].GetType() ), rowOfData[i] );
+						prov.GetStType( rowOfData[i] == null ? typeof(DBNull) : rowOfData[i].GetType() ), rowOfData[i] );
 				}
 				try
 				{
