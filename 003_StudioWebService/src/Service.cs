@@ -32,7 +32,7 @@ namespace StudioWebService
 		[DllImport("StudioToolkit.dll", CharSet=CharSet.Unicode)]
 		public static extern int DBGetVar(CVar tag, string name);
 		[DllImport("StudioToolkit.dll", CharSet=CharSet.Unicode)]
-		public static extern string UNReadString(CVar tag, System.Text.StringBuilder RetValue, int numMaxSize);
+		public static extern IntPtr UNReadString(CVar tag, System.Text.StringBuilder RetValue, int numMaxSize);
 		[DllImport("StudioToolkit.dll", CharSet=CharSet.Unicode)]
 		public static extern void UNWriteString(CVar tag, string RetValue, int numTask);
 		[DllImport("StudioToolkit.dll", CharSet=CharSet.Unicode)]

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using HostDotNETManager;
 using SpySharpLibrary;
@@ -62,6 +63,18 @@ namespace HostDotNETManager.Tests
 		}
 
 		[Fact]
+		public void PropertyPagesOpenEmptyWhenTheHostHoldsNoControl()
+		{
+			IntPtr hostControl = HostControl.Create(new Button());
+			Marshal.WriteIntPtr(hostControl, HostControl.ControlOffset, IntPtr.Zero);
+			using (ControlPropertiesForm pages = new ControlPropertiesForm(hostControl, StateFile()))
+			{
+				pages.Show();
+				Assert.Null(((PropertyGrid)pages.Controls["propertyGrid1"]).SelectedObject);
+			}
+		}
+
+		[Fact]
 		public unsafe void SpyReportsEventsToTheHostUntilDisposed()
 		{
 			List<string> reported = new List<string>();
@@ -81,6 +94,37 @@ namespace HostDotNETManager.Tests
 					watcher.Dispose();
 					button.PerformClick();
 					Assert.Single(reported);
+				}
+			}
+			finally
+			{
+				HostControl.EventFired -= report;
+			}
+		}
+
+		[Fact]
+		public unsafe void SpyReportsEventsOfTheChildrenOfEachSameTypedControl()
+		{
+			List<string> reported = new List<string>();
+			Action<IntPtr, string, object[]> report = (hostControl, name, parameters) => reported.Add(((Control)parameters[0]).Name);
+			HostControl.EventFired += report;
+			try
+			{
+				using (Form form = new Form())
+				{
+					Button first = new Button { Name = "first", Parent = new Panel { Parent = form } };
+					Button second = new Button { Name = "second", Parent = new Panel { Parent = form } };
+					form.Show();
+					CPtrList controls = new CPtrList();
+					controls.AddTail(HostControl.Create(first));
+					controls.AddTail(HostControl.Create(second));
+					SpySharpEventWatcher watcher = new SpySharpEventWatcher("SpySameTypes", form, new MyEventCallback(&controls), new ArrayList { "Click" });
+					first.PerformClick();
+					second.PerformClick();
+					Assert.Equal(new[] { "first", "second" }, reported);
+					watcher.Dispose();
+					second.PerformClick();
+					Assert.Equal(2, reported.Count);
 				}
 			}
 			finally

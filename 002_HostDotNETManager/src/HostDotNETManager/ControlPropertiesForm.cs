@@ -122,6 +122,8 @@ namespace HostDotNETManager
             {
                 o_componentData = Module1.managedObject(dataSite);
             }
+            if (o_componentData == null)
+                return;
             // CreateComponent builds a fresh instance of the control's type, sited in the designer
             // host, so edits in the grid change this copy and not the live control.
             IComponent propertyComponent =host.CreateComponent(o_componentData.GetType());

@@ -110,8 +110,8 @@ namespace SpySharpLibrary
 
         /// <summary>
         /// Records every object reached in objectArray and each new type name in typeTable, keyed
-        /// by short name. An object's children are visited only when its type name is added to the
-        /// table for the first time.
+        /// by short name. The children of every control are visited, whether or not its type name
+        /// was already in the table.
         /// </summary>
         private void GetAllObjectTypes(object target, Hashtable typeTable, ArrayList objectArray)
         {
@@ -124,28 +124,28 @@ namespace SpySharpLibrary
             if (!typeTable.Contains(targetTypeName))
             {
                 typeTable.Add(targetTypeName, target.GetType());
+            }
                     
-                // Recursively call this method for all subcontrols if this is a container control.
-                ContainerControl container = target as ContainerControl;
-                // ContainerControl derives from Control, so the return keeps such a control's
-                // children from being walked twice.
-                if (container != null)
+            // Recursively call this method for all subcontrols if this is a container control.
+            ContainerControl container = target as ContainerControl;
+            // ContainerControl derives from Control, so the return keeps such a control's
+            // children from being walked twice.
+            if (container != null)
+            {
+                foreach(System.Windows.Forms.Control subcontrol in container.Controls)
                 {
-                    foreach(System.Windows.Forms.Control subcontrol in container.Controls)
-                    {
-                        GetAllObjectTypes(subcontrol, typeTable, objectArray);
-                    }
-                    return;
+                    GetAllObjectTypes(subcontrol, typeTable, objectArray);
                 }
+                return;
+            }
     
-                // Recursively call this method for all subcontrols if this is any other type of control.
-                Control control = target as Control;
-                if (control != null)
+            // Recursively call this method for all subcontrols if this is any other type of control.
+            Control control = target as Control;
+            if (control != null)
+            {
+                foreach(System.Windows.Forms.Control subcontrol in control.Controls)
                 {
-                    foreach(System.Windows.Forms.Control subcontrol in control.Controls)
-                    {
-                        GetAllObjectTypes(subcontrol, typeTable, objectArray);
-                    }
+                    GetAllObjectTypes(subcontrol, typeTable, objectArray);
                 }
             }
         }
