@@ -139,7 +139,8 @@ uint16_t *UNReadString(CVar *tag, uint16_t *retValue, int numMaxSize)
 	}
 	if (numMaxSize > 0) retValue[len] = 0;
 	free(text);
-	return result;
+	free(result);
+	return retValue;
 }
 
 void UNWriteString(CVar *tag, const uint16_t *value, int numTask)
