@@ -236,6 +236,35 @@ namespace Gateway.Tests
         }
 
         [Fact]
+        public void OpenWithAKeyBeyondTheColumnsAnswersTheOpenFailure()
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                client.Call(1, 5);
+                // key column 3 of the columns 0..2
+                WireError error = Assert.Throws<WireError>(() => client.Call(16, 2, MariaDb, "", "", 0, m_table, true, false, 0, false, false, false,
+                    3, "Time", "Name", "Value", 5, 3, 2, 1, 3, 0));
+                Assert.Equal(-99, error.Code);
+                Assert.Contains("Fail to open database", error.Message);
+            }
+        }
+
+        [Fact]
+        public void ConfigReadsBackWhatItWrites()
+        {
+            StDBConfig config = new StDBConfig { retryInterval = 5000, table = m_table, disableSQLVariables = true, enableSecureChannel = true };
+            StBuffer buf = new StBuffer();
+            config.ToBuffer(buf);
+            StDBConfig read = new StDBConfig();
+            read.FromBuffer(buf);
+            Assert.Equal(5000, config.retryInterval);
+            Assert.Equal(5000, read.retryInterval);
+            Assert.Equal(m_table, read.table);
+            Assert.True(read.disableSQLVariables);
+            Assert.True(read.enableSecureChannel);
+        }
+
+        [Fact]
         public void CloseServerEndsTheGatewayProcess()
         {
             int port = GatewayFixture.Port + 1;

@@ -104,6 +104,36 @@ namespace Gateway.Tests
             }
         }
 
+        /// <summary>Database and historian handles come from one counter: a full round of it through opens and closes of one kind never hands out an open handle of the other kind.</summary>
+        [Fact]
+        public void HandlesOfDatabaseAndHistorianConnectionsNeverClash()
+        {
+            Func<WireClient, int> openDb = c =>
+            {
+                c.Call(1, 5);
+                return (int)c.Call(16, 2, "Provider=NoSuchProvider;Server=127.0.0.1", "", "", 0, "t", false, false, 0, false, false, false, 1, "Name", 3, 0, 0).GetValue();
+            };
+            using (WireClient client = m_gateway.Connect())
+            using (WireClient dbClient = m_gateway.Connect())
+            using (WireClient other = m_gateway.Connect())
+            {
+                (int ww, _) = Open(client);
+                int db = openDb(dbClient);
+                for (int i = 0; i < 0x3FF; i++)
+                {
+                    (int handle, _) = Open(other);
+                    Assert.NotEqual(db, handle);
+                    other.Call(17, handle);
+                }
+                for (int i = 0; i < 0x3FF; i++)
+                {
+                    int handle = openDb(other);
+                    Assert.NotEqual(ww, handle);
+                    other.Call(17, handle);
+                }
+            }
+        }
+
         [Fact]
         public void FailedConnectionIsReportedAsError()
         {

@@ -464,12 +464,13 @@ namespace Studio.ADOServer.ADO
         Monitor.Enter(connections);
         int handle;
         // Checks up to 0x3FF candidates, e.g. with lastKey at 0x3FE the next candidate is 0x3FF,
-        // which wraps to 0. If every handle is taken, the loop ends on a key already in use, Add
-        // throws, and the result is -1.
+        // which wraps to 0; a key held by a historian handle is skipped as well. If every handle is
+        // taken, the loop ends on a key already in use; Add throws when it is a database handle,
+        // and the result is -1.
         for (int i = 0; i < 0x3FF; i++)
         {
           lastKey++; if (lastKey >= 0x3FF) lastKey = 0;
-          if (!connections.ContainsKey(lastKey))
+          if (!connections.ContainsKey(lastKey) && !wwconnections.ContainsKey(lastKey))
             break;
         }
 
@@ -487,7 +488,10 @@ namespace Studio.ADOServer.ADO
       }
       finally
       {
-        Monitor.Exit(connections);
+        // The constructor runs before the lock is taken, so a failure there leaves nothing to
+        // release.
+        if (Monitor.IsEntered(connections))
+          Monitor.Exit(connections);
       }
 
     }
@@ -716,8 +720,8 @@ namespace Studio.ADOServer.ADO
     /// <summary>
     /// Builds the historian connection and calls GetConnection(false) on it before storing it, so a
     /// handle is registered only once that call returns. StADOException is rethrown to the caller;
-    /// other failures give -1. The handle comes from lastKey, shared with Open, but only the
-    /// historian table is checked for clashes.
+    /// other failures give -1. The handle comes from lastKey, shared with Open, and a key held in
+    /// either table is skipped.
     /// </summary>
     internal static int WWOpen(StWWConfig config, string[] columns, int[] types, double[] mins, double[] maxs, string[] units, string[] descriptions)
     {
@@ -730,7 +734,7 @@ namespace Studio.ADOServer.ADO
         for (int i = 0; i < 0x3FF; i++)
         {
           lastKey++; if (lastKey >= 0x3FF) lastKey = 0;
-          if (!wwconnections.ContainsKey(lastKey))
+          if (!wwconnections.ContainsKey(lastKey) && !connections.ContainsKey(lastKey))
             break;
         }
         wwcon.GetConnection(false);

@@ -38,13 +38,12 @@ namespace Studio.ADOServer.ADO
 
     public void ToBuffer(StBuffer buf)
     {
-      // Layout version written ahead of the fields.
-      buf.AddValue(3);
+      // Layout version written ahead of the fields; 4 carries the secure-channel flag.
+      buf.AddValue(4);
       buf.AddValue(connection);
       buf.AddValue(user);
       buf.AddValue(pass);
-      buf.AddValue(retryInterval);
-      retryInterval/=1000;
+      buf.AddValue(retryInterval/1000);
       buf.AddValue(table);
       buf.AddValue(autoCreate);
       buf.AddValue(saveBias);

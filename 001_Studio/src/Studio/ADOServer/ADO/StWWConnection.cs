@@ -425,12 +425,18 @@ namespace Studio.ADOServer.ADO
                         m_isFirstConnection = true;
                         StDB.Log(LogType.error, "Connection to Historian " + connArgs.ServerName + " failed. Initiating diagnostics...");
                         // A passing test connection means the server is reachable and the failure
-                        // may be transient, so null is returned for the caller to retry; a failing
-                        // test throws.
+                        // may be transient, so the unopened connection is dropped from the cache and
+                        // disposed, and null is returned for the caller to retry; a failing test
+                        // throws.
                         HistorianAccessError.ErrorValue diagnosticConnectionResult = ProbeConnection(config, connArgs);
                         if (diagnosticConnectionResult == HistorianAccessError.ErrorValue.NoError)
                         {
                             StDB.Log(LogType.error, "Test Connection to Historian " + connArgs.ServerName + " succeeded. Trying to reconnect now.");
+                            lock (_connections)
+                            {
+                                _connections.Remove(connectionKey);
+                            }
+                            connection.Dispose();
                             return null;
                         }
                         else
