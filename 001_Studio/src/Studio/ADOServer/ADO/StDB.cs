@@ -126,10 +126,12 @@ namespace Studio.ADOServer.ADO
           // Replaces the token MYSQLCLIENT with MYSQLPROV before the string is opened through OLE
           // DB.
           con.ConnectionString = config.connection.Replace("MYSQLCLIENT", "MYSQLPROV");
+          System.Text.StringBuilder credentials = new System.Text.StringBuilder();
           if (config.user != null && config.user.Length > 0)
-            con.ConnectionString += "; User ID=" + config.user;
+            DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "User ID", config.user, false);
           if (config.pass != null && config.pass.Length > 0)
-            con.ConnectionString += "; Password=" + config.pass;
+            DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "Password", config.pass, false);
+          con.ConnectionString += credentials;
           try
           {
             con.Open();
@@ -397,7 +399,7 @@ namespace Studio.ADOServer.ADO
                 if (check.IndexOf("USE ENCRYPTION FOR DATA") >= 0)
                   parts[i] = "Encrypt=true";
                 if (check.IndexOf("TRUST SERVER CERTIFICATE") >= 0)
-                  parts[i] = "TrustServerCertificate=true";
+                  parts[i] = "TrustServerCertificate=" + parts[i].Substring(parts[i].IndexOf('=') + 1);
                 if (check.IndexOf("SERVER SPN") >= 0 || check.Equals("CONNECT TIME"))
                   continue;
                 if (check.Equals("DATATYPECOMPATIBILITY=80"))
@@ -428,12 +430,14 @@ namespace Studio.ADOServer.ADO
 
 
 
-      // Credentials are appended after the rewrite, so the filtering never touches them; user and
-      // pass must be non-null here.
+      // Credentials are appended after the rewrite, so the filtering never touches them, quoted
+      // by the provider's connection string rules where needed; user and pass must be non-null here.
+      System.Text.StringBuilder userPass = new System.Text.StringBuilder();
       if (config.user.Length > 0)
-        con.ConnectionString += "; User ID=" + config.user;
+        DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "User ID", config.user, con is OdbcConnection);
       if (config.pass.Length > 0)
-        con.ConnectionString += "; Password=" + config.pass;
+        DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "Password", config.pass, con is OdbcConnection);
+      con.ConnectionString += userPass;
       try
       {
         con.Open();

@@ -295,14 +295,18 @@ namespace Studio.ADOServer.DB
             }
 			if(bIncludeUser)
 			{
+				// quoted by the provider's connection string rules where needed
+				System.Text.StringBuilder userPass = new System.Text.StringBuilder();
+				bool odbcRules = (provider.ConnectionClass == "System.Data.Odbc.OdbcConnection");
 				if(config.User.Length > 0)
 				{
-					conStr = conStr + "; User ID=" + config.User;
+					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "User ID", config.User, odbcRules);
 				}
 				if(config.Password.Length > 0)
 				{
-					conStr = conStr + "; Password=" + config.Password;
+					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "Password", config.Password, odbcRules);
 				}
+				conStr = conStr + userPass;
 			}
 			
 			return conStr;

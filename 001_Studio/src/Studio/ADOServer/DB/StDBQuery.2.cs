@@ -286,8 +286,8 @@ namespace Studio.ADOServer.DB
 				}
 			}
 			StDBCommand cmd = new StDBCommand(connection, sb.ToString(), pars);
-			cmd.Execute();
-			m_rows.RemoveAt(rowNum);
+			if(cmd.Execute() > 0)
+				m_rows.RemoveAt(rowNum);
 		}
 
 		//************************************************ Internal stuff
