@@ -243,7 +243,15 @@ namespace StADOSvr.ADO
 		/// <returns></returns>
 		public static bool Test(StDBConfig config) 
 		{
-			IDbConnection con = OpenConnection(config);
+			IDbConnection con;
+			try 
+			{
+				con = OpenConnection(config);
+			} 
+			catch (Exception) 
+			{
+				return false;
+			}
 			if (con == null || con.State ==	ConnectionState.Closed) 
 			{
 				return false;
@@ -712,10 +720,11 @@ namespace StADOSvr.ADO
 		/// <returns></returns>
 		public static int Open(StDBConfig config, string[] columns, int[] types, int[] keys) 
 		{
+			bool locked = false;
 			try 
 			{
 				StDBConnection con = new StDBConnection(config, columns, types, keys);
-				System.Threading.Monitor.Enter(connections);
+				System.Threading.Monitor.Enter(connections, ref locked);
 				int i = 0;
 				for (; i < 1023; i ++) 
 				{
@@ -735,7 +744,10 @@ namespace StADOSvr.ADO
 			}			
 			finally 
 			{
-				System.Threading.Monitor.Exit(connections);
+				if (locked) 
+				{
+					System.Threading.Monitor.Exit(connections);
+				}
 			}
 		}
 

@@ -260,13 +260,18 @@ namespace StADOSvr.ADO
 		/// <param name="cols">
 		/// Indexes of columns that will be updated
 		/// </param>
-		internal string CreateUpdateCmd(int [] cols)
+		internal string CreateUpdateCmd(int [] cols, object [] values)
 		{
 			string command = "UPDATE " + GetTable() + " SET ";			
 			int nParam = 0;
 			for (int i=0; i<cols.Length; i++)
 			{
 				int index = m_colIndexes[cols[i]];
+				if (values[i] == null || values[i] == DBNull.Value)
+				{
+					command += (GetColumn(index) + "=NULL, ");
+					continue;
+				}
 				command += (GetColumn(index) + "=" + GetParam(nParam, true) + ", ");
 				if (m_config.saveMSec == 3 && m_types[index] == StDBConfig.DT_TIMESTAMP)
 				{
@@ -559,7 +564,7 @@ namespace StADOSvr.ADO
 			if (time is TimeSpan)
 			{
 				TimeSpan span = (TimeSpan)time;
-				return new TimeSpan(span.Hours, span.Minutes, span.Seconds, msec);
+				return new TimeSpan(0, span.Hours, span.Minutes, span.Seconds, msec);
 			}
 			DateTime dt = Convert.ToDateTime(time);
 			return new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second, msec);
@@ -575,6 +580,7 @@ namespace StADOSvr.ADO
 			int size = m_typesQuery.Length;
 			for (int i=0; i<size; i++)
 			{
+				int col = nCol;
 				try 
 				{
 					values[i] = GetColValue(nCol);
@@ -622,6 +628,7 @@ namespace StADOSvr.ADO
 				} 
 				catch (System.Exception e)
 				{
+					nCol = col + ((m_config.saveMSec == StDBConfig.SAVE_TIMESTAMP_SEPARATED && m_typesQuery[i] == StDBConfig.DT_TIMESTAMP) ? 2 : 1);
 					switch (m_typesQuery[i])
 					{
 						case StDBConfig.DT_BOOLEAN:
@@ -868,7 +875,7 @@ namespace StADOSvr.ADO
 					case StDBConnection.CRITERIA_EQUAL:
 						return GetColumn(col) + " IS NULL" + " AND " + GetColumn(col+1) + " IS NULL"; 
 					case StDBConnection.CRITERIA_NOT_EQUAL:
-						return GetColumn(col) + " IS NOT NULL" + " AND " + GetColumn(col+1) + " IS NULL"; 
+						return "(" + GetColumn(col) + " IS NOT NULL" + " OR " + GetColumn(col+1) + " IS NOT NULL)"; 
 					default:
 						throw new StADOException(m_config, null, null, "(null) value cannot be used with this operator");
 				}
@@ -886,7 +893,7 @@ namespace StADOSvr.ADO
 					case CRITERIA_NOT_EQUAL:
 						op="<>";
 						op2="<>";
-						afterOp = "AND";
+						afterOp = "OR";
 						break;
 					case CRITERIA_GREATER:
 						op=">";
@@ -1011,7 +1018,7 @@ namespace StADOSvr.ADO
 				if (m_connection.State != ConnectionState.Closed)
 				{
 					command = m_connection.CreateCommand();
-					string commandTxt = CreateUpdateCmd(cols);
+					string commandTxt = CreateUpdateCmd(cols, values);
 					int nextParam = FillValues(0, command, cols, values, null, true);
 					commandTxt += CreateCriteria(nextParam, criterias, criteriaCols, criteriaValues);
 					FillValues(nextParam, command, criteriaCols, criteriaValues, criterias);
@@ -1184,14 +1191,14 @@ namespace StADOSvr.ADO
 					}
 				}
 				int updated = Update(cols, values, criterias, criteriaCols, criteriaValues);
-				if (updated != 0)
+				if (updated > 0)
 				{
 					for (k=0; k<cols.Length; k++)
 					{
 						row[cols[(int)k]] = values[k];
 					}
 				}
-				if (updated == 0)
+				if (updated <= 0)
 				{
 					return false;
 				}
@@ -1229,9 +1236,10 @@ namespace StADOSvr.ADO
 				for(int i=0, size=m_secDataRows.Count; i<size; i++)
 				{
 					// searches first without the order and only keys
-					if (m_dataRows.BinarySearch(0, m_dataRows.Count, m_secDataRows[i], comparer) < 0)
+					int pos = m_dataRows.BinarySearch(0, m_dataRows.Count, m_secDataRows[i], comparer);
+					if (pos < 0)
 					{
-						m_dataRows.Add(m_secDataRows[i]);
+						m_dataRows.Insert(~pos, m_secDataRows[i]);
 					}
 				}
 				// need to reuse comparer so we create new
@@ -1317,7 +1325,7 @@ namespace StADOSvr.ADO
 							for (int i=0; i<size; i++)
 							{
 								orderBy += GetColumn(m_colIndexes[orderCols[i]]) + (ascOrder[i] ? " ASC, " : " DESC, ");
-								if (m_types[orderCols[i]] == StDBConfig.DT_TIMESTAMP)
+								if (m_types[m_colIndexes[orderCols[i]]] == StDBConfig.DT_TIMESTAMP)
 								{
 									orderBy += GetColumn(m_colIndexes[orderCols[i]]+1) + (ascOrder[i] ? " ASC, " : " DESC, ");
 								}
@@ -1359,8 +1367,8 @@ namespace StADOSvr.ADO
 						{
 							commandTxt += CreateCriteria(0, criterias, criteriaCols, criteriaValues);
 							FillValues(0, command, criteriaCols, criteriaValues, criterias);
-							commandTxt += orderBy;
 						}
+						commandTxt += orderBy;
 					}
 					else
 					{
@@ -1577,6 +1585,7 @@ namespace StADOSvr.ADO
                     {
                         m_connectionPool.Remove(m_config.connection);
                         m_connection = null;
+                        item = null;
                     }
                 }
                 finally 
@@ -1678,9 +1687,10 @@ namespace StADOSvr.ADO
 		{
 			if (m_queryConnection != null)
 			{
+				IDbConnection queryConnection = m_queryConnection;
 				try 
 				{
-					System.Threading.Monitor.Enter(m_queryConnection);
+					System.Threading.Monitor.Enter(queryConnection);
 					if (m_queryConnection.State == ConnectionState.Closed)
 					{
 						m_queryConnection = null;
@@ -1688,7 +1698,7 @@ namespace StADOSvr.ADO
 				} 
 				finally 
 				{
-					System.Threading.Monitor.Exit(m_queryConnection);
+					System.Threading.Monitor.Exit(queryConnection);
 				}
 			}
 

@@ -344,8 +344,8 @@ namespace Studio.ADOServer.ADO
 						nPos++;
 						cmd += GetColumn(nIdx + 1) + "=" + GetParam(nPos, true) + ", ";
 					}
+					nPos++;
 				}
-				nPos++;
 			}
 			cmd = cmd.TrimEnd(new char[]{' ', ','});
 			return(cmd);
@@ -616,7 +616,7 @@ namespace Studio.ADOServer.ADO
             if (time is TimeSpan)
             {
                 timeSpan = (TimeSpan)time;
-                return new TimeSpan(timeSpan.Hours,
+                return new TimeSpan(0, timeSpan.Hours,
                     timeSpan.Minutes,
                     timeSpan.Seconds,
                     nMs);
@@ -640,6 +640,7 @@ namespace Studio.ADOServer.ADO
 			int currentCol = 0;
 			for(int i = m_typesQuery.Length, j = 0; j < i; j++) 
 			{
+				int startCol = currentCol;
 				try 
 				{
 						values[j] = GetColValue(currentCol);
@@ -683,6 +684,7 @@ namespace Studio.ADOServer.ADO
 				} 
 				catch (Exception e) 
 				{
+					currentCol = startCol + ((m_config.saveMSec == MMS_SEPARATE && m_typesQuery[j] == StADO.ST_TIMESTAMP) ? 2 : 1);
 					switch (m_typesQuery[j]) 
 					{
 						case StADO.ST_BOOL:
@@ -869,7 +871,7 @@ namespace Studio.ADOServer.ADO
 				switch(criteria)
 				{
 					case CRITERIA_EQUAL: return GetColumn( col) + " IS NULL AND " + GetColumn( col + 1) + " IS NULL";
-					case CRITERIA_NOT_EQUAL: return GetColumn( col) + " IS NOT NULL AND " + GetColumn( col + 1) + " IS NULL";
+					case CRITERIA_NOT_EQUAL: return "(" + GetColumn( col) + " IS NOT NULL OR " + GetColumn( col + 1) + " IS NOT NULL)";
 					default: throw new StADOException(m_config, null, null, StResourceMgr.GetString("Criteria.Null.Value.Operator") ); // Should not arrive here
 				}
 			}
@@ -884,7 +886,7 @@ namespace Studio.ADOServer.ADO
 					break;
 				case CRITERIA_NOT_EQUAL:
 					ctrlCri = "<>"; msCri = "<>"; 
-					strCri = "AND";
+					strCri = "OR";
 					break;
 				case CRITERIA_GREATER:
 					ctrlCri = ">"; msCri = ">";
@@ -1217,14 +1219,14 @@ namespace Studio.ADOServer.ADO
 				}
 				int nRetVal = Update(cols, values, savedCriterias, savedCriteriaCols, saveKeys);
 				int nKey;
-				if (nRetVal != 0)
+				if (nRetVal > 0)
 				{
 					for (nKey = 0; nKey < cols.Length; nKey++) 
 					{
 						keys[cols[nKey]] = values[nKey];
 					}
 				}
-				if ( nRetVal == 0)
+				if ( nRetVal <= 0)
 					return false;
 				else
 					return true;
@@ -1461,7 +1463,7 @@ namespace Studio.ADOServer.ADO
 				int nPos = m_dataRows.BinarySearch( 0, m_dataRows.Count, m_secDataRows[nReg], rcorg);
 				if ( nPos < 0)	// Only in this case we should add it because n elements did not return the query
 				{
-					m_dataRows.Add(m_secDataRows[nReg]);
+					m_dataRows.Insert(~nPos, m_secDataRows[nReg]);
 				}
 			}
 			// Now we sort again using the custom requested sort
@@ -1536,7 +1538,7 @@ namespace Studio.ADOServer.ADO
 						for (int j = 0; j < orderCols.Length; j++)
 						{
 							strOrder += GetColumn( m_colStartIndexes[orderCols[j]]) + ((!ascOrder[j]) ? " DESC, " :" ASC, ");
-							if (m_types[orderCols[j]] == StADO.ST_TIMESTAMP)
+							if (m_types[m_colStartIndexes[orderCols[j]]] == StADO.ST_TIMESTAMP)
 							{
 								strOrder += GetColumn( m_colStartIndexes[orderCols[j]] + 1) + ((!ascOrder[j]) ? " DESC, " :" ASC, ");
 							}
@@ -1623,6 +1625,12 @@ namespace Studio.ADOServer.ADO
 			{
 				sError = e.Message;
 				StDB.Log(LogType.error, e.Message);
+				if (m_reader != null)
+				{
+					m_reader.Close();
+					m_reader.Dispose();
+					m_reader = null;
+				}
 				EndQuery();
 				throw new StADOException(m_config, aCmd == null ? (string)null : aCmd.CommandText, e);
 			}
