@@ -314,14 +314,16 @@ namespace StADOSvr.ADO
 					
 					con = new System.Data.OleDb.OleDbConnection();
 					con.ConnectionString = config.connection;
+					System.Text.StringBuilder credentials = new System.Text.StringBuilder();
 					if (config.user != null && config.user.Length > 0) 
 					{
-						con.ConnectionString += "; User ID=" + config.user;
+						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "User ID", config.user, false);
 					}
 					if (config.pass != null && config.pass.Length >0) 
 					{
-						con.ConnectionString += "; Password=" + config.pass;
+						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "Password", config.pass, false);
 					}
+					con.ConnectionString += credentials;
 					con.Open();
 					needClose = true;
 				}
@@ -574,14 +576,17 @@ namespace StADOSvr.ADO
 				throw new StADOException(config, null, e);
 			}
 
+			// quoted by the provider's connection string rules where needed
+			System.Text.StringBuilder userPass = new System.Text.StringBuilder();
 			if (config.user.Length > 0) 
 			{
-				con.ConnectionString += "; User ID=" + config.user;
+				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "User ID", config.user, con is System.Data.Odbc.OdbcConnection);
 			}
 			if (config.pass.Length > 0) 
 			{
-				con.ConnectionString += "; Password=" + config.pass;
+				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "Password", config.pass, con is System.Data.Odbc.OdbcConnection);
 			}
+			con.ConnectionString += userPass;
 
 			try 
 			{
