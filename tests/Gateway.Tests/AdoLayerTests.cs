@@ -178,6 +178,65 @@ namespace Gateway.Tests
             }
         }
 
+        [Theory, MemberData(nameof(Databases))]
+        public void TimeCriteriaWithSeparateMillisecondsPickTheRows(string connection)
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                int handle = Open(client, connection, third: "Stamp", type: 5);
+                Assert.True((bool)client.Call(64, handle, 4, T0, "a", T0, null).GetValue());
+                Assert.True((bool)client.Call(64, handle, 4, T0.AddMilliseconds(100), "c", null, null).GetValue());
+                Assert.True((bool)client.Call(64, handle, 4, T0.AddSeconds(1), "b", null, null).GetValue());
+                // Time <> T0; Stamp <> NULL
+                Assert.Equal(new object[] { "c", "b" }, Query(client, handle, 3, new object[] { 1, 0, T0 }).Select(r => r[1]));
+                Assert.Equal(new object[] { "a" }, Query(client, handle, 3, new object[] { 1, 2, null }).Select(r => r[1]));
+                // SET Stamp = NULL WHERE Name = 'a', then Stamp = NULL
+                Assert.Equal(1, (int)client.Call(69, handle, 1, 2, null, 1, 0, 1, "a").GetValue());
+                Assert.Equal(new object[] { "a", "c", "b" }, Query(client, handle, 3, new object[] { 0, 2, null }).Select(r => r[1]));
+            }
+        }
+
+        [Theory, MemberData(nameof(Databases))]
+        public void ATimeOfDayColumnKeepsItsMilliseconds(string connection)
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                int handle = Open(client, connection, third: "Stamp", type: 5);
+                using (System.Data.IDbConnection con = StDB.OpenConnection(new StDBConfig { connection = connection }))
+                    Assert.True(StDB.ExecuteCommand(con, "ALTER TABLE " + m_table + (connection == MariaDb ? " MODIFY Stamp TIME" : " ALTER \"Stamp\" TYPE TIME USING \"Stamp\"::time")));
+                TimeSpan time = new TimeSpan(0, 13, 14, 15, 678);
+                Assert.True((bool)client.Call(64, handle, 4, T0, "a", time, null).GetValue());
+                Assert.Equal(new[] { Row(T0, "a", time) }, Query(client, handle, 3, new object[0]));
+            }
+        }
+
+        [Theory, MemberData(nameof(Databases))]
+        public void AValueThatFailsToConvertLeavesTheNextFieldsInPlace(string connection)
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                Assert.True((bool)client.Call(64, Open(client, connection, type: 3), 4, T0, "a", "x", null).GetValue());
+                // Value opened as real reads the text as 0
+                Assert.Equal(new[] { Row(0, "a") }, Query(client, Open(client, connection), 2, new object[0], columns: new[] { 2, 1 }));
+            }
+        }
+
+        [Theory, MemberData(nameof(Databases))]
+        public void AQueryFailingOnARowLeavesTheConnectionUsable(string connection)
+        {
+            using (WireClient client = m_gateway.Connect())
+            {
+                int handle = Open(client, connection);
+                Add(client, handle, T0, "a", 1.5);
+                // decimation of the text column Name fails on the first row
+                Assert.True((bool)client.Call(34, handle, true, 1000).GetValue());
+                Assert.Throws<WireError>(() => Query(client, handle, 2, new object[0], columns: new[] { 0, 1 }));
+                Assert.True((bool)client.Call(34, handle, false, 1000).GetValue());
+                Add(client, handle, T0.AddSeconds(1), "b", 2.5);
+                Assert.Equal(new[] { Row(T0, "a", 1.5), Row(T0.AddSeconds(1), "b", 2.5) }, Query(client, handle, 3, new object[0]));
+            }
+        }
+
         [Fact]
         public void DecimationGivesSevenRowsPerInterval()
         {

@@ -693,7 +693,7 @@ namespace Studio.ADOServer.ADO
 			if (time is System.TimeSpan)
 			{
 				TimeSpan timeSpan = (TimeSpan)time;
-				return new TimeSpan(timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, msec);
+				return new TimeSpan(timeSpan.Days, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds, msec);
 			}
 
 			DateTime dateTime = Convert.ToDateTime(time);
@@ -709,6 +709,7 @@ namespace Studio.ADOServer.ADO
 			int col = 0;
 			for (int i = 0, len = m_typesQuery.Length; i < len; i++)
 			{
+				int nextCol = col + ((m_config.saveMSec == MMS_SEPARATE && m_typesQuery[i] == ST_DB_DATETIME) ? 2 : 1);
 				try
 				{
 					rowValues[i] = GetColValue(col);
@@ -759,7 +760,8 @@ namespace Studio.ADOServer.ADO
 				}
 				catch (Exception e)
 				{
-					// an error is thrown, insert the default value
+					// an error is thrown, insert the default value and go on with the next field
+					col = nextCol;
 					switch (m_typesQuery[i])
 					{
 						case ST_DB_BOOL:
@@ -991,9 +993,9 @@ namespace Studio.ADOServer.ADO
 				switch (criteria)
 				{
 					case CRITERIA_EQUAL:
-						return GetColumn(col) + " IS NULL AND " + GetColumn(col + 1) + " IS NULL";
+						return GetColumn(col) + " IS NULL";
 					case CRITERIA_NOT_EQUAL:
-						return GetColumn(col) + " IS NOT NULL AND " + GetColumn(col + 1) + " IS NULL";
+						return GetColumn(col) + " IS NOT NULL";
 					default:
 						throw new StADOException(m_config, null, null, StResourceMgr.GetString("Criteria.Null.Value.Operator"));
 				}
@@ -1013,7 +1015,7 @@ namespace Studio.ADOServer.ADO
 				case CRITERIA_NOT_EQUAL:
 					mainOp = "<>";
 					subOp = "<>";
-					joinOp = "AND";
+					joinOp = "OR";
 					break;
 				case CRITERIA_GREATER:
 					mainOp = ">";
@@ -1861,7 +1863,7 @@ namespace Studio.ADOServer.ADO
                 }
                 else
                 {   // to create custom queries
-                    Sql += "WHERE " + condition;
+                    Sql += " WHERE " + condition;
                 }
 
 				cmd.CommandText = Sql;
@@ -1893,6 +1895,9 @@ namespace Studio.ADOServer.ADO
 			{
                 errorMsg = e.Message;
 				StDB.Log(LogType.error, e.Message);
+				if (m_reader != null)
+					m_reader.Close();
+				m_reader = null;
 				EndQuery();
 				throw new StADOException(m_config, cmd != null ? cmd.CommandText : null, e);
 			}
