@@ -314,16 +314,18 @@ namespace StADOSvr.ADO
 					
 					con = new System.Data.OleDb.OleDbConnection();
 					con.ConnectionString = config.connection;
-					System.Text.StringBuilder credentials = new System.Text.StringBuilder();
 					if (config.user != null && config.user.Length > 0) 
 					{
-						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "User ID", config.user, false);
+						System.Text.StringBuilder userPart = new System.Text.StringBuilder();
+						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPart, "User ID", config.user, false);
+						con.ConnectionString += "; " + userPart;
 					}
 					if (config.pass != null && config.pass.Length >0) 
 					{
-						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "Password", config.pass, false);
+						System.Text.StringBuilder passwordPart = new System.Text.StringBuilder();
+						System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(passwordPart, "Password", config.pass, false);
+						con.ConnectionString += "; " + passwordPart;
 					}
-					con.ConnectionString += credentials;
 					con.Open();
 					needClose = true;
 				}
@@ -577,16 +579,18 @@ namespace StADOSvr.ADO
 			}
 
 			// quoted by the provider's connection string rules where needed
-			System.Text.StringBuilder userPass = new System.Text.StringBuilder();
 			if (config.user.Length > 0) 
 			{
-				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "User ID", config.user, con is System.Data.Odbc.OdbcConnection);
+				System.Text.StringBuilder userPart = new System.Text.StringBuilder();
+				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPart, "User ID", config.user, con is System.Data.Odbc.OdbcConnection);
+				con.ConnectionString += "; " + userPart;
 			}
 			if (config.pass.Length > 0) 
 			{
-				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "Password", config.pass, con is System.Data.Odbc.OdbcConnection);
+				System.Text.StringBuilder passwordPart = new System.Text.StringBuilder();
+				System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(passwordPart, "Password", config.pass, con is System.Data.Odbc.OdbcConnection);
+				con.ConnectionString += "; " + passwordPart;
 			}
-			con.ConnectionString += userPass;
 
 			try 
 			{

@@ -126,12 +126,18 @@ namespace Studio.ADOServer.ADO
           // Replaces the token MYSQLCLIENT with MYSQLPROV before the string is opened through OLE
           // DB.
           con.ConnectionString = config.connection.Replace("MYSQLCLIENT", "MYSQLPROV");
-          System.Text.StringBuilder credentials = new System.Text.StringBuilder();
           if (config.user != null && config.user.Length > 0)
-            DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "User ID", config.user, false);
+          {
+            System.Text.StringBuilder userPart = new System.Text.StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(userPart, "User ID", config.user, false);
+            con.ConnectionString += "; " + userPart;
+          }
           if (config.pass != null && config.pass.Length > 0)
-            DbConnectionStringBuilder.AppendKeyValuePair(credentials.Append("; "), "Password", config.pass, false);
-          con.ConnectionString += credentials;
+          {
+            System.Text.StringBuilder passwordPart = new System.Text.StringBuilder();
+            DbConnectionStringBuilder.AppendKeyValuePair(passwordPart, "Password", config.pass, false);
+            con.ConnectionString += "; " + passwordPart;
+          }
           try
           {
             con.Open();
@@ -432,12 +438,18 @@ namespace Studio.ADOServer.ADO
 
       // Credentials are appended after the rewrite, so the filtering never touches them, quoted
       // by the provider's connection string rules where needed; user and pass must be non-null here.
-      System.Text.StringBuilder userPass = new System.Text.StringBuilder();
       if (config.user.Length > 0)
-        DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "User ID", config.user, con is OdbcConnection);
+      {
+        System.Text.StringBuilder userPart = new System.Text.StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(userPart, "User ID", config.user, con is OdbcConnection);
+        con.ConnectionString += "; " + userPart;
+      }
       if (config.pass.Length > 0)
-        DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "Password", config.pass, con is OdbcConnection);
-      con.ConnectionString += userPass;
+      {
+        System.Text.StringBuilder passwordPart = new System.Text.StringBuilder();
+        DbConnectionStringBuilder.AppendKeyValuePair(passwordPart, "Password", config.pass, con is OdbcConnection);
+        con.ConnectionString += "; " + passwordPart;
+      }
       try
       {
         con.Open();

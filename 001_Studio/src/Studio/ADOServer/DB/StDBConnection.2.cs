@@ -296,17 +296,19 @@ namespace Studio.ADOServer.DB
 			if(bIncludeUser)
 			{
 				// quoted by the provider's connection string rules where needed
-				System.Text.StringBuilder userPass = new System.Text.StringBuilder();
 				bool odbcRules = (provider.ConnectionClass == "System.Data.Odbc.OdbcConnection");
 				if(config.User.Length > 0)
 				{
-					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "User ID", config.User, odbcRules);
+					System.Text.StringBuilder userPart = new System.Text.StringBuilder();
+					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPart, "User ID", config.User, odbcRules);
+					conStr = conStr + "; " + userPart;
 				}
 				if(config.Password.Length > 0)
 				{
-					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(userPass.Append("; "), "Password", config.Password, odbcRules);
+					System.Text.StringBuilder passwordPart = new System.Text.StringBuilder();
+					System.Data.Common.DbConnectionStringBuilder.AppendKeyValuePair(passwordPart, "Password", config.Password, odbcRules);
+					conStr = conStr + "; " + passwordPart;
 				}
-				conStr = conStr + userPass;
 			}
 			
 			return conStr;
