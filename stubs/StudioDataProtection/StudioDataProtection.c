@@ -128,7 +128,7 @@ int DPInitialize(int wndParent, const uint16_t *appUUID, const uint16_t *appPath
     if (appPath == NULL)
         return 0;
     to_path(appPath, dir, sizeof dir);
-    to_path(appUUID ? appUUID : (const uint16_t *)u"StudioDataProtection", id, sizeof id);
+    to_path(appUUID ? appUUID : u"StudioDataProtection", id, sizeof id);
     if (stat(dir, &st) != 0 || !S_ISDIR(st.st_mode))
         return 0;
     snprintf(store, sizeof store, "%s/%s.dpkey", dir, id);
