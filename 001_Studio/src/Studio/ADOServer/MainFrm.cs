@@ -1064,8 +1064,8 @@ namespace Studio.ADOServer
             // The new state is applied to Logger immediately, then persisted. The stored value
             // returned by ShowLog decides the final check mark, since any value of 1 or more
             // counts as on.
-            bool bOriginalValue = !(menuShowLog.Checked);
-            menuShowLog.Checked = bOriginalValue;
+            bool bNewValue = !(menuShowLog.Checked);
+            menuShowLog.Checked = bNewValue;
             Logger.Enabled = menuShowLog.Checked;
 
             try
@@ -1077,8 +1077,8 @@ namespace Studio.ADOServer
             {
                 // If persisting throws, the check mark is restored to its state before the click
                 // and the exception is rethrown.
-                bool bInverseValue = !(bOriginalValue);
-                menuShowLog.Checked = bInverseValue;
+                bool bPreviousValue = !(bNewValue);
+                menuShowLog.Checked = bPreviousValue;
                 throw ex;
             }
         }
@@ -1158,9 +1158,9 @@ namespace Studio.ADOServer
                 msgBuffer.Length = 0;
                 msgBuffer.Append(LogMessages.Text);
 
-                foreach (String cad in logMessageList)
+                foreach (String logEntry in logMessageList)
                 {
-                    msgBuffer.Append(cad);
+                    msgBuffer.Append(logEntry);
                     // While merging, once the buffer passes 65534 characters its first 32767 are
                     // dropped, which keeps memory bounded during a large burst.
                     if (msgBuffer.Length > 65534)
@@ -1208,8 +1208,8 @@ namespace Studio.ADOServer
         {
             // Same pattern as the show-log toggle: flip, persist, adopt the stored value, and on
             // an exception restore and rethrow.
-            bool bOriginalValue = !(menuIntegratedSecurity.Checked);
-            menuIntegratedSecurity.Checked = bOriginalValue;
+            bool bNewValue = !(menuIntegratedSecurity.Checked);
+            menuIntegratedSecurity.Checked = bNewValue;
             try
             {
                 int nValue = Studio.ADOServer.DB.StDBSettings.IntegratedSecurity(0, menuIntegratedSecurity.Checked);
@@ -1217,8 +1217,8 @@ namespace Studio.ADOServer
             }
             catch (Exception ex)
             {
-                bool bInverseValue = !(bOriginalValue);
-                menuIntegratedSecurity.Checked = bInverseValue;
+                bool bPreviousValue = !(bNewValue);
+                menuIntegratedSecurity.Checked = bPreviousValue;
                 throw ex;
             }
         }
@@ -1235,8 +1235,8 @@ namespace Studio.ADOServer
             if (dialogResult != DialogResult.OK)
                 return;
 
-            bool bOriginalValue = !(menuTCPIPSecureChannel.Checked);
-            menuTCPIPSecureChannel.Checked = bOriginalValue;
+            bool bNewValue = !(menuTCPIPSecureChannel.Checked);
+            menuTCPIPSecureChannel.Checked = bNewValue;
             try
             {
                 // Only the persisted setting changes; StTcpServer.enableMtls keeps its startup
@@ -1246,8 +1246,8 @@ namespace Studio.ADOServer
             }
             catch (Exception ex)
             {
-                bool bInverseValue = !(bOriginalValue);
-                menuTCPIPSecureChannel.Checked = bInverseValue;
+                bool bPreviousValue = !(bNewValue);
+                menuTCPIPSecureChannel.Checked = bPreviousValue;
                 throw ex;
             }
         }
