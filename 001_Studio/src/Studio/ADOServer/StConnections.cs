@@ -151,14 +151,14 @@ namespace Studio.ADOServer
 		/// </summary>
 		private void PopulateTree()
 		{
-			InfoConnection[] conn = null;
-			InfoConnectionADO[] connADO = null;
-			InfoQuery[] quer = null;
-			InfoTcpClient[] cli = null;
+			InfoConnection[] connections = null;
+			InfoConnectionADO[] dbConnections = null;
+			InfoQuery[] queries = null;
+			InfoTcpClient[] clients = null;
 
 			try
 			{
-				conn = StDBConnectionManager.GetConnectionList();
+				connections = StDBConnectionManager.GetConnectionList();
 			}
 			catch(Exception oEx)
 			{
@@ -167,7 +167,7 @@ namespace Studio.ADOServer
 			}
 			try
 			{
-				connADO = StDB.GetConnectionList();
+				dbConnections = StDB.GetConnectionList();
 			}
 			catch(Exception oEx)
 			{
@@ -176,7 +176,7 @@ namespace Studio.ADOServer
 			}
 			try
 			{
-				quer = StDBQueryManager.GetQueryList();
+				queries = StDBQueryManager.GetQueryList();
 			}
 			catch(Exception oEx)
 			{
@@ -184,7 +184,7 @@ namespace Studio.ADOServer
 			}
 			try
 			{
-				cli = StTcpServer.GetList();
+				clients = StTcpServer.GetList();
 			}
 			catch(Exception oEx)
 			{
@@ -197,77 +197,77 @@ namespace Studio.ADOServer
 			// that have gone away disappear.
 			tvwConnections.Nodes.Clear();
 
-			TreeNode client = tvwConnections.Nodes.Add("Tcp Clients");
-			TreeNode connection = tvwConnections.Nodes.Add("Connections");
-			TreeNode cursor = tvwConnections.Nodes.Add("Cursors");
-			TreeNode connectionsADO = tvwConnections.Nodes.Add("DBConnections");
+			TreeNode tcpClientsNode = tvwConnections.Nodes.Add("Tcp Clients");
+			TreeNode connectionsNode = tvwConnections.Nodes.Add("Connections");
+			TreeNode cursorsNode = tvwConnections.Nodes.Add("Cursors");
+			TreeNode dbConnectionsNode = tvwConnections.Nodes.Add("DBConnections");
 
 			// connections ADO
-			if (connADO != null)
+			if (dbConnections != null)
 			{
-				for (int i=0; i < connADO.Length; i++)
+				for (int i=0; i < dbConnections.Length; i++)
 				{
-					TreeNode node2ADO = connectionsADO.Nodes.Add("Connection [" + connADO[i].ID.ToString() + "]");
+					TreeNode dbConnectionNode = dbConnectionsNode.Nodes.Add("Connection [" + dbConnections[i].ID.ToString() + "]");
 					// The re-parenting loops below cast Tag to int, so every node directly under
 					// these groups must carry an int ID here.
-					node2ADO.Tag = connADO[i].ID;
-					node2ADO.Nodes.Add("Database: " + connADO[i].ConnectionString);
-					node2ADO.Nodes.Add("Table: " + connADO[i].Table);
-					node2ADO.Nodes.Add("Rows: " + connADO[i].RowCount.ToString());
-					node2ADO.Nodes.Add("Columns: " + connADO[i].ColumnCount.ToString());
+					dbConnectionNode.Tag = dbConnections[i].ID;
+					dbConnectionNode.Nodes.Add("Database: " + dbConnections[i].ConnectionString);
+					dbConnectionNode.Nodes.Add("Table: " + dbConnections[i].Table);
+					dbConnectionNode.Nodes.Add("Rows: " + dbConnections[i].RowCount.ToString());
+					dbConnectionNode.Nodes.Add("Columns: " + dbConnections[i].ColumnCount.ToString());
 
-					TreeNode commandsNodeADO = node2ADO.Nodes.Add("Commands");
+					TreeNode commandsNodeADO = dbConnectionNode.Nodes.Add("Commands");
 					TreeNode newNodeADO;
 					newNodeADO = commandsNodeADO.Nodes.Add("QueryCommands");
-					populateCommandsNode(connADO[i].queryCommands, newNodeADO);
+					populateCommandsNode(dbConnections[i].queryCommands, newNodeADO);
 
 					newNodeADO = commandsNodeADO.Nodes.Add("AddRegisterCommands");
-					populateCommandsNode(connADO[i].addRegisterCommands, newNodeADO);
+					populateCommandsNode(dbConnections[i].addRegisterCommands, newNodeADO);
 
 					newNodeADO = commandsNodeADO.Nodes.Add("UpdateCommands");
-					populateCommandsNode(connADO[i].updateCommands, newNodeADO);
+					populateCommandsNode(dbConnections[i].updateCommands, newNodeADO);
 
 					newNodeADO = commandsNodeADO.Nodes.Add("DeleteCommands");
-					populateCommandsNode(connADO[i].deleteCommands, newNodeADO);
+					populateCommandsNode(dbConnections[i].deleteCommands, newNodeADO);
 				}
 			}
 			
 			// queries
-			if (quer != null)
+			if (queries != null)
 			{
-				for (int i=0; i < quer.Length; i++)
+				for (int i=0; i < queries.Length; i++)
 				{
 					// Cursor IDs are shown in hex, for example ID 255 appears as "Cursor [0xFF]".
-					TreeNode node2 = cursor.Nodes.Add("Cursor [0x" + quer[i].ID.ToString("X") + "]");
-					node2.Tag = quer[i].ID;
-					node2.Nodes.Add("Command: " + quer[i].SQL);
-					node2.Nodes.Add(String.Format("Last Activity: [{0:G}]",quer[i].LastActivity));
-					node2.Nodes.Add("Rows: " + quer[i].RowCount.ToString());
-					node2.Nodes.Add("Columns: " + quer[i].ColCount.ToString());
+					TreeNode cursorNode = cursorsNode.Nodes.Add("Cursor [0x" + queries[i].ID.ToString("X") + "]");
+					cursorNode.Tag = queries[i].ID;
+					cursorNode.Nodes.Add("Command: " + queries[i].SQL);
+					cursorNode.Nodes.Add(String.Format("Last Activity: [{0:G}]",queries[i].LastActivity));
+					cursorNode.Nodes.Add("Rows: " + queries[i].RowCount.ToString());
+					cursorNode.Nodes.Add("Columns: " + queries[i].ColCount.ToString());
 				}
 			}
 
 			// connections
-			if (conn != null)
+			if (connections != null)
 			{
-				for (int i=0; i < conn.Length; i++)
+				for (int i=0; i < connections.Length; i++)
 				{
-					TreeNode node2;
-					if (conn[i].AzureIoTHubConnection)
+					TreeNode connectionNode;
+					if (connections[i].AzureIoTHubConnection)
 					{
-						node2 = connection.Nodes.Add("IoT hub Connection [0x" + conn[i].ID.ToString("X") + "]");
+						connectionNode = connectionsNode.Nodes.Add("IoT hub Connection [0x" + connections[i].ID.ToString("X") + "]");
 					}
 					else
 					{
-						node2 = connection.Nodes.Add("DB Connection [0x" + conn[i].ID.ToString("X") + "]");
+						connectionNode = connectionsNode.Nodes.Add("DB Connection [0x" + connections[i].ID.ToString("X") + "]");
 					}
 						
-					node2.Tag = conn[i].ID;
+					connectionNode.Tag = connections[i].ID;
 					// A TimeOpen equal to DateTime.MinValue is treated as not set, and no Open
 					// line is added.
-					if(conn[i].TimeOpen > DateTime.MinValue)
+					if(connections[i].TimeOpen > DateTime.MinValue)
 					{
-						node2.Nodes.Add(String.Format("Open: [{0:G}]",conn[i].TimeOpen));
+						connectionNode.Nodes.Add(String.Format("Open: [{0:G}]",connections[i].TimeOpen));
 					}
 					
 					// For each query ID the connection owns, the matching cursor node moves from
@@ -275,14 +275,14 @@ namespace Studio.ADOServer
 					// IDs with no matching cursor are ignored. The break is required because
 					// changing a node collection while a foreach enumerates it would throw on the
 					// next step.
-					for (int j=0; j < conn[i].QueryIDs.Length; j++)
+					for (int j=0; j < connections[i].QueryIDs.Length; j++)
 					{
-						foreach (TreeNode node3 in cursor.Nodes)
+						foreach (TreeNode cursorNode in cursorsNode.Nodes)
 						{
-							if ((int)node3.Tag == conn[i].QueryIDs[j])
+							if ((int)cursorNode.Tag == connections[i].QueryIDs[j])
 							{
-								cursor.Nodes.Remove(node3);
-								node2.Nodes.Add(node3);
+								cursorsNode.Nodes.Remove(cursorNode);
+								connectionNode.Nodes.Add(cursorNode);
 								break;
 							}
 						}
@@ -291,68 +291,68 @@ namespace Studio.ADOServer
 			}
 
 			// tcpclients
-			if (cli != null)
+			if (clients != null)
 			{
-				for (int i=0; i < cli.Length; i++)
+				for (int i=0; i < clients.Length; i++)
 				{
-					TreeNode node2;
+					TreeNode clientNode;
 					// A client with an empty remote endpoint is labelled without its ID.
-					if(cli[i].RemoteEndPoint != "")
+					if(clients[i].RemoteEndPoint != "")
 					{
-						node2 = client.Nodes.Add("Client [" + cli[i].ID.ToString() + "]");
+						clientNode = tcpClientsNode.Nodes.Add("Client [" + clients[i].ID.ToString() + "]");
 					}
 					else
 					{
-						node2 = client.Nodes.Add("Client");
+						clientNode = tcpClientsNode.Nodes.Add("Client");
 					}
 					
-                    if (cli[i].Type == StConnectionType.StDB)
+                    if (clients[i].Type == StConnectionType.StDB)
                     {
-                        node2.Nodes.Add("Type: Function");
+                        clientNode.Nodes.Add("Type: Function");
                     }
-                    if (cli[i].Type == StConnectionType.StudioADO)
+                    if (clients[i].Type == StConnectionType.StudioADO)
                     {
-                        node2.Nodes.Add("Type: Object");
+                        clientNode.Nodes.Add("Type: Object");
                     }
-					node2.Nodes.Add(string.Format("Status:{0}",cli[i].Status));
-					if(cli[i].RemoteEndPoint != "")
+					clientNode.Nodes.Add(string.Format("Status:{0}",clients[i].Status));
+					if(clients[i].RemoteEndPoint != "")
 					{
-						node2.Nodes.Add("Remote Address: " + cli[i].RemoteEndPoint);
+						clientNode.Nodes.Add("Remote Address: " + clients[i].RemoteEndPoint);
 					}
-					if(cli[i].LocalEndPoint != "")
+					if(clients[i].LocalEndPoint != "")
 					{
-						node2.Nodes.Add("Local Address: " + cli[i].LocalEndPoint);
+						clientNode.Nodes.Add("Local Address: " + clients[i].LocalEndPoint);
 					}
-					if(cli[i].guestID.ToString() != "")
+					if(clients[i].guestID.ToString() != "")
                     {
-						node2.Nodes.Add("Identity: " + cli[i].guestID.ToString());
+						clientNode.Nodes.Add("Identity: " + clients[i].guestID.ToString());
                     }
-					node2.Nodes.Add(String.Format("Open: [{0:G}]",cli[i].TimeOpen));
-					node2.Nodes.Add(String.Format("Last: [{0:G}]",cli[i].TimeLast));
+					clientNode.Nodes.Add(String.Format("Open: [{0:G}]",clients[i].TimeOpen));
+					clientNode.Nodes.Add(String.Format("Last: [{0:G}]",clients[i].TimeLast));
 
                     // An StDB client takes its node from Connections and a StudioADO client from
                     // DBConnections, matched on DBConnection. Clients of other types get no
                     // connection child.
-                    switch (cli[i].Type)
+                    switch (clients[i].Type)
                     {
                         case StConnectionType.StDB:
-                            foreach (TreeNode node3 in connection.Nodes)
+                            foreach (TreeNode connectionNode in connectionsNode.Nodes)
                             {
-                                if ((int)node3.Tag == cli[i].DBConnection)
+                                if ((int)connectionNode.Tag == clients[i].DBConnection)
                                 {
-									connection.Nodes.Remove(node3);
-                                    node2.Nodes.Add(node3);
+									connectionsNode.Nodes.Remove(connectionNode);
+                                    clientNode.Nodes.Add(connectionNode);
                                     break;
                                 }
                             }
                             break;
                         case StConnectionType.StudioADO:
-                            foreach (TreeNode node3 in connectionsADO.Nodes)
+                            foreach (TreeNode connectionNode in dbConnectionsNode.Nodes)
                             {
-                                if ((int)node3.Tag == cli[i].DBConnection)
+                                if ((int)connectionNode.Tag == clients[i].DBConnection)
                                 {
-                                    connectionsADO.Nodes.Remove(node3);
-                                    node2.Nodes.Add(node3);
+                                    dbConnectionsNode.Nodes.Remove(connectionNode);
+                                    clientNode.Nodes.Add(connectionNode);
                                     break;
                                 }
                             }
@@ -362,27 +362,27 @@ namespace Studio.ADOServer
 			}
 
 			// expand all
-			client.Expand();
-			connection.Expand();
-			cursor.Expand();
-			connectionsADO.Expand();
+			tcpClientsNode.Expand();
+			connectionsNode.Expand();
+			cursorsNode.Expand();
+			dbConnectionsNode.Expand();
 
 			// remove any empty
-			if (cursor.Nodes.Count == 0)
+			if (cursorsNode.Nodes.Count == 0)
 			{ 
 				// A group emptied by re-parenting, or one that never had entries, is dropped. Tcp
 				// Clients is always kept, even when it is empty.
-				tvwConnections.Nodes.Remove(cursor);
+				tvwConnections.Nodes.Remove(cursorsNode);
 			}
 
-			if (connection.Nodes.Count == 0)
+			if (connectionsNode.Nodes.Count == 0)
 			{
-				tvwConnections.Nodes.Remove(connection);
+				tvwConnections.Nodes.Remove(connectionsNode);
 			}
 
-			if (connectionsADO.Nodes.Count == 0)
+			if (dbConnectionsNode.Nodes.Count == 0)
 			{
-				tvwConnections.Nodes.Remove(connectionsADO);
+				tvwConnections.Nodes.Remove(dbConnectionsNode);
 			}
 
 			// done
