@@ -226,11 +226,11 @@ namespace Studio.Miscellaneous
             if (useAutoColor)
             {
                 // get color evaluation from color located at upper left corner of action bar
-                Point lefBotCorner;
-                if (GetTaskbarPosition(out lefBotCorner))
+                Point topLeftCorner;
+                if (GetTaskbarPosition(out topLeftCorner))
                 {
-                    System.Drawing.Color bottomLeft = GetColorAt(lefBotCorner);
-                    isDarkColor = IsDarkColor(bottomLeft);
+                    System.Drawing.Color topLeftColor = GetColorAt(topLeftCorner);
+                    isDarkColor = IsDarkColor(topLeftColor);
                 }
             }
             else
