@@ -108,15 +108,15 @@ namespace Gateway.Tests
             try
             {
                 while (senders.Any(t => t.IsAlive))
-                    hub.GetMessageId(hub.GetMessageQueueSize(out string e1), out string e2);
+                    hub.GetMessageId(hub.GetMessageQueueSize(out _), out _);
             }
             catch (Exception e) { error = e; }
             foreach (Thread t in senders)
                 t.Join();
             Assert.Null(error);
-            for (int i = 0; i < 50 && hub.GetMessageQueueSize(out string e3) > 0; i++)
+            for (int i = 0; i < 50 && hub.GetMessageQueueSize(out _) > 0; i++)
                 Thread.Sleep(100);
-            Assert.All(ids, id => Assert.Equal(AzureIoTHubMessageStatus.Sent, hub.GetMessageStatus(id, out string e4)));
+            Assert.All(ids, id => Assert.Equal(AzureIoTHubMessageStatus.Sent, hub.GetMessageStatus(id, out _)));
             hub.Dispose();
         }
 
