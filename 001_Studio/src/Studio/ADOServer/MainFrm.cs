@@ -94,8 +94,8 @@ namespace Studio.ADOServer
         /// </summary>
         private bool m_bStartMinimized = true;
         /// <summary>
-        /// Minimum level that DoLog keeps. The stored value is converted by name with Enum.Parse
-        /// while the type initializes, so a value that is not a LogType name throws at that point.
+        /// Minimum level that DoLog keeps. The stored number is converted with Enum.Parse while the
+        /// type initializes; any integer parses, also one that names no LogType.
         /// </summary>
         private static Studio.ADOServer.Miscellaneous.LogType m_traceLevel = (Studio.ADOServer.Miscellaneous.LogType)Enum.Parse(typeof(Studio.ADOServer.Miscellaneous.LogType),
                     StDBSettings.GetTraceLevel().ToString());
