@@ -23,18 +23,18 @@ namespace HostDotNETManager
 				assemblyName.Name = (string)typeAssemblyCache.InvokeMember("GetName",
 					BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null,
 					invokeArray);
-				object[] arrayObj = { nameRef };
+				object[] versionArgs = { nameRef };
 				assemblyName.Version = (Version)typeAssemblyCache.InvokeMember("GetVersion",
 					BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null,
-					arrayObj);
-				object[] arrayObj1 = { nameRef };
+					versionArgs);
+				object[] cultureArgs = { nameRef };
 				assemblyName.CultureInfo = (System.Globalization.CultureInfo)typeAssemblyCache.InvokeMember("GetCulture",
 					BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null,
-					arrayObj1);
-				object[] arrayObj2 = { nameRef };
+					cultureArgs);
+				object[] publicKeyTokenArgs = { nameRef };
 				assemblyName.SetPublicKeyToken((byte[])typeAssemblyCache.InvokeMember("GetPublicKeyToken",
 					BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null, null,
-					arrayObj2));
+					publicKeyTokenArgs));
 
 				return assemblyName;
 			}
@@ -44,9 +44,9 @@ namespace HostDotNETManager
 
 		public static void Load(ProgressBar progressBar)
 		{
-			if (!Module1.dy)
+			if (!Module1.gacLoaded)
 			{
-				Module1.dy = true;
+				Module1.gacLoaded = true;
 				arrayAssemblies = new ArrayList();
 				arrayComponents = new ArrayList();
 
@@ -69,14 +69,13 @@ namespace HostDotNETManager
 						object assemblyCache = myGACTyp.InvokeMember("CreateGACEnum",
 							BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null,
 							null, null);
-						Hashtable ht = new Hashtable();
+						Hashtable newestNames = new Hashtable();
 						while (true)
 						{
-							object[] arrayObj = { assemblyCache, null };
-							object[] parameterInvoke = arrayObj;
+							object[] parameterInvoke = { assemblyCache, null };
 							object ret;
 							try	{ ret = myGACTyp.InvokeMember("GetNextAssembly", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod,
-								null, null, arrayObj); }
+								null, null, parameterInvoke); }
 							catch (Exception ex) { Trace.WriteLine(ex.Message); break; }
 
 							if (ret == null || !ret.GetType().Equals(typeof(int)) || (int)ret != 0)
@@ -101,24 +100,24 @@ namespace HostDotNETManager
 										for (int iter = 0; iter < publicKeyToken.Length; iter++)
 										{
 											key += ",";
-											key += ((Byte)(publicKeyToken[iter])).ToString();
+											key += publicKeyToken[iter].ToString();
 										}
 									}
 
-									AssemblyName tmpNameTemp = (AssemblyName)ht[key];
-									if (tmpNameTemp == null)
-										ht.Add(key, tmpName);
+									AssemblyName storedName = (AssemblyName)newestNames[key];
+									if (storedName == null)
+										newestNames.Add(key, tmpName);
 									else
-										if (tmpNameTemp.Version < tmpName.Version)
-											ht[key] = tmpName;
+										if (storedName.Version < tmpName.Version)
+											newestNames[key] = tmpName;
 								}
 							}
 							catch (Exception e) { Trace.WriteLine(e.Message); }
 						}
 
-						progressBar.Maximum = ht.Count;
+						progressBar.Maximum = newestNames.Count;
 
-						foreach (AssemblyName tmpName in ht.Values)
+						foreach (AssemblyName tmpName in newestNames.Values)
 						{
 							Assembly fileAssembly = null;
 							try
@@ -144,16 +143,16 @@ namespace HostDotNETManager
 												{
 													bool isComponent = true;
 													Image image = null;
-													object[] tmpObject = type.GetCustomAttributes(true);
-													if (tmpObject != null)
+													object[] attributes = type.GetCustomAttributes(true);
+													if (attributes != null)
 													{
-														for (int iter2 = 0; iter2 < tmpObject.Length; iter2++)
+														for (int iter2 = 0; iter2 < attributes.Length; iter2++)
 														{
-															ToolboxItemAttribute toolboxAtribute = tmpObject[iter2] as ToolboxItemAttribute;
+															ToolboxItemAttribute toolboxAtribute = attributes[iter2] as ToolboxItemAttribute;
 															if (toolboxAtribute != null && toolboxAtribute.ToolboxItemType == null)
 																isComponent = false;
 
-															ToolboxBitmapAttribute bitmapAtribut = tmpObject[iter2] as ToolboxBitmapAttribute;
+															ToolboxBitmapAttribute bitmapAtribut = attributes[iter2] as ToolboxBitmapAttribute;
 															if (bitmapAtribut != null)
 																image = bitmapAtribut.GetImage(type);
 														}
@@ -192,11 +191,11 @@ namespace HostDotNETManager
 			errorMessage = null;
 			ArrayList newComponents = new ArrayList();
 			Assembly assembly = null;
-			AssemblyName assemblyNamePloyA = null;
+			AssemblyName loadedAssemblyName = null;
 			try
 			{
 				assembly = Assembly.LoadFrom(assemblyName);
-				assemblyNamePloyA = assembly.GetName();
+				loadedAssemblyName = assembly.GetName();
 				for (int iter = 0; iter < arrayAssemblies.Count; iter++)
 				{
 					Assembly tmpAssembly = (Assembly)arrayAssemblies[iter];
@@ -218,16 +217,16 @@ namespace HostDotNETManager
 						{
 							bool isComponent = true;
 							Image image = null;
-							object[] tmpObject = tmpType.GetCustomAttributes(true);
-							if (tmpObject != null)
+							object[] attributes = tmpType.GetCustomAttributes(true);
+							if (attributes != null)
 							{
-								for (int iter2 = 0; iter2 < tmpObject.Length; iter2++)
+								for (int iter2 = 0; iter2 < attributes.Length; iter2++)
 								{
-									ToolboxItemAttribute toolboxAtribute = tmpObject[iter2] as ToolboxItemAttribute;
+									ToolboxItemAttribute toolboxAtribute = attributes[iter2] as ToolboxItemAttribute;
 									if (toolboxAtribute != null && toolboxAtribute.ToolboxItemType == null)
 										isComponent = false;
 
-									ToolboxBitmapAttribute bitmapAtribut = tmpObject[iter2] as ToolboxBitmapAttribute;
+									ToolboxBitmapAttribute bitmapAtribut = attributes[iter2] as ToolboxBitmapAttribute;
 									if (bitmapAtribut != null)
 										image = bitmapAtribut.GetImage(tmpType);
 								}
@@ -237,7 +236,7 @@ namespace HostDotNETManager
 							if (image == null)
 								image = ToolboxBitmapAttribute.GetImageFromResource(tmpType, null, false);
 
-							newComponents.Add(new MyComponent(assemblyNamePloyA, tmpType.Name, tmpType.Namespace, assembly.GlobalAssemblyCache, image));
+							newComponents.Add(new MyComponent(loadedAssemblyName, tmpType.Name, tmpType.Namespace, assembly.GlobalAssemblyCache, image));
 						}
 					}
 					catch (Exception e) { Trace.WriteLine(e.Message); }
