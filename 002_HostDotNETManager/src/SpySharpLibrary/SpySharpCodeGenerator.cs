@@ -70,7 +70,7 @@ namespace SpySharpLibrary
                         IDisposable ispySharpAssembly = spySharpAssembly as IDisposable;
                         if (ispySharpAssembly != null)
                         {
-                            ((IDisposable)ispySharpAssembly).Dispose();
+                            ispySharpAssembly.Dispose();
                         }
                     }
                     if (eventObjectTypes != null)
@@ -82,7 +82,7 @@ namespace SpySharpLibrary
                         IDisposable ieventForHandlingList = eventForHandlingList as IDisposable;
                         if (ieventForHandlingList != null)
                         {
-                            ((IDisposable)ieventForHandlingList).Dispose();
+                            ieventForHandlingList.Dispose();
                         }
                     }
                     if (objectEventMap != null)
@@ -90,7 +90,7 @@ namespace SpySharpLibrary
                         IDisposable iobjectEventMap = objectEventMap as IDisposable;
                         if (iobjectEventMap != null)
                         {
-                            ((IDisposable)iobjectEventMap).Dispose();
+                            iobjectEventMap.Dispose();
                         }
                     }
                     if (internalFireMethod != null)
@@ -98,7 +98,7 @@ namespace SpySharpLibrary
                         IDisposable iinternalFireMethod = internalFireMethod as IDisposable;
                         if (iinternalFireMethod != null)
                         {
-                            ((IDisposable)iinternalFireMethod).Dispose();
+                            iinternalFireMethod.Dispose();
                         }
                     }
                 }
@@ -292,10 +292,10 @@ namespace SpySharpLibrary
             TypeBuilder typeBuilder = module.DefineType("SpySharpManager", TypeAttributes.Public);
                 
             // Define field to store the current active callback.
-            FieldBuilder callBackField = typeBuilder.DefineField("eventCallback", typeof(ISpySharpCallback), (FieldAttributes)(FieldAttributes.Private|FieldAttributes.Static));
+            FieldBuilder callBackField = typeBuilder.DefineField("eventCallback", typeof(ISpySharpCallback), FieldAttributes.Private|FieldAttributes.Static);
                 
             // Define method to take a new callback.
-            MethodBuilder registerMethod = typeBuilder.DefineMethod("RegisterCallback", (MethodAttributes)(MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static), typeof(void), new Type[]{typeof(ISpySharpCallback)});
+            MethodBuilder registerMethod = typeBuilder.DefineMethod("RegisterCallback", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static, typeof(void), new Type[]{typeof(ISpySharpCallback)});
             registerMethod.DefineParameter(1, ParameterAttributes.None, "eventCallback");
             
             // Implement method
@@ -307,7 +307,7 @@ namespace SpySharpLibrary
             registerMethodGenerator.Emit(OpCodes.Ret);
                 
             // Define method that will be used by event handler methods to issue callbacks.
-            MethodBuilder fireMethod = typeBuilder.DefineMethod("FireCallback", (MethodAttributes)(MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static), typeof(void), new Type[]{typeof(String), typeof(Object[])});
+            MethodBuilder fireMethod = typeBuilder.DefineMethod("FireCallback", MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static, typeof(void), new Type[]{typeof(String), typeof(Object[])});
                 
             // Save fire method info
             internalFireMethod = fireMethod;
@@ -413,7 +413,7 @@ namespace SpySharpLibrary
             }
 
             // Define method that will capture events. 
-            MethodBuilder method = eventType.DefineMethod(eventHandlerName, (MethodAttributes)(MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static), handlerMethod.ReturnType, argTypes);
+            MethodBuilder method = eventType.DefineMethod(eventHandlerName, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static, handlerMethod.ReturnType, argTypes);
 
             //Implement the method
             ILGenerator methodGenerator = method.GetILGenerator();

@@ -92,7 +92,7 @@ namespace SpySharpLibrary
                     SpySharpCodeGenerator igenerator = generator;
                     if (igenerator != null)
                     {
-                        ((IDisposable)igenerator).Dispose();
+                        igenerator.Dispose();
                     }
                 }
                 catch (Exception ex)
