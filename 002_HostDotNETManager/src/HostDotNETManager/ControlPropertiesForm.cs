@@ -116,7 +116,7 @@ namespace HostDotNETManager
             designer.Parent = panel1;
 
             IDesignerHost host = (IDesignerHost) doc.GetService(typeof(IDesignerHost));
-            IntPtr dataSite = Marshal.ReadIntPtr(control, HostControl.ControlOffset);
+            IntPtr dataSite = Marshal.ReadIntPtr(control, 80);
             System.Windows.Forms.Control o_componentData = null;
             if (dataSite != IntPtr.Zero)
             {
@@ -129,7 +129,7 @@ namespace HostDotNETManager
             IComponent propertyComponent =host.CreateComponent(o_componentData.GetType());
             // This read uses the same offset as the one above, so o_component is the same control
             // as o_componentData.
-            IntPtr componentSite = Marshal.ReadIntPtr(control, HostControl.ControlOffset);
+            IntPtr componentSite = Marshal.ReadIntPtr(control, 80);
             System.Windows.Forms.Control o_component = null;
             if (componentSite != IntPtr.Zero)
             {
@@ -268,7 +268,7 @@ namespace HostDotNETManager
                 GridItem item = e.ChangedItem;
                 while (item.Parent != null && item.Parent.GridItemType == GridItemType.Property)
                     item = item.Parent;
-                IntPtr componentSite = Marshal.ReadIntPtr(control, HostControl.ControlOffset);
+                IntPtr componentSite = Marshal.ReadIntPtr(control, 80);
                 if (componentSite != IntPtr.Zero && item.PropertyDescriptor != null)
                 {
                     System.Windows.Forms.Control o_component = Module1.managedObject(componentSite);

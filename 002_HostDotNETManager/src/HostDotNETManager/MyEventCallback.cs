@@ -23,7 +23,7 @@ namespace HostDotNETManager
 			while (position != System.IntPtr.Zero)
 			{
 				System.IntPtr hostControl = listControls->GetNext(ref position);
-				System.IntPtr site = System.Runtime.InteropServices.Marshal.ReadIntPtr(hostControl, HostControl.ControlOffset);
+				System.IntPtr site = System.Runtime.InteropServices.Marshal.ReadIntPtr(hostControl, 80);
 				if (site != System.IntPtr.Zero && Module1.managedObject(site) == parameters[0])
 					HostControl.FireEvent(hostControl, name, parameters);
 			}
