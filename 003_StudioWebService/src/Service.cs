@@ -127,7 +127,7 @@ namespace StudioWebService
 				nResult = DBGetVar(var, TagName);
 			}
 			catch (Exception e) {
-				returnValue.SetReturnValue(e.Message, -2);;
+				returnValue.SetReturnValue(e.Message, -2);
 				StudioDisconnect();
 				StudioCleanup();
 				return returnValue;
@@ -190,7 +190,7 @@ namespace StudioWebService
             }
             catch (Exception e)
             {
-                returnValue.SetReturnValue(e.Message, -2); ;
+                returnValue.SetReturnValue(e.Message, -2);
 				StudioDisconnect();
 				StudioCleanup();
                 return returnValue;
