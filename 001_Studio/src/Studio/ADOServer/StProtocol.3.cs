@@ -659,9 +659,9 @@ namespace Studio.ADOServer
 
                 ++numreg;
 
-                int num = reg.Length;
+                int nValues = reg.Length;
 
-                for (int index = 0; index < num; ++index)
+                for (int index = 0; index < nValues; ++index)
                 {
                     m_sndbuf.AddValue(reg[index]);
                 }

@@ -245,7 +245,7 @@ namespace Studio.ADOServer
             catch (Exception e)
             {				
                 CreateHeader();
-                CreateErrorMsg(-22, e.Message);	
+                CreateErrorMsg((int)StErrors.SystemException, e.Message);	
                 CreateFooter();
 
                 Log(LogType.error, String.Format(
@@ -585,7 +585,7 @@ namespace Studio.ADOServer
                 throw new StADOException(conf, null, null, StResourceMgr.GetString("Open.Fail to open database"));
 
             // Add results
-            m_sndbuf.AddValue((Int32)m_handle);
+            m_sndbuf.AddValue(m_handle);
             m_sndbuf.AddValue(StDB.IsConnected(m_handle));
 
             if (IsTracing)
@@ -758,8 +758,8 @@ namespace Studio.ADOServer
                     break;
 
                 nValidRegisters++;
-                int num = values.Length;
-                for (int i = 0; i < num; i++)
+                int nValues = values.Length;
+                for (int i = 0; i < nValues; i++)
                 {
                     m_sndbuf.AddValue(values[i]);
                 }
@@ -1082,17 +1082,17 @@ namespace Studio.ADOServer
             }
 
             // Add results
-            m_sndbuf.AddValue((Int32)m_handle);
+            m_sndbuf.AddValue(m_handle);
 
-            StDBConnection m_conn = StDBConnectionManager.GetConnection(m_handle);
+            StDBConnection conn = StDBConnectionManager.GetConnection(m_handle);
 
-            if (m_conn != null)
+            if (conn != null)
             {
-                if(m_conn.Config != null && m_conn.Config.MillisecondsDisabled) {
+                if(conn.Config != null && conn.Config.MillisecondsDisabled) {
                     m_recvbuf.MilliSecondPrecision = 0;
                 }
-                else if (m_conn.Provider != null) {
-                    m_recvbuf.MilliSecondPrecision = m_conn.Provider.MillisecondPrecision;
+                else if (conn.Provider != null) {
+                    m_recvbuf.MilliSecondPrecision = conn.Provider.MillisecondPrecision;
                 }
                 else
                 {
@@ -1228,10 +1228,10 @@ namespace Studio.ADOServer
             {
                 if (queryType == StDBQueryType.Table)
                 {
-                    cursorId = (int)c.OpenQuery(tableName, cols, filter, fold, param, maxRows);
+                    cursorId = c.OpenQuery(tableName, cols, filter, fold, param, maxRows);
                 }
                 else if (queryType == StDBQueryType.SqlSelect) {
-                    cursorId = (int)c.OpenQuery(sql, param, maxRows);
+                    cursorId = c.OpenQuery(sql, param, maxRows);
                 }
 
                 q = c.GetQuery(cursorId);
@@ -1824,8 +1824,7 @@ namespace Studio.ADOServer
 		{
 			try
 			{
-				byte[] contents = System.IO.File.ReadAllBytes(file);
-				return contents;
+				return System.IO.File.ReadAllBytes(file);
 			}
 			catch( Exception ex )
 			{
@@ -1841,11 +1840,10 @@ namespace Studio.ADOServer
 		{
 			try
 			{
-				byte[] contents = Enumerable.Range(0, msg.Length)
+				return Enumerable.Range(0, msg.Length)
 									.Where(x => x % 2 == 0)
 									.Select(x => Convert.ToByte(msg.Substring(x, 2), 16))
 									.ToArray();
-				return contents;
 			}
 			catch( Exception ex )
 			{
@@ -1861,8 +1859,7 @@ namespace Studio.ADOServer
 		{
 			try
 			{
-				byte[] data = Convert.FromBase64String(msg);
-				return data;
+				return Convert.FromBase64String(msg);
 			}
 			catch( Exception ex )
 			{
