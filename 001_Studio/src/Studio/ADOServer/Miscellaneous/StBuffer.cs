@@ -192,8 +192,8 @@ namespace Studio.ADOServer.Miscellaneous
         {
             // Tag 0 marks a boolean; GetValue reads the byte that follows and treats any non-zero
             // value as true.
-            Add((byte)0);
-            Add((bool)data);
+            Add(Constants.TYPE_BOOL);
+            Add(data);
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace Studio.ADOServer.Miscellaneous
             {
                 // Null and DBNull are written as the bare tag 6 with no payload, and GetValue turns
                 // it into DBNull.Value rather than null.
-                Add((byte)6);
+                Add(Constants.TYPE_NULL);
             }
             else if (data is int)
                 AddValue((int)data);
@@ -283,8 +283,8 @@ namespace Studio.ADOServer.Miscellaneous
         public void AddValue(int data)
         {
             // Five bytes per tagged int: tag 1, then the four-byte value.
-            Add((byte)1);
-            Add((int)data);
+            Add(Constants.TYPE_INTEGER);
+            Add(data);
         }
 
         /// <summary>
@@ -324,7 +324,7 @@ namespace Studio.ADOServer.Miscellaneous
         {
             // DateTime and TimeSpan share tag 5; the year field written by Add decides which of
             // the two GetTimeStamp rebuilds.
-            Add((byte)5);
+            Add(Constants.TYPE_TIMESTAMP);
             Add(dt);
         }
 
@@ -351,7 +351,7 @@ namespace Studio.ADOServer.Miscellaneous
         /// <param name="ts"></param>
         public void AddValue(TimeSpan ts)
         {
-            Add((byte)5);
+            Add(Constants.TYPE_TIMESTAMP);
             Add(ts);
         }
 
@@ -362,8 +362,8 @@ namespace Studio.ADOServer.Miscellaneous
         public void AddValue(double data)
         {
             // Nine bytes: tag 2, then the eight-byte double.
-            Add((byte)2);
-            Add((double)data);
+            Add(Constants.TYPE_REAL);
+            Add(data);
         }
 
         /// <summary>
@@ -390,8 +390,8 @@ namespace Studio.ADOServer.Miscellaneous
         public void AddValue(string data)
         {
             // Tag 3 marks a string; GetValue hands what follows to GetString.
-            Add((byte)3);
-            Add((string)data);
+            Add(Constants.TYPE_STRING);
+            Add(data);
         }
         private void ValidateIndex(int index)
         {
@@ -567,8 +567,7 @@ namespace Studio.ADOServer.Miscellaneous
             {
                 outarr[i] = GetChar();
             }
-            string str = new string(outarr);
-            return str;
+            return new string(outarr);
         }
 
         /// <summary>
@@ -604,7 +603,7 @@ namespace Studio.ADOServer.Miscellaneous
             if (year == 16383)
             {
                 // this is a timespan
-                TimeSpan ts = new TimeSpan(0, (byte)hour, (byte)minute, (byte)sec, (int)(ms));
+                TimeSpan ts = new TimeSpan(0, hour, minute, sec, ms);
                 // The day count is always zero here; a millisecond value of 1000 left by rounding
                 // is accepted by this constructor and adds one second.
                 return ts;
@@ -671,22 +670,22 @@ namespace Studio.ADOServer.Miscellaneous
             byte type = GetByte();
             switch (type)
             {
-                case 0:
+                case Constants.TYPE_BOOL:
                     retVal = GetByte() != 0;
                     break;
-                case 1:
+                case Constants.TYPE_INTEGER:
                     retVal = GetInt32();
                     break;
-                case 3:
+                case Constants.TYPE_STRING:
                     retVal = GetString();
                     break;
-                case 5:
+                case Constants.TYPE_TIMESTAMP:
                     retVal = GetTimeStamp();
                     break;
-                case 2:
+                case Constants.TYPE_REAL:
                     retVal = GetReal();
                     break;
-                case 6:
+                case Constants.TYPE_NULL:
                     retVal = DBNull.Value;
                     break;
                 // An unknown tag restores the cursor and returns null, so even a cursor read does
