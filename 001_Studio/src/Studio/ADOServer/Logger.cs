@@ -88,19 +88,19 @@ namespace Studio.ADOServer
             // With a null or empty connection string, only the prefixed detail is logged.
             if (!String.IsNullOrEmpty(connection_string))
             {
-                System.Data.Common.DbConnectionStringBuilder s = new System.Data.Common.DbConnectionStringBuilder();
+                System.Data.Common.DbConnectionStringBuilder builder = new System.Data.Common.DbConnectionStringBuilder();
                 // A malformed connection string makes the builder throw here, and the exception
                 // leaves this method.
-                s.ConnectionString = connection_string;
+                builder.ConnectionString = connection_string;
 
                 // The builder matches keys without regard to case, so "Password=abc" also becomes
                 // "*****". Both spellings are checked because either may appear.
-                if (s.ContainsKey("password"))
-                    s["password"] = "*****";
-                if (s.ContainsKey("pwd"))
-                    s["pwd"] = "*****";
+                if (builder.ContainsKey("password"))
+                    builder["password"] = "*****";
+                if (builder.ContainsKey("pwd"))
+                    builder["pwd"] = "*****";
                 
-                detailText += " ; CONNECTION STRING: " + s.ToString();
+                detailText += " ; CONNECTION STRING: " + builder.ToString();
             }
 
             Log(type, clientID, connID, message, detailText);
