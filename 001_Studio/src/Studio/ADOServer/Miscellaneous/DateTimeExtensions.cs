@@ -11,16 +11,16 @@ namespace Studio.ADOServer.Miscellaneous
     {
         internal static string dateTimeToStringWithMiliseconds(this DateTime dt)
         {
-            string sred = dt.ToString();
-            string s5_6 = dt.Millisecond.ToString();
-            if (s5_6.Length>3)
+            string dateString = dt.ToString();
+            string milliseconds = dt.Millisecond.ToString();
+            if (milliseconds.Length>3)
             {
-                s5_6 = s5_6.Substring(0,3);
+                milliseconds = milliseconds.Substring(0,3);
             }
-            while (s5_6.Length<3) s5_6 = "0" + s5_6;
-            int li = StringExtensions.findLastNumber(sred);
-            sred = sred.Insert(li + 1, "." + s5_6);
-            return sred;
+            while (milliseconds.Length<3) milliseconds = "0" + milliseconds;
+            int lastNumber = StringExtensions.findLastNumber(dateString);
+            dateString = dateString.Insert(lastNumber + 1, "." + milliseconds);
+            return dateString;
         }
     }
 }
