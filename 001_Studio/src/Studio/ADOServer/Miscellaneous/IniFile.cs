@@ -70,12 +70,12 @@ namespace Studio.ADOServer.Miscellaneous
 
             // The capacity is passed as nSize, so the native call writes at most 256 characters
             // including its terminator, and longer stored values come back shortened.
-            StringBuilder temp = new StringBuilder(256);
+            StringBuilder value = new StringBuilder(256);
             // The returned character count is ignored; the builder's contents are the result, and
             // the native call copies defaultValue into it when the key is absent.
-            GetPrivateProfileString(section, key, defaultValue, temp, temp.Capacity, filename);
+            GetPrivateProfileString(section, key, defaultValue, value, value.Capacity, filename);
 
-            return temp.ToString();
+            return value.ToString();
         }
         /// <summary>
         /// Returns false without writing when the file is missing and is not the public file;
@@ -149,17 +149,17 @@ namespace Studio.ADOServer.Miscellaneous
             if (!File.Exists(filename))
                 return defaultValue;
 
-            double d = defaultValue;
+            double result = defaultValue;
             // An empty default lets a missing key be told apart from a present one, since only a
             // non-empty string goes on to parsing.
-            string t = IniFile.GetINIValue(filename, section, key, "");
+            string value = IniFile.GetINIValue(filename, section, key, "");
 
-            if (t != string.Empty)
+            if (value != string.Empty)
             {
-                try { d = Convert.ToDouble(t); }
-                catch { d = defaultValue; }
+                try { result = Convert.ToDouble(value); }
+                catch { result = defaultValue; }
             }
-            return d;
+            return result;
         }
 
         /// <summary>
