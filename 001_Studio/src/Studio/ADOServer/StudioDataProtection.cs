@@ -89,12 +89,12 @@ namespace Studio.ADOServer
             // Capacity is the input length plus 32 and the native call may use up to the input
             // length plus 31; the sentinel is appended first so an untouched buffer can be
             // recognized.
-            StringBuilder o = new StringBuilder(encryptedValidation.Length + 32);
-            o.Append("Error to remove obfuscation");
+            StringBuilder output = new StringBuilder(encryptedValidation.Length + 32);
+            output.Append("Error to remove obfuscation");
 
-            DPDeobfuscate(encryptedValidation, o, encryptedValidation.Length + 31);
-            string s = o.ToString();
-            if (s.CompareTo("Error to remove obfuscation") != 0) sRet = s;
+            DPDeobfuscate(encryptedValidation, output, encryptedValidation.Length + 31);
+            string deobfuscated = output.ToString();
+            if (deobfuscated.CompareTo("Error to remove obfuscation") != 0) sRet = deobfuscated;
 
             if (sRet == "Data Protection") return sRet;
             else return Decrypt(encryptedValidation);
@@ -106,14 +106,14 @@ namespace Studio.ADOServer
         /// </summary>
         public static bool WasProtectedBySender(string encryptedValidation)
         {
-            StringBuilder o = new StringBuilder(encryptedValidation.Length + 32);
-            o.Append("Error to remove obfuscation");
+            StringBuilder output = new StringBuilder(encryptedValidation.Length + 32);
+            output.Append("Error to remove obfuscation");
 
-            DPDeobfuscate(encryptedValidation, o, encryptedValidation.Length + 31);
-            string s = o.ToString();
-            if (s.CompareTo("Error to remove obfuscation") == 0) return false;
+            DPDeobfuscate(encryptedValidation, output, encryptedValidation.Length + 31);
+            string deobfuscated = output.ToString();
+            if (deobfuscated.CompareTo("Error to remove obfuscation") == 0) return false;
 
-            return s != "Data Protection";
+            return deobfuscated != "Data Protection";
         }
 
         public string Decrypt(string encrypted)
@@ -136,11 +136,11 @@ namespace Studio.ADOServer
                 string s = encrypted;
                 succeeded = true;
                 // 0. De-obfuscate
-                StringBuilder o = new StringBuilder(encrypted.Length + 32);
-                o.Append("Error to remove obfuscation");
+                StringBuilder output = new StringBuilder(encrypted.Length + 32);
+                output.Append("Error to remove obfuscation");
 
-                DPDeobfuscate(encrypted, o, encrypted.Length + 31);
-                s = o.ToString();
+                DPDeobfuscate(encrypted, output, encrypted.Length + 31);
+                s = output.ToString();
                 // A failure of the first step is logged and reported through succeeded; the input
                 // then goes on as it came.
                 if (s.CompareTo("Error to remove obfuscation") == 0)
@@ -162,23 +162,23 @@ namespace Studio.ADOServer
                 {
                     string d = s;
 
-                    o = new StringBuilder(d.Length + 32);
-                    o.Append("Error to remove encryption");
+                    output = new StringBuilder(d.Length + 32);
+                    output.Append("Error to remove encryption");
 
-                    DPUnprotect(d, o, d.Length + 31);
+                    DPUnprotect(d, output, d.Length + 31);
 
-                    string z = o.ToString();
+                    string unprotected = output.ToString();
                     // Failure means either the sentinel is still untouched or non-empty input
                     // produced an empty result; in that case the original encrypted string, not
                     // the first step's output, is returned.
-                    if (z.CompareTo("Error to remove encryption") == 0 || (z.Length == 0 && d.Length > 0))
+                    if (unprotected.CompareTo("Error to remove encryption") == 0 || (unprotected.Length == 0 && d.Length > 0))
                     {
                         succeeded = false;
-                        z = encrypted;
+                        unprotected = encrypted;
                         StDB.Log(LogType.error, "Error to unprotect data");
                     }
 
-                    s = z;
+                    s = unprotected;
                 }
                 return s;
             }
