@@ -134,7 +134,7 @@ namespace Studio.ADOServer.DB
 					else if (c == '@')
 					{
 						// Parameter
-						string s = "@"; // Name with @
+						string name = "@"; // Name with @
 						// The name takes letters, digits and underscores after @; i-- steps back
 						// so the outer loop's increment revisits the stopping character, e.g.
 						// "@id)" yields "@id" and then appends ")". A lone "@" still uses up a
@@ -148,7 +148,7 @@ namespace Studio.ADOServer.DB
 								i--;
 								break;
 							}
-							s += c;
+							name += c;
 						}
 
 						// Add a parameter substitution
@@ -159,7 +159,7 @@ namespace Studio.ADOServer.DB
 						sb.Append(provider.GetParam(idxParam, true));
 
 						// Keep the parameter name
-						names.Add(s);
+						names.Add(name);
 					}
 					else
 					{
@@ -180,21 +180,21 @@ namespace Studio.ADOServer.DB
 					// placeholder with no matching parameter is bound to a STRING parameter with a
 					// null value, which is sent as DBNull.
 					string parName = ((string)names[i]).ToLower();
-					StDBParam sd = new StDBParam("", StDBType.STRING, null);
+					StDBParam matchedPar = new StDBParam("", StDBType.STRING, null);
 
 					for (int j = 0; j < m_pars.Length; j++)
 					{
 						if (m_pars[j].Name.ToLower() == parName)
 						{
-							sd = m_pars[j];
+							matchedPar = m_pars[j];
 							break;
 						}
 					}
 					// Passes i + 1 so the parameter name equals the 1-based placeholder index
 					// generated during scanning.
-					IDbDataParameter dp = GetDataParameter(dbCmd, i + 1, sd);
+					IDbDataParameter dbPar = GetDataParameter(dbCmd, i + 1, matchedPar);
 
-					dbCmd.Parameters.Add(dp);
+					dbCmd.Parameters.Add(dbPar);
 				}
 			}
 			finally
@@ -621,8 +621,8 @@ namespace Studio.ADOServer.DB
 			// parameter type.
 			if (m_paramConstructor == null)
 			{
-				IDbDataParameter par2 = dbCmd.CreateParameter();
-				m_paramConstructor = par2.GetType().GetConstructor(new Type[] { typeof(string), typeof(object) });
+				IDbDataParameter samplePar = dbCmd.CreateParameter();
+				m_paramConstructor = samplePar.GetType().GetConstructor(new Type[] { typeof(string), typeof(object) });
 			}
 
 			if (m_paramConstructor != null)
