@@ -9,9 +9,9 @@ namespace Studio.ADOServer.DB
 	{
 		private const string ST_ADO_PROVIDERS_SECTION = "Providers";
 
-		public StDBProvider(string m_name)
+		public StDBProvider(string name)
 		{
-			this.m_name = m_name.ToUpper();
+			this.m_name = name.ToUpper();
 			m_millisecondPrecision = 1;
 		}
 

@@ -41,9 +41,9 @@ namespace Studio.ADOServer.DB
 		/// string value, ignores case. Millisecond precision starts at 1 until ReadProviders sets
 		/// it.
 		/// </summary>
-		public StDBProvider( string m_name )
+		public StDBProvider( string name )
 		{
-			this.m_name = m_name.ToUpper();
+			this.m_name = name.ToUpper();
 			this.m_millisecondPrecision = 1;
 		}
 
@@ -325,7 +325,7 @@ namespace Studio.ADOServer.DB
 		{
 			// Clearing before reloading keeps repeated calls from duplicating profiles.
 			ResetProviders();
-			// The default profile's values come from Default* entries. When an entry is missing, a
+			// The default profile's values come from Default* entries. When an setting is missing, a
 			// built-in value is used, such as the OLE DB classes in System.Data and @Value
 			// parameter markers.
 			StDBProvider provDefault = new StDBProvider("Default");
@@ -358,119 +358,119 @@ namespace Studio.ADOServer.DB
 			// Numbered profiles use suffixes 1 to Count. A missing or empty ProviderN name skips
 			// that index, but later indexes are still read.
 			int nCount = GetInt( "Count", 0 );
-			string mask;
+			string setting;
 			for( int i = 0; i < nCount; ++i )
 			{
 				// providerX
-				mask = "Provider"+(i+1);
-				mask = GetString( mask );
-				if( mask.Length != 0 )
+				setting = "Provider"+(i+1);
+				setting = GetString( setting );
+				if( setting.Length != 0 )
 				{
-					StDBProvider p = new StDBProvider(mask);
+					StDBProvider provider = new StDBProvider(setting);
 
 					// SaveXX
-					mask = "SaveMSec"+(i+1);
-					p.m_saveMSec = GetInt( mask, provDefault.m_saveMSec );
+					setting = "SaveMSec"+(i+1);
+					provider.m_saveMSec = GetInt( setting, provDefault.m_saveMSec );
 
 					// AssemblyXX
-					mask = "Assembly"+(i+1);
+					setting = "Assembly"+(i+1);
 					// Each numbered setting falls back to the default profile's value when it is
 					// absent. AssemblyDirN, read next, is read without a fallback value.
-					p.m_assembly = GetString( mask, provDefault.m_assembly );
+					provider.m_assembly = GetString( setting, provDefault.m_assembly );
 
 					// AssemblyDirXX
-					p.m_assemblyDir = GetString("AssemblyDir" + (i+1));
+					provider.m_assemblyDir = GetString("AssemblyDir" + (i+1));
 					
 					// VersionXX
-					mask = "Version"+(i+1);
+					setting = "Version"+(i+1);
 					// VersionN and PublicKeyTokenN extend the assembly name into a display name.
 					// For example, Assembly System.Data with both set becomes System.Data,
 					// Version=<VersionN>, PublicKeyToken=<PublicKeyTokenN>.
-					mask = GetString( mask, "" );
-					if(mask.Length>0) {
-                        p.m_assembly = p.m_assembly + ", Version=" + mask;
+					setting = GetString( setting, "" );
+					if(setting.Length>0) {
+                        provider.m_assembly = provider.m_assembly + ", Version=" + setting;
                     }
 
 					// PublicKeyTokenXX
-					mask = "PublicKeyToken"+(i+1);
-					mask = GetString( mask, "" );
-					if(mask.Length>0) {
-                        p.m_assembly = p.m_assembly + ", PublicKeyToken=" + mask;
+					setting = "PublicKeyToken"+(i+1);
+					setting = GetString( setting, "" );
+					if(setting.Length>0) {
+                        provider.m_assembly = provider.m_assembly + ", PublicKeyToken=" + setting;
                     }
 
 					// ConnectionClassXX
-					mask = "ConnectionClass"+(i+1);
-					p.m_connectionClass = GetString( mask, provDefault.m_connectionClass);
+					setting = "ConnectionClass"+(i+1);
+					provider.m_connectionClass = GetString( setting, provDefault.m_connectionClass);
 					
 					// DataAdapterClassXX
-					mask = "DataAdapterClass"+(i+1);
-					p.m_dataAdapterClass = GetString( mask, provDefault.m_dataAdapterClass );
+					setting = "DataAdapterClass"+(i+1);
+					provider.m_dataAdapterClass = GetString( setting, provDefault.m_dataAdapterClass );
 
 					// CommandBuilderClassNN
-					mask = "CommandBuilderClass"+(i+1);
-					p.m_commandBuilderClass = GetString( mask, provDefault.m_commandBuilderClass );
+					setting = "CommandBuilderClass"+(i+1);
+					provider.m_commandBuilderClass = GetString( setting, provDefault.m_commandBuilderClass );
 
 					// ColumnDelimiterPrefixNN
-					mask = "ColumnDelimiterPrefix"+(i+1);
-					p.m_columnDelimiterPrefix = GetString( mask, provDefault.m_columnDelimiterPrefix );
+					setting = "ColumnDelimiterPrefix"+(i+1);
+					provider.m_columnDelimiterPrefix = GetString( setting, provDefault.m_columnDelimiterPrefix );
 			
 					// ColumnDelimiterSuffixNN
-					mask = "ColumnDelimiterSuffix"+(i+1);
-					p.m_columnDelimiterSuffix = GetString( mask, provDefault.m_columnDelimiterSuffix );
+					setting = "ColumnDelimiterSuffix"+(i+1);
+					provider.m_columnDelimiterSuffix = GetString( setting, provDefault.m_columnDelimiterSuffix );
 
 					// TableDelimiterPrefixNN
-					mask = "TableDelimiterPrefix"+(i+1);
-					p.m_tableDelimiterPrefix = GetString( mask, provDefault.m_tableDelimiterPrefix );
+					setting = "TableDelimiterPrefix"+(i+1);
+					provider.m_tableDelimiterPrefix = GetString( setting, provDefault.m_tableDelimiterPrefix );
 			
 					// TableDelimiterSuffixNN
-					mask = "TableDelimiterSuffix"+(i+1);
-					p.m_tableDelimiterSuffix = GetString( mask, provDefault.m_tableDelimiterSuffix );
+					setting = "TableDelimiterSuffix"+(i+1);
+					provider.m_tableDelimiterSuffix = GetString( setting, provDefault.m_tableDelimiterSuffix );
 
 					// ValueStringNN
-					mask = "ValueString"+(i+1);
-					p.m_valueString = GetString( mask, provDefault.m_valueString );
+					setting = "ValueString"+(i+1);
+					provider.m_valueString = GetString( setting, provDefault.m_valueString );
 
 					// ValueStringPrefixNN
-					mask = "ValueStringPrefix"+(i+1);
-					p.m_valueStringPrefix = GetString( mask, provDefault.m_valueStringPrefix );
+					setting = "ValueStringPrefix"+(i+1);
+					provider.m_valueStringPrefix = GetString( setting, provDefault.m_valueStringPrefix );
 
 					// ValueAddNumberNN
-					mask = "ValueAddNumber"+(i+1);
-					p.m_valueAddNumber = GetInt( mask, provDefault.m_valueAddNumber?1:0 ) > 0;
+					setting = "ValueAddNumber"+(i+1);
+					provider.m_valueAddNumber = GetInt( setting, provDefault.m_valueAddNumber?1:0 ) > 0;
 				
 					// BoolTypeNN
-					mask = "BoolType"+(i+1);
-					p.m_boolType = GetString( mask, provDefault.m_boolType );
+					setting = "BoolType"+(i+1);
+					provider.m_boolType = GetString( setting, provDefault.m_boolType );
 			
 					// IntegerTypeNN
-					mask = "IntegerType"+(i+1);
-					p.m_integerType = GetString( mask, provDefault.m_integerType );
+					setting = "IntegerType"+(i+1);
+					provider.m_integerType = GetString( setting, provDefault.m_integerType );
 				
 					// RealTypeNN
-					mask = "RealType"+(i+1);
-					p.m_realType = GetString( mask, provDefault.m_realType );
+					setting = "RealType"+(i+1);
+					provider.m_realType = GetString( setting, provDefault.m_realType );
 				
 					// StringTypeNN
-					mask = "StringType"+(i+1);
-					p.m_stringType = GetString( mask, provDefault.m_stringType );
+					setting = "StringType"+(i+1);
+					provider.m_stringType = GetString( setting, provDefault.m_stringType );
 				
 					// TimeStampTypeNN
-					mask = "TimeStampType"+(i+1);
-					p.m_timeStampType = GetString( mask, provDefault.m_timeStampType );
+					setting = "TimeStampType"+(i+1);
+					provider.m_timeStampType = GetString( setting, provDefault.m_timeStampType );
 				
 					// EnableTopNN
-					mask = "EnableTop"+(i+1);
-					p.m_enableTop = GetInt( mask, provDefault.m_enableTop?1:0 ) > 0;
+					setting = "EnableTop"+(i+1);
+					provider.m_enableTop = GetInt( setting, provDefault.m_enableTop?1:0 ) > 0;
 
 					// SingleConnectionNN
-					mask = "SingleConnection"+(i+1);
-					p.m_singleConnection = GetInt( mask, provDefault.m_singleConnection?1:0 ) > 0;
+					setting = "SingleConnection"+(i+1);
+					provider.m_singleConnection = GetInt( setting, provDefault.m_singleConnection?1:0 ) > 0;
 					
 					// MillisecondPrecisionNN
-					mask = "MillisecondPrecision"+(i+1);
-					p.m_millisecondPrecision = GetDouble( mask, provDefault.m_millisecondPrecision );
+					setting = "MillisecondPrecision"+(i+1);
+					provider.m_millisecondPrecision = GetDouble( setting, provDefault.m_millisecondPrecision );
 
-					AddProvider( p );
+					AddProvider( provider );
 				}
 			}
 		}
@@ -509,10 +509,10 @@ namespace Studio.ADOServer.DB
 			// see if this connectionString with Provider= matches a configured Provider in INI file
 			for( int i = 0; i < providers.Count; ++i )
 			{
-				string p = ((StDBProvider)providers[i]).m_name;
+				string name = ((StDBProvider)providers[i]).m_name;
 				// Prefix match: a profile named SQLOLEDB matches SQLOLEDB.1, and an earlier
 				// profile with a shorter matching name wins over a later, longer one.
-				if( myProvider.StartsWith(p) )
+				if( myProvider.StartsWith(name) )
 				{
 					return (StDBProvider)providers[i];
 				}
