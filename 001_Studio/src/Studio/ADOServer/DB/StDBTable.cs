@@ -199,8 +199,8 @@ namespace Studio.ADOServer.DB
 			}
 
 			// Reached only when the key is cached and no refresh was asked for.
-			StDBTable table2 = (StDBTable) m_storedSchemas[key];
-			return (StDBTable)table2.Clone();
+			StDBTable cachedTable = (StDBTable) m_storedSchemas[key];
+			return (StDBTable)cachedTable.Clone();
 		}		
 		/// <summary>
 		/// CreateTable
@@ -432,9 +432,9 @@ namespace Studio.ADOServer.DB
 		/// <returns></returns>
 		internal static bool DropTable( StDBConnection connection, string tableName, int nFlags )
 		{
-			string table = "DROP TABLE " + connection.Provider.GetTable( tableName, connection.Config.DelimitersDisabled );
+			string dropTableSql = "DROP TABLE " + connection.Provider.GetTable( tableName, connection.Config.DelimitersDisabled );
 
-			StDBCommand drop = new StDBCommand( connection, table, null );
+			StDBCommand drop = new StDBCommand( connection, dropTableSql, null );
 
 			int nResult = drop.Execute();
 			StDBTable layout = null;
