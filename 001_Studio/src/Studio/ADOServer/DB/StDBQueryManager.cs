@@ -108,11 +108,11 @@ namespace Studio.ADOServer.DB
                     memList.Add((int)mem);
                 memList.Sort();
                 int i = 0;
-                foreach(int num in memList)
+                foreach(int handle in memList)
                 {
-                    StDBQuery query = (StDBQuery)m_allqueries[num];
+                    StDBQuery query = (StDBQuery)m_allqueries[handle];
                     rValue[i] = new InfoQuery();
-                    rValue[i].ID = num;
+                    rValue[i].ID = handle;
                     rValue[i].SQL = query.SQL;
                     rValue[i].QueryType = query.QueryType;
                     rValue[i].RowCount = query.RowCount;
