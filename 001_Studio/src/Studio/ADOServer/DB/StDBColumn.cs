@@ -92,7 +92,7 @@ namespace Studio.ADOServer.DB
             // bytes each, so one column takes 15 bytes plus its string.
             buf.AddValue(m_name);
             buf.AddValue((int)m_type);
-            buf.AddValue((int)m_maxSize);
+            buf.AddValue(m_maxSize);
             buf.AddValue((int)m_flags);
         }
 

@@ -160,7 +160,7 @@ namespace Studio.ADOServer.DB
 
             int defaultReturnValue = 0;
 
-            return (IniFile.GetINIInt(FilePath, section, entry, defaultReturnValue) == (int)1) ? true : false;
+            return (IniFile.GetINIInt(FilePath, section, entry, defaultReturnValue) == 1) ? true : false;
         }
 
         internal static bool GetIntegratedSecurity()
@@ -170,7 +170,7 @@ namespace Studio.ADOServer.DB
 
             int defaultReturnValue = 0;
 
-            return (IniFile.GetINIInt(FilePath, section, entry, defaultReturnValue) == (int)1) ? true : false;
+            return (IniFile.GetINIInt(FilePath, section, entry, defaultReturnValue) == 1) ? true : false;
         }
 
         internal static bool GetShowLog()
@@ -180,7 +180,7 @@ namespace Studio.ADOServer.DB
 
             int defaultReturnValue = 0;
 
-            return (IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue) == (int)1) ? true : false;
+            return (IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue) == 1) ? true : false;
         }
 
         internal static bool GetDateTime()
@@ -190,7 +190,7 @@ namespace Studio.ADOServer.DB
 
             int defaultReturnValue = 0;
 
-            return (IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue) == (int)1) ? true : false;
+            return (IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue) == 1) ? true : false;
         }
 
         internal static bool GetMessageType()
@@ -200,7 +200,7 @@ namespace Studio.ADOServer.DB
 
             int defaultReturnValue = 1;
 
-            return (IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue) == (int)1) ? true : false;
+            return (IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue) == 1) ? true : false;
         }
 
         internal static int GetTraceLevel()
@@ -231,7 +231,7 @@ namespace Studio.ADOServer.DB
 
             int defaultReturnValue = 0;
 
-            return (IniFile.GetINIInt(FilePath, section, entry, defaultReturnValue) == (int)1) ? true : false;
+            return (IniFile.GetINIInt(FilePath, section, entry, defaultReturnValue) == 1) ? true : false;
         }
 
         internal static int GetConnectTimeOut()
