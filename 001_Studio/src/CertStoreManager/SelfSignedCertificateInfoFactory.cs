@@ -34,20 +34,19 @@ namespace CertStoreManager
             keyGenerator.Init(new KeyGenerationParameters(random, 4096));
             var rsa = keyGenerator.GenerateKeyPair();
             var dn = X509Name.GetInstance(Asn1Object.FromByteArray(data.Dn.RawData));
-            var req = new X509V3CertificateGenerator();
-            req.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
-            req.SetIssuerDN(dn);
-            req.SetSubjectDN(dn);
-            req.SetNotBefore(data.Start_date.UtcDateTime);
-            req.SetNotAfter(data.Expiry_date.UtcDateTime);
-            req.SetPublicKey(rsa.Public);
+            var certGenerator = new X509V3CertificateGenerator();
+            certGenerator.SetSerialNumber(BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+            certGenerator.SetIssuerDN(dn);
+            certGenerator.SetSubjectDN(dn);
+            certGenerator.SetNotBefore(data.Start_date.UtcDateTime);
+            certGenerator.SetNotAfter(data.Expiry_date.UtcDateTime);
+            certGenerator.SetPublicKey(rsa.Public);
             var pfx = new Pkcs12StoreBuilder().Build();
-            pfx.SetKeyEntry("key", new AsymmetricKeyEntry(rsa.Private), new[] { new X509CertificateEntry(req.Generate(new Asn1SignatureFactory("SHA512WITHRSA", rsa.Private, random))) });
+            pfx.SetKeyEntry("key", new AsymmetricKeyEntry(rsa.Private), new[] { new X509CertificateEntry(certGenerator.Generate(new Asn1SignatureFactory("SHA512WITHRSA", rsa.Private, random))) });
             var export = new System.IO.MemoryStream();
             pfx.Save(export, new char[0], random);
 
-            var p12 = new X509Certificate2(export.ToArray(), string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
-            return p12;
+            return new X509Certificate2(export.ToArray(), string.Empty, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
         }
     }
 }
