@@ -95,30 +95,30 @@ namespace Studio.Gateway.IoTHub
                     break;
                 case ConnectionStatus.Disconnected:
                 case ConnectionStatus.Disconnected_Retrying:
-                    AzureIoTHubConnectionStatus statusFlag = (status == ConnectionStatus.Disconnected ?
+                    AzureIoTHubConnectionStatus disconnectedStatus = (status == ConnectionStatus.Disconnected ?
                         AzureIoTHubConnectionStatus.Fail : AzureIoTHubConnectionStatus.Retrying);
                     switch (reason)
                     {
                         case ConnectionStatusChangeReason.Bad_Credential:
-                            SetStatus(statusFlag, "Connection failed. The connection string may be invalid. ");
+                            SetStatus(disconnectedStatus, "Connection failed. The connection string may be invalid. ");
                             break;
                         case ConnectionStatusChangeReason.Device_Disabled:
-                            SetStatus(statusFlag, "Connection failed. The device has been deleted or marked as disabled (on your hub instance). ");
+                            SetStatus(disconnectedStatus, "Connection failed. The device has been deleted or marked as disabled (on your hub instance). ");
                             break;
                         case ConnectionStatusChangeReason.Retry_Expired:
-                            SetStatus(statusFlag, "Connection failed. Retry expired. ");
+                            SetStatus(disconnectedStatus, "Connection failed. Retry expired. ");
                             break;
                         case ConnectionStatusChangeReason.Communication_Error:
-                            SetStatus(statusFlag, "Connection failed. Communication error. ");
+                            SetStatus(disconnectedStatus, "Connection failed. Communication error. ");
                             break;
                         case ConnectionStatusChangeReason.No_Network:
-                            SetStatus(statusFlag, "Connection failed. No network. ");
+                            SetStatus(disconnectedStatus, "Connection failed. No network. ");
                             break;
                         case ConnectionStatusChangeReason.Expired_SAS_Token:
-                            SetStatus(statusFlag, "Connection failed. SAS token has expired. ");
+                            SetStatus(disconnectedStatus, "Connection failed. SAS token has expired. ");
                             break;
                         default:
-                            SetStatus(statusFlag, "Connection failed. ");
+                            SetStatus(disconnectedStatus, "Connection failed. ");
                             break;
                     }
                     break;
