@@ -317,9 +317,9 @@ namespace Studio.ADOServer.ADO
 			cmd = cmd.TrimEnd(' ', ',') + " ) VALUES (";
 
 			int param = 0;
-			for (int i1 = 0; i1 < m_types.Length; i1++)
+			for (int col = 0; col < m_types.Length; col++)
 			{
-				if (values == null || (values[i1] != null && values[i1] != DBNull.Value))
+				if (values == null || (values[col] != null && values[col] != DBNull.Value))
 				{
 					cmd += GetParam(param, true) + ", ";
 					param++;
@@ -380,8 +380,7 @@ namespace Studio.ADOServer.ADO
 		//--------------------
 		internal string CreateDeleteCmd()
 		{
-			string cmd = "DELETE FROM " + GetTable();
-			return cmd;
+			return "DELETE FROM " + GetTable();
 		}
 
 		//--------------------
