@@ -554,10 +554,9 @@ namespace Studio.ADOServer.ADO
                 throw new StADOException(config, @"Connecting to server", null, e.Message);
             }
 
-            string ret = addresses[0].ToString()
+            return addresses[0].ToString()
                 + config.user
                 + config.securePass;
-            return ret;
         }
 
         /// <summary>
@@ -750,14 +749,14 @@ namespace Studio.ADOServer.ADO
                         m_tags[i].TagDescription = m_descriptions[i];
                     }
 
-                    uint sn = 0;
-                    // When AddTag fails, sn stays 0 and that value is still stored as the tag's
+                    uint tagKey = 0;
+                    // When AddTag fails, tagKey stays 0 and that value is still stored as the tag's
                     // key.
-                    if (!connection.AddTag(m_tags[i], out sn, out ae))
+                    if (!connection.AddTag(m_tags[i], out tagKey, out ae))
                     {
                         result = false;
                     }
-                    m_tags[i].TagKey = sn;
+                    m_tags[i].TagKey = tagKey;
                     // The map is rebuilt here, so Query can only resolve tag names after
                     // GetConnection has run.
                     m_tag_name_to_tag_line[m_tags[i].TagName.ToUpper()] = i;
