@@ -211,16 +211,16 @@ namespace Studio.ADOServer.ADO
       }
       string table = config.table;
 
-      ArrayList ct = new ArrayList();
+      ArrayList existingCols = new ArrayList();
       // A false result leaves tableExist and colsExist unchanged, so the table counts as missing
       // only if tableExist was already false.
-      if (GetTableFields(con, config, ct))
+      if (GetTableFields(con, config, existingCols))
       {
         config.tableExist = true;
         for (int i = 0; i < columns.Length; i++)
         {
           string col = columns[i].ToUpper();
-          if (ct.Contains(col))
+          if (existingCols.Contains(col))
             config.colsExist[i] = true;
         }//for
       }
@@ -478,7 +478,6 @@ namespace Studio.ADOServer.ADO
       {
         StDBConnection stcon = new StDBConnection(config, columns, types, keys, indexes);
         Monitor.Enter(connections);
-        int handle;
         // Checks up to 0x3FF candidates, e.g. with lastKey at 0x3FE the next candidate is 0x3FF,
         // which wraps to 0; a key held by a historian handle is skipped as well. If every handle is
         // taken, the loop ends on a key already in use; Add throws when it is a database handle,
@@ -491,8 +490,7 @@ namespace Studio.ADOServer.ADO
         }
 
         connections.Add(lastKey, stcon);
-        handle = lastKey;
-        return handle;
+        return lastKey;
 
       }
 
@@ -746,7 +744,6 @@ namespace Studio.ADOServer.ADO
       try
       {
         Monitor.Enter(wwconnections);
-        int handle;
         for (int i = 0; i < 0x3FF; i++)
         {
           lastKey++; if (lastKey >= 0x3FF) lastKey = 0;
@@ -755,8 +752,7 @@ namespace Studio.ADOServer.ADO
         }
         wwcon.GetConnection(false);
         wwconnections.Add(lastKey, wwcon);
-        handle = lastKey;
-        return handle;
+        return lastKey;
       }
       catch (StADOException e)
       {
