@@ -83,12 +83,12 @@ namespace Studio.ADOServer.ADO
 				else
 					return CompareKeys(reg1, reg2);
 			}
-			catch (Exception x1)
+			catch (Exception e)
 			{
 				// A failed cast or comparison is logged and the pair is treated as equal, so the
 				// sort goes on.
 				StDB.Log(LogType.error,
-					StResourceMgr.GetString("Error.Compare.Registers") + " [" + x1.Message + "]");
+					StResourceMgr.GetString("Error.Compare.Registers") + " [" + e.Message + "]");
 			}
 			return 0;
 		}
