@@ -57,7 +57,7 @@ namespace Studio.ADOServer.ADO
             //WATSON version 2 (App version 30 on the Client)
             buf.AddValue(server);
             buf.AddValue(user);
-            buf.AddValue((object)securePass);
+            buf.AddValue(securePass);
             buf.AddValue(ns);
             // app version 50 ADDITIONAL 
             buf.AddValue(enableStoreAndForward);
