@@ -160,18 +160,16 @@ namespace Studio.ADOServer
                 // When protection is disabled, the output of the first step is the result.
                 if (DPIsEnabled() == true)
                 {
-                    string d = s;
-
-                    output = new StringBuilder(d.Length + 32);
+                    output = new StringBuilder(s.Length + 32);
                     output.Append("Error to remove encryption");
 
-                    DPUnprotect(d, output, d.Length + 31);
+                    DPUnprotect(s, output, s.Length + 31);
 
                     string unprotected = output.ToString();
                     // Failure means either the sentinel is still untouched or non-empty input
                     // produced an empty result; in that case the original encrypted string, not
                     // the first step's output, is returned.
-                    if (unprotected.CompareTo("Error to remove encryption") == 0 || (unprotected.Length == 0 && d.Length > 0))
+                    if (unprotected.CompareTo("Error to remove encryption") == 0 || (unprotected.Length == 0 && s.Length > 0))
                     {
                         succeeded = false;
                         unprotected = encrypted;
