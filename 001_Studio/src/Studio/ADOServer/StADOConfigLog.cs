@@ -74,7 +74,7 @@ namespace Studio.ADOServer
         {
             StDBSettings.DateTime(0, ShowDateTime);
             StDBSettings.MessageType(1, ShowType);
-            StDBSettings.TraceLevel(10, (int)LogLevel);
+            StDBSettings.TraceLevel((int)LogType.information, (int)LogLevel);
             DialogResult = DialogResult.OK;
         }
     }

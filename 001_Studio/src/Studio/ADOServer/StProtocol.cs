@@ -953,12 +953,12 @@ namespace Studio.ADOServer
             {
                 if (i % 2 == 0)
                 {
-                    operators[i] = 0;
+                    operators[i] = ADO.StDBConnection.CRITERIA_EQUAL;
                     columns[i] = columnPks[i / 2];    
                 }
                 else
                 {
-                    operators[i] = 12;
+                    operators[i] = ADO.StDBConnection.CRITERIA_AND;
                     columns[i] = -1;
                 }
                 

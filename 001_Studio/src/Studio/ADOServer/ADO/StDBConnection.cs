@@ -122,7 +122,7 @@ namespace Studio.ADOServer.ADO
 			m_config = config;
 			m_provider = StDBProvider.GetProvider(config.connection);
 
-			if (m_config.saveMSec == 0)
+			if (m_config.saveMSec == MMS_PROVIDER)
 				m_config.saveMSec = m_provider.SaveMSec;
 
 			int diff = m_config.saveBias ? 1 : 0;

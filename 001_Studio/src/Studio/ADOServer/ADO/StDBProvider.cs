@@ -341,7 +341,7 @@ namespace Studio.ADOServer.ADO
 			StDBProvider defaultProvider = new StDBProvider("Default");
 			// Entries prefixed with Default fill this provider. Their built-in fallbacks are the
 			// OleDb classes in System.Data, @Value placeholders and generic SQL type names.
-			defaultProvider.saveMSec = GetInt("DefaultSaveMSec", 3);
+			defaultProvider.saveMSec = GetInt("DefaultSaveMSec", StDBConnection.MMS_SEPARATE);
 			defaultProvider.assembly = GetString("DefaultAssembly", "System.Data");
 			defaultProvider.connectionClass = GetString("DefaultConnectionClass", "System.Data.OleDb.OleDbConnection");
 			defaultProvider.dataAdapterClass = GetString("DefaultDataAdapterClass", "System.Data.OleDb.OleDbDataAdapter");

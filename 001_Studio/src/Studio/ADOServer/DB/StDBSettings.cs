@@ -208,7 +208,7 @@ namespace Studio.ADOServer.DB
             string section = "Log";
             string entry =  "TraceLevel";
 
-            int defaultReturnValue = 10;
+            int defaultReturnValue = (int)LogType.information;
 
             return IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue);
         }

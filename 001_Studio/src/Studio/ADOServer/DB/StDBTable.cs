@@ -227,9 +227,9 @@ namespace Studio.ADOServer.DB
 			// Bit 1 asks for a primary key and bit 2 allows adding columns to an existing table;
 			// for example nFlags = 3 enables both, and bit 1 has no effect when keys are disabled
 			// in the configuration.
-			bool flagForPrimary = ((nFlags & 1) > 0) 
+			bool flagForPrimary = ((nFlags & (int)CreateTableOption.CreatePK) > 0) 
 				&& !connection.Config.PrimaryKeyDisabled;
-			bool alterTable = ((nFlags & 2) > 0);
+			bool alterTable = ((nFlags & (int)CreateTableOption.AddColumns) > 0);
 
 			StDBTable fullTable = null;
 			StDBProvider provider = connection.Provider;
