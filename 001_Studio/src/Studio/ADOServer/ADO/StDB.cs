@@ -371,11 +371,11 @@ namespace Studio.ADOServer.ADO
       try
       {
 
-        string conn = "";
+        string connectionString = "";
         // An OLE DB connection takes the stored string as is, including its Provider= part.
         if (con is OleDbConnection)
         {
-          conn = config.connection;
+          connectionString = config.connection;
         }
         else
         {
@@ -411,8 +411,8 @@ namespace Studio.ADOServer.ADO
                 if (check.Equals("DATATYPECOMPATIBILITY=80"))
                   parts[i] = "Type System Version=SQL Server 2005";
               }
-              if (conn.Length > 0) conn += ";";
-              conn += parts[i];
+              if (connectionString.Length > 0) connectionString += ";";
+              connectionString += parts[i];
             }//if
           }//for
         }//else
@@ -422,12 +422,12 @@ namespace Studio.ADOServer.ADO
         // Location becomes Data Source; if the order were reversed, the new Data Source would also
         // be turned into Database.
         if (con is OdbcConnection)
-          conn = conn.Replace("Data Source", "DSN").Trim(new char[] { ' ' });
+          connectionString = connectionString.Replace("Data Source", "DSN").Trim(new char[] { ' ' });
         else if (provider.Name.CompareTo("MYSQLPROV") == 0) {
-          conn = conn.Replace("Data Source", "Database").Trim(new char[] { ' ' }); // Convert existing property
-          conn = conn.Replace("Location", "Data Source").Trim(new char[] { ' ' });
+          connectionString = connectionString.Replace("Data Source", "Database").Trim(new char[] { ' ' }); // Convert existing property
+          connectionString = connectionString.Replace("Location", "Data Source").Trim(new char[] { ' ' });
         }
-        con.ConnectionString = conn;
+        con.ConnectionString = connectionString;
       }
       catch (Exception e)
       {

@@ -328,7 +328,7 @@ namespace Studio.ADOServer.ADO
 		}
 		private static void ReadProviders()
 		{
-			string	s;
+			string	setting;
 			ST_ADO_SETTINGS_INI_FILE = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), "StADOSvr.ini");
 
 			// Clearing first keeps a reread from appending duplicates of providers left over from
@@ -372,69 +372,69 @@ namespace Studio.ADOServer.ADO
 			{
 				StDBProvider provider;
 
-				s = "Provider" + (i + 1).ToString();
-				s = GetString(s);
-				if( s.Length == 0 )
+				setting = "Provider" + (i + 1).ToString();
+				setting = GetString(setting);
+				if( setting.Length == 0 )
 					continue;
-				provider = new StDBProvider(s);
+				provider = new StDBProvider(setting);
 
-				s = "SaveMSec" + (i + 1).ToString();
-				provider.saveMSec = GetInt(s, defaultProvider.saveMSec);
-				s = "Assembly" + (i + 1).ToString();
-				provider.assembly = GetString(s, defaultProvider.assembly);
+				setting = "SaveMSec" + (i + 1).ToString();
+				provider.saveMSec = GetInt(setting, defaultProvider.saveMSec);
+				setting = "Assembly" + (i + 1).ToString();
+				provider.assembly = GetString(setting, defaultProvider.assembly);
                 provider.assemblyDir = GetString("AssemblyDir" + (i + 1).ToString());
 
-                s = "Version" + (i + 1).ToString();
+                setting = "Version" + (i + 1).ToString();
 				// GetString turns the null default into an empty string, so testing Length here
 				// needs no null check.
-				s = GetString(s, null);
+				setting = GetString(setting, null);
 				// Each appended part extends the assembly display name, for example Name,
 				// Version=v, PublicKeyToken=t. A part is added only when its entry is set.
-				if (s.Length > 0) //If Version is empty the default values will be used
-					provider.assembly += ", Version=" + s;
-				s = "PublicKeyToken" + (i + 1).ToString();
-				s = GetString(s, null);
-				if (s.Length > 0) //If PublicKeyToken is empty the default values will be used
-					provider.assembly += ", PublicKeyToken=" + s;
+				if (setting.Length > 0) //If Version is empty the default values will be used
+					provider.assembly += ", Version=" + setting;
+				setting = "PublicKeyToken" + (i + 1).ToString();
+				setting = GetString(setting, null);
+				if (setting.Length > 0) //If PublicKeyToken is empty the default values will be used
+					provider.assembly += ", PublicKeyToken=" + setting;
 
-				s = "ConnectionClass" + (i + 1).ToString();
-				provider.connectionClass = GetString(s, defaultProvider.connectionClass);
-				s = "DataAdapterClass" + (i + 1).ToString();
-				provider.dataAdapterClass = GetString(s, defaultProvider.dataAdapterClass);
-				s = "CommandBuilderClass" + (i + 1).ToString();
-				provider.commandBuilderClass = GetString(s, defaultProvider.commandBuilderClass);
-				s = "ColumnDelimiterPrefix" + (i + 1).ToString();
-				provider.columnDelimiterPrefix = GetString(s, defaultProvider.columnDelimiterPrefix);
-				s = "ColumnDelimiterSuffix" + (i + 1).ToString();
-				provider.columnDelimiterSuffix = GetString(s, defaultProvider.columnDelimiterSuffix);
-				s = "TableDelimiterPrefix" + (i + 1).ToString();
-				provider.tableDelimiterPrefix = GetString(s, defaultProvider.tableDelimiterPrefix);
-				s = "TableDelimiterSuffix" + (i + 1).ToString();
-				provider.tableDelimiterSuffix = GetString(s, defaultProvider.tableDelimiterSuffix);
-				s = "ValueString" + (i + 1).ToString();
-				provider.valueString = GetString(s, defaultProvider.valueString);
-				s = "ValueStringPrefix" + (i + 1).ToString();
-				provider.valueStringPrefix = GetString(s, defaultProvider.valueStringPrefix);
-				s = "ValueAddNumber" + (i + 1).ToString();
-				provider.valueAddNumber = GetInt(s, defaultProvider.valueAddNumber ? 1 : 0) > 0;
-				s = "BoolType" + (i + 1).ToString();
-				provider.boolType = GetString(s, defaultProvider.boolType);
-				s = "IntegerType" + (i + 1).ToString();
-				provider.integerType = GetString(s, defaultProvider.integerType);
-				s = "RealType" + (i + 1).ToString();
-				provider.realType = GetString(s, defaultProvider.realType);
-				s = "StringType" + (i + 1).ToString();
-				provider.stringType = GetString(s, defaultProvider.stringType);
-				s = "TimeStampType" + (i + 1).ToString();
-				provider.timeStampType = GetString(s, defaultProvider.timeStampType);
-				s = "EnableTop" + (i + 1).ToString();
-				provider.enableTop = GetInt(s, defaultProvider.enableTop ? 1 : 0) > 0;
-				s = "EnableRowCount" + (i + 1).ToString();
-				provider.enableRowCount = GetInt(s, defaultProvider.enableRowCount ? 1 : 0) > 0;
-				s = "EnableLimit" + (i + 1).ToString();
-				provider.enableLimit = GetInt(s, defaultProvider.enableLimit ? 1 : 0) > 0;
-				s = "SingleConnection" + (i + 1).ToString();
-				provider.singleConnection = GetInt(s, defaultProvider.singleConnection ? 1 : 0) > 0;
+				setting = "ConnectionClass" + (i + 1).ToString();
+				provider.connectionClass = GetString(setting, defaultProvider.connectionClass);
+				setting = "DataAdapterClass" + (i + 1).ToString();
+				provider.dataAdapterClass = GetString(setting, defaultProvider.dataAdapterClass);
+				setting = "CommandBuilderClass" + (i + 1).ToString();
+				provider.commandBuilderClass = GetString(setting, defaultProvider.commandBuilderClass);
+				setting = "ColumnDelimiterPrefix" + (i + 1).ToString();
+				provider.columnDelimiterPrefix = GetString(setting, defaultProvider.columnDelimiterPrefix);
+				setting = "ColumnDelimiterSuffix" + (i + 1).ToString();
+				provider.columnDelimiterSuffix = GetString(setting, defaultProvider.columnDelimiterSuffix);
+				setting = "TableDelimiterPrefix" + (i + 1).ToString();
+				provider.tableDelimiterPrefix = GetString(setting, defaultProvider.tableDelimiterPrefix);
+				setting = "TableDelimiterSuffix" + (i + 1).ToString();
+				provider.tableDelimiterSuffix = GetString(setting, defaultProvider.tableDelimiterSuffix);
+				setting = "ValueString" + (i + 1).ToString();
+				provider.valueString = GetString(setting, defaultProvider.valueString);
+				setting = "ValueStringPrefix" + (i + 1).ToString();
+				provider.valueStringPrefix = GetString(setting, defaultProvider.valueStringPrefix);
+				setting = "ValueAddNumber" + (i + 1).ToString();
+				provider.valueAddNumber = GetInt(setting, defaultProvider.valueAddNumber ? 1 : 0) > 0;
+				setting = "BoolType" + (i + 1).ToString();
+				provider.boolType = GetString(setting, defaultProvider.boolType);
+				setting = "IntegerType" + (i + 1).ToString();
+				provider.integerType = GetString(setting, defaultProvider.integerType);
+				setting = "RealType" + (i + 1).ToString();
+				provider.realType = GetString(setting, defaultProvider.realType);
+				setting = "StringType" + (i + 1).ToString();
+				provider.stringType = GetString(setting, defaultProvider.stringType);
+				setting = "TimeStampType" + (i + 1).ToString();
+				provider.timeStampType = GetString(setting, defaultProvider.timeStampType);
+				setting = "EnableTop" + (i + 1).ToString();
+				provider.enableTop = GetInt(setting, defaultProvider.enableTop ? 1 : 0) > 0;
+				setting = "EnableRowCount" + (i + 1).ToString();
+				provider.enableRowCount = GetInt(setting, defaultProvider.enableRowCount ? 1 : 0) > 0;
+				setting = "EnableLimit" + (i + 1).ToString();
+				provider.enableLimit = GetInt(setting, defaultProvider.enableLimit ? 1 : 0) > 0;
+				setting = "SingleConnection" + (i + 1).ToString();
+				provider.singleConnection = GetInt(setting, defaultProvider.singleConnection ? 1 : 0) > 0;
 
 				// The order in which providers are added is the order GetProvider tries their
 				// names.

@@ -327,12 +327,12 @@ namespace Studio.ADOServer.ADO
                             /* Store&forward files will be stored in the common application data folder (c:\ProgramData on
                              * Windows): ArchestRA\Historian\StoreForward\<Server_Name>\ . Each connected remote server gets its own folder and file name.
                              */
-                            string temp_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "archestra", "historian", "storeforward", connArgs.ServerName) + Path.DirectorySeparatorChar;
-                            Directory.CreateDirectory(temp_path);
+                            string storeForwardPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "archestra", "historian", "storeforward", connArgs.ServerName) + Path.DirectorySeparatorChar;
+                            Directory.CreateDirectory(storeForwardPath);
                             // A marker file named after the server is rewritten on every new write
                             // connection, which also proves the folder is writable before the SDK
                             // is pointed at it.
-                            FileStream fileStream = new FileStream(temp_path + "studioStoreAndForwardFileServer" + connArgs.ServerName + ".txt", FileMode.Create, FileAccess.Write);
+                            FileStream fileStream = new FileStream(storeForwardPath + "studioStoreAndForwardFileServer" + connArgs.ServerName + ".txt", FileMode.Create, FileAccess.Write);
                             StreamWriter streamWriter = new StreamWriter(fileStream);
                             streamWriter.WriteLine("Historian");
                             streamWriter.Close();
@@ -345,7 +345,7 @@ namespace Studio.ADOServer.ADO
                                     // GetDirectoryName strips the trailing separator, so for
                                     // server "HIST1" the stored path is
                                     // c:\programdata\archestra\historian\storeforward\HIST1.
-                                    m_connections_store_and_forward_path[connectionKey] = Path.GetDirectoryName(temp_path);
+                                    m_connections_store_and_forward_path[connectionKey] = Path.GetDirectoryName(storeForwardPath);
                                 }
                                 connArgs.StoreForwardPath = m_connections_store_and_forward_path[connectionKey];
                             }
