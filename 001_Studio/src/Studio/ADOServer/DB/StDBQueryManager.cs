@@ -99,16 +99,16 @@ namespace Studio.ADOServer.DB
         internal static InfoQuery[] GetQueryList()
         {
             System.Threading.Monitor.Enter(m_allqueries);
-            ArrayList memList = new ArrayList();
+            ArrayList handles = new ArrayList();
             InfoQuery[] rValue = new InfoQuery[m_allqueries.Count];
             try
             {
                 //Copy the hash to an array so we can sort it.
-                foreach(Object mem in m_allqueries.Keys)
-                    memList.Add((int)mem);
-                memList.Sort();
+                foreach(Object key in m_allqueries.Keys)
+                    handles.Add((int)key);
+                handles.Sort();
                 int i = 0;
-                foreach(int handle in memList)
+                foreach(int handle in handles)
                 {
                     StDBQuery query = (StDBQuery)m_allqueries[handle];
                     rValue[i] = new InfoQuery();

@@ -115,13 +115,13 @@ namespace Studio.ADOServer.DB
             return IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue);
         }
 
-        internal static int TraceLevel(int defaultReturnValue, Nullable<Int32> enable)
+        internal static int TraceLevel(int defaultReturnValue, Nullable<Int32> level)
         {
             string section = "Log";
             string entry =  "TraceLevel";
 
-            if (enable != null)
-                IniFile.WriteINIValue(PublicFilePath, section, entry, ((int)enable).ToString());
+            if (level != null)
+                IniFile.WriteINIValue(PublicFilePath, section, entry, ((int)level).ToString());
 
             return IniFile.GetINIInt(PublicFilePath, section, entry, defaultReturnValue);
         }

@@ -180,7 +180,6 @@ namespace Studio.ADOServer.DB
 					}
 					catch( Exception e )
 					{
-						string s = e.Message;
 						// Any failure, including a missing table or a failed open, returns null and
 						// drops the cached layout; CreateTable treats null as "table does not exist".
 						m_storedSchemas.Remove( key );
