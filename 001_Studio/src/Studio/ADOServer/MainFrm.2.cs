@@ -420,7 +420,7 @@ namespace Studio.ADOServer
 			this.menuShowLog.ShowShortcut = ((bool)(resources.GetObject("menuShowLog.ShowShortcut")));
 			this.menuShowLog.Text = resources.GetString("menuShowLog.Text");
 			this.menuShowLog.Visible = ((bool)(resources.GetObject("menuShowLog.Visible")));
-			this.menuShowLog.Click += new System.EventHandler(this.menuPause_Click);
+			this.menuShowLog.Click += new System.EventHandler(this.menuShowLog_Click);
 			// 
 			// menuLogDiv1
 			// 
@@ -838,7 +838,7 @@ namespace Studio.ADOServer
 		/// <summary>
 		/// Turns Logger output on or off. Load clears the check mark.
 		/// </summary>
-		private void menuPause_Click(object sender, System.EventArgs e)
+		private void menuShowLog_Click(object sender, System.EventArgs e)
 		{
 			menuShowLog.Checked=!menuShowLog.Checked;
 			Logger.Enabled = (menuShowLog.Checked);

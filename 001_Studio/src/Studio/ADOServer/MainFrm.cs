@@ -519,7 +519,7 @@ namespace Studio.ADOServer
             //
             this.menuShowLog.Index = 0;
             resources.ApplyResources(this.menuShowLog, "menuShowLog");
-            this.menuShowLog.Click += new System.EventHandler(this.menuPause_Click);
+            this.menuShowLog.Click += new System.EventHandler(this.menuShowLog_Click);
             //
             // mnuClearLog
             //
@@ -1059,7 +1059,7 @@ namespace Studio.ADOServer
         }
 
         //-------------------------------------------
-        private void menuPause_Click(object sender, System.EventArgs e)
+        private void menuShowLog_Click(object sender, System.EventArgs e)
         {
             // The new state is applied to Logger immediately, then persisted. The stored value
             // returned by ShowLog decides the final check mark, since any value of 1 or more
