@@ -18,8 +18,8 @@ namespace Studio.ADOServer.Miscellaneous
                 milliseconds = milliseconds.Substring(0,3);
             }
             while (milliseconds.Length<3) milliseconds = "0" + milliseconds;
-            int lastNumber = StringExtensions.findLastNumber(dateString);
-            dateString = dateString.Insert(lastNumber + 1, "." + milliseconds);
+            int lastDigitIndex = StringExtensions.findLastNumber(dateString);
+            dateString = dateString.Insert(lastDigitIndex + 1, "." + milliseconds);
             return dateString;
         }
     }

@@ -178,7 +178,7 @@ namespace Studio.ADOServer.Miscellaneous
             byte value = (byte)(data ? 1 : 0);
 
             // append the byte to the end of the buffer
-            m_Buffer[m_nUsedSize] = (byte)(data ? 1 : 0);
+            m_Buffer[m_nUsedSize] = value;
 
             m_nUsedSize++;
         }
