@@ -493,23 +493,23 @@ namespace Studio.ADOServer.ADO
 				int maxIndex = values.Length;
 				if (!m_config.saveBias)	// bias is stored at the last element
 					maxIndex--;
-				int type = 0;
+				int typeIndex = 0;
 				
 				for (int i = 0; i < maxIndex; i++)
 				{
-					if (m_types[type] == ST_DB_DATETIME)
+					if (m_types[typeIndex] == ST_DB_DATETIME)
 					{
 						object[] aux = this.GetTimeStamp(values[i]);
 						for (int j = 0; j < aux.Length; j++)
 						{
 							list.Add(aux[j]);
-							type++;
+							typeIndex++;
 						}
 					}
 					else
 					{
 						list.Add(values[i]);
-						type++;
+						typeIndex++;
 					}
 				}
 				return list.ToArray();
@@ -1129,32 +1129,32 @@ namespace Studio.ADOServer.ADO
 
             object[] valuesToBeSaved = GetValues(values, cols, criterias);
 			int param = offset;
-			int type = 0;
+			int valueIndex = 0;
 			if (m_config.saveMSec == MMS_SEPARATE)
 			{
 				for (int i = 0, len = cols.Length; i < len; i++)
 				{
                     if (CanAddParameter(criterias, i))
 					{
-						if (valuesToBeSaved[type] != null && valuesToBeSaved[type] != DBNull.Value)
+						if (valuesToBeSaved[valueIndex] != null && valuesToBeSaved[valueIndex] != DBNull.Value)
 						{
-							cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[type], cmd ) );
+							cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[valueIndex], cmd ) );
 
 							if (m_types[ m_colStartIndexes[ cols[i] ] ] == ST_DB_DATETIME)
 							{	// fill the milliseconds
 								if (!singleMs)
-									cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[type], cmd ) );
+									cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[valueIndex], cmd ) );
 
-								type ++;
-								cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[type], cmd ) );
+								valueIndex ++;
+								cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[valueIndex], cmd ) );
 							}
 						}
 						else
 						{
 							if (m_types[ m_colStartIndexes[ cols[i] ] ] == ST_DB_DATETIME)
-								type ++;
+								valueIndex ++;
 						}
-						type++;
+						valueIndex++;
 					}
 				}
 			}
@@ -1164,11 +1164,11 @@ namespace Studio.ADOServer.ADO
 				{
                     if (CanAddParameter(criterias, i))
 					{
-						if (valuesToBeSaved[type] != null && valuesToBeSaved[type] != DBNull.Value)
+						if (valuesToBeSaved[valueIndex] != null && valuesToBeSaved[valueIndex] != DBNull.Value)
 						{
-							cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[type], cmd ) );
+							cmd.Parameters.Add( CreateNewParam( param++, valuesToBeSaved[valueIndex], cmd ) );
 						}
-						type++;
+						valueIndex++;
 					}
 				}
 			}
