@@ -471,20 +471,20 @@ namespace Studio.ADOServer
         internal static InfoTcpClient[] GetList()
         {
             Monitor.Enter(clientList);
-            InfoTcpClient[] tab = new InfoTcpClient[0];
+            InfoTcpClient[] clients = new InfoTcpClient[0];
 
             try
             {
-                tab = new InfoTcpClient[clientList.Count];
+                clients = new InfoTcpClient[clientList.Count];
                 int i = 0;
 
                 foreach (object obj in clientList)
                 {
                     StTcpSocket socket = (StTcpSocket)obj;
-                    tab[i] = socket.GetInfo();
+                    clients[i] = socket.GetInfo();
                     i++;
                 }
-                return tab;
+                return clients;
             }
             finally
             {
