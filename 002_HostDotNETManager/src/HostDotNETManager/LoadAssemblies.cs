@@ -66,13 +66,13 @@ namespace HostDotNETManager
 
 					if (myGACTyp != null && assemblyNameTyp != null)
 					{
-						object assemblyCache = myGACTyp.InvokeMember("CreateGACEnum",
+						object gacEnum = myGACTyp.InvokeMember("CreateGACEnum",
 							BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod, null,
 							null, null);
 						Hashtable newestNames = new Hashtable();
 						while (true)
 						{
-							object[] parameterInvoke = { assemblyCache, null };
+							object[] parameterInvoke = { gacEnum, null };
 							object ret;
 							try	{ ret = myGACTyp.InvokeMember("GetNextAssembly", BindingFlags.Static | BindingFlags.Public | BindingFlags.InvokeMethod,
 								null, null, parameterInvoke); }
@@ -186,7 +186,7 @@ namespace HostDotNETManager
 			}
 		}
 
-		public static ArrayList AddAssembly(string assemblyName, out string errorMessage)
+		public static ArrayList AddAssembly(string assemblyPath, out string errorMessage)
 		{
 			errorMessage = null;
 			ArrayList newComponents = new ArrayList();
@@ -194,7 +194,7 @@ namespace HostDotNETManager
 			AssemblyName loadedAssemblyName = null;
 			try
 			{
-				assembly = Assembly.LoadFrom(assemblyName);
+				assembly = Assembly.LoadFrom(assemblyPath);
 				loadedAssemblyName = assembly.GetName();
 				for (int iter = 0; iter < arrayAssemblies.Count; iter++)
 				{

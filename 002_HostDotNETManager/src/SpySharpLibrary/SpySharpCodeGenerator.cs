@@ -319,19 +319,19 @@ namespace SpySharpLibrary
             ILGenerator fireMethodGenerator = fireMethod.GetILGenerator();
                 
             // Call EventCallback method if there is a callback to call.
-            System.Reflection.Emit.Label callLabel = fireMethodGenerator.DefineLabel();
+            System.Reflection.Emit.Label returnLabel = fireMethodGenerator.DefineLabel();
             MethodInfo eventMethodInfo = typeof(ISpySharpCallback).GetMethod("EventCallback");
             // With no callback registered the branch jumps straight to ret, so events raised
             // before RegisterCallback are dropped. Otherwise it runs
             // eventCallback.EventCallback(name, parameters) through callvirt.
             fireMethodGenerator.Emit(OpCodes.Ldsfld, callBackField);
-            fireMethodGenerator.Emit(OpCodes.Brfalse_S, callLabel);
+            fireMethodGenerator.Emit(OpCodes.Brfalse_S, returnLabel);
             fireMethodGenerator.Emit(OpCodes.Ldsfld, callBackField);
             fireMethodGenerator.Emit(OpCodes.Ldarg_0);
             fireMethodGenerator.Emit(OpCodes.Ldarg_1);
             fireMethodGenerator.Emit(OpCodes.Callvirt, eventMethodInfo);
                 
-            fireMethodGenerator.MarkLabel(callLabel);
+            fireMethodGenerator.MarkLabel(returnLabel);
             fireMethodGenerator.Emit(OpCodes.Ret);
                 
             // Create the dynamic class.
@@ -373,7 +373,7 @@ namespace SpySharpLibrary
             if (events.Length > 0)
             {
                 // Create an event handler class  for the type to house the generated methods. 
-                TypeBuilder eventType = module.DefineType(name, TypeAttributes.Public);
+                TypeBuilder handlerTypeBuilder = module.DefineType(name, TypeAttributes.Public);
 
                 // Generate event capture methods for each event on the type.
                 for (int index = 0;index < events.Length; index++)
@@ -382,12 +382,12 @@ namespace SpySharpLibrary
                     MethodInfo handlerMethod = eventInfo.EventHandlerType.GetMethod("Invoke");
                     if (handlerMethod != null)
                     {
-                        GenerateSpySharpHandlerMethod(eventInfo.Name, eventType, handlerMethod);
+                        GenerateSpySharpHandlerMethod(eventInfo.Name, handlerTypeBuilder, handlerMethod);
                     }
                 }
                     
                 // Create the dynamic class.
-                handlerType = eventType.CreateType();
+                handlerType = handlerTypeBuilder.CreateType();
             }
 
             return handlerType;
@@ -401,7 +401,7 @@ namespace SpySharpLibrary
         /// ldstr "Click", ldc.i4.2, newarr object, stloc.0; ldloc.0, ldc.i4.0, ldarg.0, stelem.ref;
         /// ldloc.0, ldc.i4.1, ldarg.1, stelem.ref; ldloc.0, call FireCallback, ret.
         /// </summary>
-        private void GenerateSpySharpHandlerMethod(String eventHandlerName, TypeBuilder eventType, MethodInfo handlerMethod)
+        private void GenerateSpySharpHandlerMethod(String eventHandlerName, TypeBuilder handlerTypeBuilder, MethodInfo handlerMethod)
         {
             ParameterInfo[] parms = handlerMethod.GetParameters();
             int length = parms.Length;
@@ -413,7 +413,7 @@ namespace SpySharpLibrary
             }
 
             // Define method that will capture events. 
-            MethodBuilder method = eventType.DefineMethod(eventHandlerName, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static, handlerMethod.ReturnType, argTypes);
+            MethodBuilder method = handlerTypeBuilder.DefineMethod(eventHandlerName, MethodAttributes.FamANDAssem | MethodAttributes.Family | MethodAttributes.Static, handlerMethod.ReturnType, argTypes);
 
             //Implement the method
             ILGenerator methodGenerator = method.GetILGenerator();
