@@ -563,22 +563,22 @@ namespace Studio.ADOServer
             StDBConfig conf = new StDBConfig();
             conf.FromBuffer(m_recvbuf, m_clientHasDataProtection);
 
-            Int32 nCmds = (Int32)m_recvbuf.GetValue();
-            String[] commands = m_recvbuf.GetStringArray(nCmds);
-            Int32[] timeout = m_recvbuf.GetIntArray(nCmds);
-            Int32[] retry = m_recvbuf.GetIntArray();
-            Int32[] deviceStatus = null;
+            Int32 nColumns = (Int32)m_recvbuf.GetValue();
+            String[] columns = m_recvbuf.GetStringArray(nColumns);
+            Int32[] types = m_recvbuf.GetIntArray(nColumns);
+            Int32[] keys = m_recvbuf.GetIntArray();
+            Int32[] indexes = null;
 
             if (m_nClientVersion >= 2)
             {
-                deviceStatus = m_recvbuf.GetIntArray();
+                indexes = m_recvbuf.GetIntArray();
             }
 
             // open Database
             if (m_handle != -1)
                 StDB.Close(m_handle);
 
-            m_handle = StDB.Open(conf, commands, timeout, retry, deviceStatus);
+            m_handle = StDB.Open(conf, columns, types, keys, indexes);
 
             // Check Valid Handle!
             if (m_handle == -1)
@@ -592,7 +592,7 @@ namespace Studio.ADOServer
             {
                 Trace(LogType.trace, "Connection open", String.Format("ID:{0:X}, Table:{1}, Columns:{2} ",
                                 m_handle, conf.table,
-                                String.Join(",", commands)));
+                                String.Join(",", columns)));
             }
         }
 
@@ -635,44 +635,44 @@ namespace Studio.ADOServer
 
             }
 
-            Int32[] orderings = m_recvbuf.GetIntArray();
+            Int32[] cols = m_recvbuf.GetIntArray();
 
             Int32 numFilter = (Int32)m_recvbuf.GetValue();
 
-            Int32[] columns = numFilter > 0 ? new Int32[numFilter] : null;
-            Int32[] ops = numFilter > 0 ? new Int32[numFilter] : null;
+            Int32[] criterias = numFilter > 0 ? new Int32[numFilter] : null;
+            Int32[] criteriaCols = numFilter > 0 ? new Int32[numFilter] : null;
             object[] values = numFilter > 0 ? new Object[numFilter] : null;
 
             for (Int32 i = 0; i < numFilter; i++)
             {
-                columns[i] = (Int32)m_recvbuf.GetValue();
-                ops[i] = (Int32)m_recvbuf.GetValue();
+                criterias[i] = (Int32)m_recvbuf.GetValue();
+                criteriaCols[i] = (Int32)m_recvbuf.GetValue();
                 values[i] = m_recvbuf.GetValue();
             }
 
             Int32 numSec = (Int32)m_recvbuf.GetValue();
-            Int32[] indexIds = numSec > 0 ? new Int32[numSec] : null;
+            Int32[] orderCols = numSec > 0 ? new Int32[numSec] : null;
             Boolean[] asc = numSec > 0 ? new Boolean[numSec] : null;
 
             for (Int32 i = 0; i < numSec; i++)
             {
-                indexIds[i] = (Int32)m_recvbuf.GetValue();
+                orderCols[i] = (Int32)m_recvbuf.GetValue();
                 asc[i] = (Boolean)m_recvbuf.GetValue();
             }
 
             Int32 top = (Int32)m_recvbuf.GetValue();
-            Int32 timeout = (Int32)m_recvbuf.GetValue();
+            Int32 flags = (Int32)m_recvbuf.GetValue();
 
             // Execute Query!
             Int32 nRows = StDB.Query(handle,
-                            orderings,
-                            columns,
-                            ops,
+                            cols,
+                            criterias,
+                            criteriaCols,
                             values,
-                            indexIds,
+                            orderCols,
                             asc, 
                             top,
-                            timeout);
+                            flags);
 
             m_sndbuf.AddValue(nRows);
             if (IsTracing)
@@ -749,7 +749,7 @@ namespace Studio.ADOServer
 
             m_sndbuf.AddValue(0);
 
-            DateTime stopWatch = DateTime.Now;
+            DateTime startTime = DateTime.Now;
 
             for (; nRegisters > 0; nRegisters--)
             {
@@ -768,7 +768,7 @@ namespace Studio.ADOServer
 
             m_sndbuf.SetValueAt(START_DATA_POS, nValidRegisters);
 
-            StDB.Log(LogType.information, "Time to send registers: " + (DateTime.Now - stopWatch).Milliseconds.ToString());
+            StDB.Log(LogType.information, "Time to send registers: " + (DateTime.Now - startTime).Milliseconds.ToString());
 
             if (IsTracing)
             {
@@ -1175,23 +1175,20 @@ namespace Studio.ADOServer
 
             Int32 dbHandle = (Int32)m_recvbuf.GetValue();
             Int32 timeout = (Int32)m_recvbuf.GetValue();
-            Object o = m_recvbuf.GetValue();
-            StDBQueryType queryType;
-
-            queryType = (StDBQueryType)o;
+            StDBQueryType queryType = (StDBQueryType)m_recvbuf.GetValue();
             
             //Table mode
             string[] cols = new String[0];
             string tableName = "";
             string filter = "";
-            string fold = "";
+            string orderBy = "";
             string sql = "";
 
             if (queryType == StDBQueryType.Table)
             {
                 tableName = (String)m_recvbuf.GetValue();
                 filter = (String)m_recvbuf.GetValue();
-                fold = (String)m_recvbuf.GetValue();
+                orderBy = (String)m_recvbuf.GetValue();
                 Int32 cSize = (Int32)m_recvbuf.GetValue();
 
                 cols = new String[cSize];
@@ -1228,7 +1225,7 @@ namespace Studio.ADOServer
             {
                 if (queryType == StDBQueryType.Table)
                 {
-                    cursorId = c.OpenQuery(tableName, cols, filter, fold, param, maxRows);
+                    cursorId = c.OpenQuery(tableName, cols, filter, orderBy, param, maxRows);
                 }
                 else if (queryType == StDBQueryType.SqlSelect) {
                     cursorId = c.OpenQuery(sql, param, maxRows);
@@ -1502,27 +1499,27 @@ namespace Studio.ADOServer
 
             Int32 nTVs = (Int32)m_recvbuf.GetValue();
             String[] tvs = m_recvbuf.GetStringArray(nTVs);
-            Int32[] samples = m_recvbuf.GetIntArray(nTVs);
+            Int32[] types = m_recvbuf.GetIntArray(nTVs);
 
             // V-4 of Protocol starts to transfer additional info about tags
             Double[] minRanges = null;
             Double[] maxRanges = null;
-            String[] strBasis = null;
             String[] units = null;
+            String[] descriptions = null;
             
             if (m_nClientVersion >= 4)
             {
                 minRanges = m_recvbuf.GetRealArray(nTVs);
                 maxRanges = m_recvbuf.GetRealArray(nTVs);
-                strBasis = m_recvbuf.GetStringArray(nTVs);
                 units = m_recvbuf.GetStringArray(nTVs);
+                descriptions = m_recvbuf.GetStringArray(nTVs);
             }
 
             // open Database
             if (m_handle != -1)
                 StDB.Close(m_handle);
 
-            m_handle = StDB.WWOpen(conf, tvs, samples, minRanges, maxRanges, strBasis, units);
+            m_handle = StDB.WWOpen(conf, tvs, types, minRanges, maxRanges, units, descriptions);
 			
             // Add results
             m_sndbuf.AddValue(m_handle);
@@ -1544,19 +1541,19 @@ namespace Studio.ADOServer
 
             StWWRegister[] registers = new StWWRegister[numValues];
             {
-                int type;
+                int item;
                 object val;
                 DateTime timestamp;
-                UInt32 msec;
+                UInt32 quality;
 
                 for(int i = 0; i < numValues; i++)
                 {
-                    type = (Int32)m_recvbuf.GetValue();
+                    item = (Int32)m_recvbuf.GetValue();
                     val = m_recvbuf.GetValue();
                     timestamp = (DateTime)m_recvbuf.GetValue();
-                    msec = Convert.ToUInt32(m_recvbuf.GetValue());
+                    quality = Convert.ToUInt32(m_recvbuf.GetValue());
 
-                    registers[i] = new StWWRegister(type, val, timestamp, msec);
+                    registers[i] = new StWWRegister(item, val, timestamp, quality);
                 }
             }
 
@@ -1681,15 +1678,15 @@ namespace Studio.ADOServer
 				ProxyPassword = "",
 			};
 			
-			foreach( var cmds in connData )
+			foreach( var setting in connData )
 			{
-				var key = cmds;
+				var key = setting;
 				var val = "";
-				var pos = cmds.IndexOf('=');
+				var pos = setting.IndexOf('=');
 				if( pos >= 0 )
 				{
-					key = cmds.Substring(0,pos).Trim();
-					val = cmds.Substring(pos+1).Trim();
+					key = setting.Substring(0,pos).Trim();
+					val = setting.Substring(pos+1).Trim();
 				}
 				var protection = new StudioDataProtection();
 				switch( key.ToUpper() )
@@ -1755,12 +1752,12 @@ namespace Studio.ADOServer
 				}
 			}
 
-			var index = AzureIoTHub.Instance.CreateConnection(cfg);
-			m_sndbuf.AddValue(index);
+			var connectionKey = AzureIoTHub.Instance.CreateConnection(cfg);
+			m_sndbuf.AddValue(connectionKey);
 
 			if (IsTracing)
 			{
-				Trace(LogType.trace, "AzureIoTHub open", String.Format("ID:{0}", index));
+				Trace(LogType.trace, "AzureIoTHub open", String.Format("ID:{0}", connectionKey));
 			}
 		}
 
@@ -1768,15 +1765,15 @@ namespace Studio.ADOServer
 		{
 			m_sndbuf.Add(CMD_AZURE_IOTHUB_CLOSE);
 
-			var ahandle = (int)m_recvbuf.GetValue();
-			int handle = (int)m_recvbuf.GetValue();
+			var handle = (int)m_recvbuf.GetValue();
+			int iothubid = (int)m_recvbuf.GetValue();
 
 			if (IsTracing)
 			{
-				Trace(LogType.trace, "AzureIoTHub close", "ID:"+handle.ToString());
+				Trace(LogType.trace, "AzureIoTHub close", "ID:"+iothubid.ToString());
 			}
 
-			bool result = AzureIoTHub.Instance.DeleteConnection(handle);
+			bool result = AzureIoTHub.Instance.DeleteConnection(iothubid);
 
 			m_sndbuf.AddValue(result?1:0);
 		}
@@ -1785,21 +1782,21 @@ namespace Studio.ADOServer
 		{
 			m_sndbuf.Add(CMD_AZURE_IOTHUB_GETSTATUS);
 
-			var ahandle = (int)m_recvbuf.GetValue();
-			int handle = (int)m_recvbuf.GetValue();
+			var handle = (int)m_recvbuf.GetValue();
+			int iothubid = (int)m_recvbuf.GetValue();
 			int msgid = (int)m_recvbuf.GetValue();
 			if( msgid < 0 )
 			{
 				if (IsTracing)
 				{
-					Trace(LogType.trace, "AzureIoTHub get status", string.Format("ID:{0}", handle));
+					Trace(LogType.trace, "AzureIoTHub get status", string.Format("ID:{0}", iothubid));
 				}
 			}
 			else
 			{
 				if (IsTracing)
 				{
-					Trace(LogType.trace, "AzureIoTHub get status", string.Format("ID:{0} MSG:{1}", handle, msgid));
+					Trace(LogType.trace, "AzureIoTHub get status", string.Format("ID:{0} MSG:{1}", iothubid, msgid));
 				}
 			}
 
@@ -1807,11 +1804,11 @@ namespace Studio.ADOServer
 			string error = "";
 			if( msgid < 0 )
 			{
-				result = (int)AzureIoTHub.Instance.GetConnectionStatus(handle, out error);
+				result = (int)AzureIoTHub.Instance.GetConnectionStatus(iothubid, out error);
 			}
 			else
 			{
-				result = (int)AzureIoTHub.Instance.GetMessageStatus(handle, msgid, out error);
+				result = (int)AzureIoTHub.Instance.GetMessageStatus(iothubid, msgid, out error);
 			}
 			m_sndbuf.AddValue(result);
 			if (IsTracing && error.Length > 0)
@@ -1929,17 +1926,17 @@ namespace Studio.ADOServer
 		{
 			m_sndbuf.Add(CMD_AZURE_IOTHUB_GETQUEUESIZE);
 
-			var ahandle = (int)m_recvbuf.GetValue();
-			int handle = (int)m_recvbuf.GetValue();
+			var handle = (int)m_recvbuf.GetValue();
+			int iothubid = (int)m_recvbuf.GetValue();
 
 			if (IsTracing)
 			{
-				Trace(LogType.trace, "AzureIoTHub get queue size", string.Format("ID:{0}", handle));
+				Trace(LogType.trace, "AzureIoTHub get queue size", string.Format("ID:{0}", iothubid));
 			}
 
 			int result;
 			string error = "";
-			result = AzureIoTHub.Instance.GetQueueSize(handle, out error);
+			result = AzureIoTHub.Instance.GetQueueSize(iothubid, out error);
 			m_sndbuf.AddValue(result);
 			if (IsTracing && error.Length > 0)
 			{
@@ -1951,22 +1948,22 @@ namespace Studio.ADOServer
 		{
 			m_sndbuf.Add(CMD_AZURE_IOTHUB_GETMSGID);
 
-			var ahandle = (int)m_recvbuf.GetValue();
-			int handle = (int)m_recvbuf.GetValue();
+			var handle = (int)m_recvbuf.GetValue();
+			int iothubid = (int)m_recvbuf.GetValue();
 			int index = (int)m_recvbuf.GetValue();
 
 			if (IsTracing)
 			{
-				Trace(LogType.trace, "AzureIoTHub get message index", string.Format("ID:{0} MSG:{1}", handle, index));
+				Trace(LogType.trace, "AzureIoTHub get message index", string.Format("ID:{0} MSG:{1}", iothubid, index));
 			}
 
-			int msg;
+			int msgId;
 			int result;
 			string error = "";
-			result = AzureIoTHub.Instance.GetMsgId(handle, index, out msg, out error);
+			result = AzureIoTHub.Instance.GetMsgId(iothubid, index, out msgId, out error);
 			if( result == 0 )
 			{
-				result = msg;
+				result = msgId;
 			}
 			else
 			{
@@ -1983,17 +1980,17 @@ namespace Studio.ADOServer
 		{
 			m_sndbuf.Add(CMD_AZURE_IOTHUB_CLEARQUEUE);
 
-			var ahandle = (int)m_recvbuf.GetValue();
-			int handle = (int)m_recvbuf.GetValue();
+			var handle = (int)m_recvbuf.GetValue();
+			int iothubid = (int)m_recvbuf.GetValue();
 
 			if (IsTracing)
 			{
-				Trace(LogType.trace, "AzureIoTHub clear queue", string.Format("ID:{0}", handle));
+				Trace(LogType.trace, "AzureIoTHub clear queue", string.Format("ID:{0}", iothubid));
 			}
 
 			int result;
 			string error = "";
-			result = AzureIoTHub.Instance.ClearQueue(handle, out error);
+			result = AzureIoTHub.Instance.ClearQueue(iothubid, out error);
 			m_sndbuf.AddValue(result);
 			if (IsTracing && error.Length > 0)
 			{
